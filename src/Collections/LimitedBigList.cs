@@ -26,6 +26,23 @@ namespace LorriVo.Windows.Collections
 
         public int Count => this._count;
 
+        /// <summary>
+        /// Logical index: 0 is the oldest item.
+        /// </summary>
+        public T this[int index]
+        {
+            get => this._array[PhysicalIndex(index)];
+            set => this._array[PhysicalIndex(index)] = value;
+        }
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        private int PhysicalIndex(int index)
+        {
+            if ((uint)index >= (uint)this._count)
+                throw new ArgumentOutOfRangeException(nameof(index));
+            return (this._startIndex + index) % this._array.Length;
+        }
+
         public void Add(T item)
         {
             var array = this._array;

@@ -19,7 +19,7 @@ namespace LorriVo.Windows.GUI.Utils
                 nuint bufferCapacity = ((nuint)pinnableReference.GetPinnedLength() + 1);
                 // If the pinned UTF-8 buffer is less than half full, the text is copied to a fresh
                 // UTF-16 string so the oversized buffer is not kept alive.
-                if (opLength * 2 > bufferCapacity)
+                if (opLength * 2 < bufferCapacity)
                 {
                     result = StringBase.CreateUtf16String(source.ToString());
                     return true;

@@ -1,0 +1,29 @@
+namespace LorriVo.Common.Extensions
+{
+    public static class StringExtensions
+    {
+        /// <summary>Lower-cases the ASCII letters A to Z and leaves every other character as it is.</summary>
+        public static unsafe string ToLowerAscii(this string value)
+        {
+            int i = 0;
+            for (; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (c >= 'A' && c <= 'Z')
+                    break;
+            }
+            if (i == value.Length)
+                return value;
+            string result = new string('\0', value.Length);
+            fixed (char* ptr = result)
+            {
+                for (int j = 0; j < value.Length; j++)
+                {
+                    char c = value[j];
+                    ptr[j] = c >= 'A' && c <= 'Z' ? (char)(c + 32) : c;
+                }
+            }
+            return result;
+        }
+    }
+}
