@@ -2,7 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using LorriVo.Windows.Native;
-using LorriVo.Windows.Native.ComModels;
+using FileDialog = LorriVo.Windows.Native.ObjectModels.FileDialog;
 
 namespace LorriVo.Windows.NativeHelpers
 {

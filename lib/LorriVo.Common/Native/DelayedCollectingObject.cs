@@ -14,11 +14,12 @@ namespace LorriVo.Common.Native
         /// <summary>How long an object stays after its last reference is removed.</summary>
         public static readonly TimeSpan CollectDelay = TimeSpan.FromSeconds(30);
 
-        private static readonly Queue<(DelayedCollectingObject Target, DateTime DueTime)> _queue = new Queue<(DelayedCollectingObject, DateTime)>();
+        private static readonly Queue<(DelayedCollectingObject Target, int Release, DateTime DueTime)> _queue = new Queue<(DelayedCollectingObject, int, DateTime)>();
         private static Thread? _collectorThread;
 
         private readonly object _syncLock = new object();
         private int _refCount;
+        private int _release;
         private bool _generated;
 
         public int ReferenceCount => Volatile.Read(ref _refCount);
@@ -45,29 +46,31 @@ namespace LorriVo.Common.Native
                 throw new InvalidOperationException("RemoveRef was called more often than AddRef.");
             }
             if (count == 0)
-                Schedule(this);
+                Schedule(this, Interlocked.Increment(ref _release));
         }
 
         protected abstract void GenerateObject();
 
         protected abstract void DestroyObject();
 
-        private void TryDestroy()
+        /// <summary>Destroys the object unless it was referenced again after the release that
+        /// scheduled this call.</summary>
+        private void TryDestroy(int release)
         {
             lock (_syncLock)
             {
-                if (!_generated || Volatile.Read(ref _refCount) != 0)
+                if (!_generated || Volatile.Read(ref _refCount) != 0 || Volatile.Read(ref _release) != release)
                     return;
                 _generated = false;
                 DestroyObject();
             }
         }
 
-        private static void Schedule(DelayedCollectingObject target)
+        private static void Schedule(DelayedCollectingObject target, int release)
         {
             lock (_queue)
             {
-                _queue.Enqueue((target, DateTime.UtcNow + CollectDelay));
+                _queue.Enqueue((target, release, DateTime.UtcNow + CollectDelay));
                 if (_collectorThread is null)
                 {
                     _collectorThread = new Thread(CollectorLoop) { IsBackground = true, Name = "Delayed Collector Thread" };
@@ -82,6 +85,7 @@ namespace LorriVo.Common.Native
             while (true)
             {
                 DelayedCollectingObject target;
+                int release;
                 lock (_queue)
                 {
                     while (_queue.Count == 0)
@@ -92,11 +96,11 @@ namespace LorriVo.Common.Native
                         Monitor.Wait(_queue, wait);
                         continue;
                     }
-                    target = _queue.Dequeue().Target;
+                    (target, release, _) = _queue.Dequeue();
                 }
                 try
                 {
-                    target.TryDestroy();
+                    target.TryDestroy(release);
                 }
                 catch (Exception)
                 {
