@@ -204,11 +204,9 @@ namespace LorriVo.Windows.GUI.Theme
         {
             if (jsonObject.TryGetPropertyValue("default", out JsonNode token) && token is JsonObject defaultThemeObj)
             {
-                // This cast only has to differ from WindowMaterial.Default, which marks a base
-                // entry. It makes the default section create new reference builders instead of
-                // adding variants. Because of this sentinel, the default section is handled
-                // differently here than in ReadTheme.
-                ApplyThemeReferences(context, defaultThemeObj, colorBuilders, brushBuilders, (WindowMaterial)byte.MaxValue);
+                // WindowMaterial.Default marks a base entry: the default section creates new
+                // reference builders instead of adding variants.
+                ApplyThemeReferences(context, defaultThemeObj, colorBuilders, brushBuilders, WindowMaterial.Default);
             }
             if (jsonObject.TryGetPropertyValue("overrides", out token) && token is JsonArray overridesRoot)
             {
