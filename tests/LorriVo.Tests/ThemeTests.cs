@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using ConcreteUI;
 using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 using ConcreteUI.Theme;
 using LorriVo.Windows.GUI.Theme;
 using Xunit;

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using ConcreteUI.Graphics.Native.DirectWrite;
 using ConcreteUI.Window;
 using LorriVo.Common.Helpers;
-using LorriVo.Common.Runtime;
 using LorriVo.Common.Text;
 using LorriVo.Common.Windows.Structures;
 

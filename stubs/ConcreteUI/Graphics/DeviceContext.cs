@@ -7,6 +7,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using LorriVo.Common.Windows.Structures;
 using ConcreteUI.Graphics.Native.DirectWrite;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 using ConcreteUI.Graphics.Native.WIC;
 
 namespace ConcreteUI.Graphics.Native.Direct2D

@@ -8,6 +8,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using LorriVo.Common.Windows.Structures;
 using ConcreteUI.Graphics.Native.DirectWrite;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 
 namespace ConcreteUI.Graphics.Native.Direct2D
 {
@@ -99,6 +100,21 @@ namespace ConcreteUI.Graphics.Native.Direct2D
         }
     }
 
+    /// <summary>A picture in memory.</summary>
+    public sealed class D2D1Bitmap : D2D1Resource
+    {
+        public D2D1Bitmap(Bitmap bitmap) => Bitmap = bitmap;
+
+        public Bitmap Bitmap { get; }
+
+        public SizeF Size => Bitmap.Size;
+
+        protected override void DisposeCore() => Bitmap.Dispose();
+    }
+}
+
+namespace ConcreteUI.Graphics.Native.Direct2D.Brushes
+{
     public abstract class D2D1Brush : D2D1Resource, ICloneable
     {
         /// <summary>The colour the brush paints with.</summary>
@@ -116,17 +132,5 @@ namespace ConcreteUI.Graphics.Native.Direct2D
         public override Color GetPaintColor() => (Color)Color;
 
         public override object Clone() => new D2D1SolidColorBrush(Color);
-    }
-
-    /// <summary>A picture in memory.</summary>
-    public sealed class D2D1Bitmap : D2D1Resource
-    {
-        public D2D1Bitmap(Bitmap bitmap) => Bitmap = bitmap;
-
-        public Bitmap Bitmap { get; }
-
-        public SizeF Size => Bitmap.Size;
-
-        protected override void DisposeCore() => Bitmap.Dispose();
     }
 }

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Text;
 using LorriVo.Common.Text;
 using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 
 namespace ConcreteUI.Graphics.Native.DirectWrite
 {

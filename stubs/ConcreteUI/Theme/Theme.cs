@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 
 namespace ConcreteUI
 {

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 
 namespace ConcreteUI.Theme
 {
