@@ -1,7 +1,15 @@
+using System;
+
 namespace LorriVo.Common.Extensions
 {
     public static class StringExtensions
     {
+        /// <summary>Whether <paramref name="value"/> holds any of <paramref name="chars"/>.</summary>
+        public static bool Contains(this string value, char[] chars) => value.IndexOfAny(chars) >= 0;
+
+        /// <summary>Splits at each <paramref name="separator"/>.</summary>
+        public static string[] Split(this string value, char separator, StringSplitOptions options) => value.Split(new[] { separator }, options);
+
         /// <summary>Lower-cases the ASCII letters A to Z and leaves every other character as it is.</summary>
         public static unsafe string ToLowerAscii(this string value)
         {

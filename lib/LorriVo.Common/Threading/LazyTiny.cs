@@ -16,6 +16,10 @@ namespace LorriVo.Common.Threading
 
         public LazyTiny(Func<T> factory) : this(factory, LazyThreadSafetyMode.ExecutionAndPublication) { }
 
+        /// <summary>With <paramref name="isThreadSafe"/>, one thread creates the value; without, the
+        /// value is created with no locking.</summary>
+        public LazyTiny(Func<T> factory, bool isThreadSafe) : this(factory, isThreadSafe ? LazyThreadSafetyMode.ExecutionAndPublication : LazyThreadSafetyMode.None) { }
+
         public LazyTiny(Func<T> factory, LazyThreadSafetyMode mode)
         {
             _factory = factory ?? throw new ArgumentNullException(nameof(factory));
