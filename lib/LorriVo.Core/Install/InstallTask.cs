@@ -125,6 +125,9 @@ namespace LorriVo.Core
             StatusChanged?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>Asks the ValidateFailed handlers about a file another task checked.</summary>
+        public void RaiseValidateFailed(ValidateFailedCallbackEventArgs e) => ValidateFailed?.Invoke(this, e);
+
         public void ChangePercentage(double percentage)
         {
             _percentage = Math.Max(0, Math.Min(100, percentage));
@@ -135,7 +138,7 @@ namespace LorriVo.Core
         /// <see cref="DownloadStatus"/>; with an expected hash (SHA-1 of 20 bytes or SHA-256 of 32)
         /// the file is checked and, on a mismatch, the ValidateFailed handlers decide. The task's
         /// percentage runs from <paramref name="fromPercentage"/> to <paramref name="toPercentage"/>.</summary>
-        public async Task<bool> DownloadFileAsync(string url, string path, byte[]? expectedHash, double fromPercentage, double toPercentage, CancellationToken token)
+        public async Task<bool> DownloadFileAsync(string url, string path, byte[]? expectedHash, double fromPercentage, double toPercentage, CancellationToken token, DownloadStatus? shownStatus = null)
         {
             string? directory = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!string.IsNullOrEmpty(directory))
@@ -147,7 +150,7 @@ namespace LorriVo.Core
             }
             while (true)
             {
-                var status = new DownloadStatus(url);
+                DownloadStatus status = shownStatus ?? new DownloadStatus(url);
                 ChangeStatus(status);
                 await DownloadCoreAsync(url, path, status, fromPercentage, toPercentage, token).ConfigureAwait(false);
                 if (expectedHash is null)

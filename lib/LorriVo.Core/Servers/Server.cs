@@ -32,6 +32,7 @@ namespace LorriVo.Core
         private string _serverName = string.Empty;
         private string _serverVersion = string.Empty;
         private string _serverDirectory = string.Empty;
+        private string _infoFileName = ServerInfoFileName;
         private RuntimeEnvironment? _runtimeEnvironment;
         private JsonPropertyFile? _serverInfoJson;
         private ILocalProcess? _process;
@@ -70,11 +71,20 @@ namespace LorriVo.Core
         public object? Tag { get; set; }
 
         /// <summary>The server's server_info.json.</summary>
-        public JsonPropertyFile ServerInfoJson => _serverInfoJson ??= new JsonPropertyFile(Path.Combine(_serverDirectory, ServerInfoFileName));
+        public JsonPropertyFile ServerInfoJson => _serverInfoJson ??= new JsonPropertyFile(Path.Combine(_serverDirectory, _infoFileName));
 
         /// <summary>A new server of <typeparamref name="T"/> in <paramref name="serverDirectory"/>,
         /// named after the folder.</summary>
         public static T CreateServer<T>(string serverDirectory) where T : Server => (T)CreateServer(typeof(T), serverDirectory);
+
+        /// <summary>A new server kept in the file <paramref name="infoFileName"/> of its folder (a
+        /// server inside another one keeps its own file).</summary>
+        public static Server CreateServer(Type serverType, string serverDirectory, string infoFileName)
+        {
+            Server server = CreateServer(serverType, serverDirectory);
+            server._infoFileName = infoFileName;
+            return server;
+        }
 
         public static Server CreateServer(Type serverType, string serverDirectory)
         {
@@ -88,9 +98,12 @@ namespace LorriVo.Core
 
         /// <summary>The server saved in <paramref name="serverDirectory"/>; null when there is none.
         /// A software that is not registered throws <see cref="ServerSoftwareIsNotRegisteredException"/>.</summary>
-        public static Server? LoadServer(string serverDirectory)
+        public static Server? LoadServer(string serverDirectory) => LoadServer(serverDirectory, ServerInfoFileName);
+
+        /// <summary>The server kept in the file <paramref name="infoFileName"/> of <paramref name="serverDirectory"/>.</summary>
+        public static Server? LoadServer(string serverDirectory, string infoFileName)
         {
-            string infoPath = Path.Combine(serverDirectory, ServerInfoFileName);
+            string infoPath = Path.Combine(serverDirectory, infoFileName);
             if (!File.Exists(infoPath))
                 return null;
             var info = new JsonPropertyFile(infoPath);
@@ -100,7 +113,10 @@ namespace LorriVo.Core
             ISoftwareContext? context = SoftwareRegister.GetSoftwareContext(softwareId);
             if (context is null)
                 throw new ServerSoftwareIsNotRegisteredException(softwareId);
-            return Load(context.GetServerType(), serverDirectory, info);
+            Server? server = Load(context.GetServerType(), serverDirectory, info);
+            if (server is not null)
+                server._infoFileName = infoFileName;
+            return server;
         }
 
         /// <summary>The server saved in <paramref name="serverDirectory"/>, read as a <typeparamref name="T"/>.</summary>
@@ -199,6 +215,9 @@ namespace LorriVo.Core
         /// <summary>The program and arguments that start the server in <paramref name="environment"/>;
         /// null when it cannot start.</summary>
         protected abstract (string FileName, string Arguments)? GetStartCommand(RuntimeEnvironment environment);
+
+        /// <summary>The program and arguments that start the server in <paramref name="environment"/>.</summary>
+        public (string FileName, string Arguments)? CreateStartCommand(RuntimeEnvironment environment) => GetStartCommand(environment);
 
         /// <summary>The server's process, the same one for every run.</summary>
         public IProcess GetProcess() => GetLocalProcess();

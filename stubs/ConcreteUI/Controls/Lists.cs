@@ -246,7 +246,7 @@ namespace ConcreteUI.Controls
     }
 
     /// <summary>A list of items, each with a check box.</summary>
-    public sealed class ListBox : ScrollableElementBase, IMouseEvents
+    public sealed class ListBox : ScrollableElementBase
     {
         private readonly ItemList _items;
         private readonly SortedSet<int> _checked = new SortedSet<int>();
@@ -314,12 +314,9 @@ namespace ConcreteUI.Controls
             _format.WordWrapping = DWriteWordWrapping.NoWrap;
         }
 
-        public void OnMouseDown(in MouseInteractEventArgs args)
+        public override void OnMouseUp(in MouseInteractEventArgs args)
         {
-        }
-
-        public void OnMouseUp(in MouseInteractEventArgs args)
-        {
+            base.OnMouseUp(args);
             if (Mode == ListBoxMode.None || !Enabled || !ContentBounds.Contains(args.Location))
                 return;
             int index = (int)((args.Y - ContentBounds.Top + ViewportPoint.Y) / ItemHeight);
@@ -327,14 +324,13 @@ namespace ConcreteUI.Controls
                 SetChecked(index, !_checked.Contains(index));
         }
 
-        public new void OnMouseMove(in MouseInteractEventArgs args) => base.OnMouseMove(args);
-
-        protected override void RenderContent(D2D1DeviceContext context, in Rect contentBounds)
+        protected override bool RenderContent(DirtyAreaCollector collector)
         {
+            D2D1DeviceContext context = Renderer.GetDeviceContext();
+            Rect contentBounds = ContentBounds;
             SurfaceSize = new Size(contentBounds.Width, _items.Count * ItemHeight);
-            context.FillRectangle(contentBounds, _backBrush);
             if (_format is null)
-                return;
+                return true;
             int itemHeight = ItemHeight;
             for (int i = 0; i < _items.Count; i++)
             {
@@ -346,6 +342,7 @@ namespace ConcreteUI.Controls
                 context.DrawRectangle(box, _borderBrush, 1);
                 context.DrawText(_items[i], _format, new RectF(box.Right + 6, top, contentBounds.Right, top + itemHeight), _foreBrush, D2D1DrawTextOptions.Clip);
             }
+            return true;
         }
     }
 
@@ -470,11 +467,18 @@ namespace ConcreteUI.Controls
         }
     }
 
+    public enum ScrollBarType
+    {
+        None,
+        Vertical,
+        AutoVertial,
+    }
+
     /// <summary>
-    /// An element whose content is taller than it and scrolls: a vertical scroll bar at its right
-    /// moves the viewport over the content surface.
+    /// An element with a border whose content may be taller than it: a vertical scroll bar at its
+    /// right (always, or only when needed) moves the viewport over the content surface.
     /// </summary>
-    public abstract class ScrollableElementBase : UIElement, IMouseScrollEvents, IDisposable
+    public abstract class ScrollableElementBase : UIElement, IMouseEvents, IMouseScrollEvents, IDisposable
     {
         private const int ScrollBarWidth = 10;
 
@@ -483,6 +487,7 @@ namespace ConcreteUI.Controls
         private bool _draggingThumb;
         private float _dragOffset;
         private bool _disposed;
+        private D2D1Brush? _backBrush, _backDisabledBrush, _borderBrush;
         protected D2D1Brush? _scrollBarBackBrush, _scrollBarForeBrush, _scrollBarForeHoveredBrush, _scrollBarForePressedBrush;
 
         protected ScrollableElementBase(IRenderer renderer, string themePrefix) : base(renderer, themePrefix)
@@ -490,6 +495,8 @@ namespace ConcreteUI.Controls
         }
 
         public bool IsDisposed => _disposed;
+
+        public ScrollBarType ScrollBarType { get; set; } = ScrollBarType.AutoVertial;
 
         /// <summary>The size of the whole content.</summary>
         public Size SurfaceSize
@@ -521,13 +528,17 @@ namespace ConcreteUI.Controls
             }
         }
 
-        /// <summary>The part of the bounds the content is drawn in (all but the scroll bar).</summary>
+        private bool HasScrollBar => ScrollBarType == ScrollBarType.Vertical ||
+            ScrollBarType == ScrollBarType.AutoVertial && _surfaceSize.Height > Bounds.Height - 2;
+
+        /// <summary>The part of the bounds the content is drawn in: inside the border, left of the scroll bar.</summary>
         public Rect ContentBounds
         {
             get
             {
                 Rect bounds = Bounds;
-                return new Rect(bounds.Left, bounds.Top, Math.Max(bounds.Left, bounds.Right - ScrollBarWidth), bounds.Bottom);
+                int right = HasScrollBar ? bounds.Right - 1 - ScrollBarWidth : bounds.Right - 1;
+                return new Rect(bounds.Left + 1, bounds.Top + 1, Math.Max(bounds.Left + 1, right), Math.Max(bounds.Top + 1, bounds.Bottom - 1));
             }
         }
 
@@ -543,7 +554,9 @@ namespace ConcreteUI.Controls
 
         public void Scrolling(int delta) => ViewportPoint = new Point(0, _viewportPoint.Y + delta);
 
-        protected virtual void OnViewportPointChanged()
+        public void ScrollingTo(int y) => ViewportPoint = new Point(0, y);
+
+        public virtual void OnViewportPointChanged()
         {
         }
 
@@ -551,14 +564,27 @@ namespace ConcreteUI.Controls
         {
         }
 
+        protected virtual void OnScrollBarUpButtonClicked() => Scrolling(-40);
+
+        protected virtual void OnScrollBarDownButtonClicked() => Scrolling(40);
+
         protected override void OnBoundsChanged()
         {
             ClampViewport();
             OnContentBoundsChanged();
         }
 
+        protected virtual D2D1Brush? GetBackBrush() => _backBrush;
+
+        protected virtual D2D1Brush? GetBackDisabledBrush() => _backDisabledBrush;
+
+        protected virtual D2D1Brush? GetBorderBrush() => _borderBrush;
+
         protected override void ApplyThemeCore(IThemeResourceProvider provider)
         {
+            _backBrush = GetThemeBrush(provider, "back");
+            _backDisabledBrush = GetThemeBrush(provider, "back.disabled");
+            _borderBrush = GetThemeBrush(provider, "border");
             _scrollBarBackBrush = GetThemeBrush(provider, "scrollBar.back") ?? (provider.TryGetBrush("app.scrollbar.back", out D2D1Brush back) ? back : null);
             _scrollBarForeBrush = GetThemeBrush(provider, "scrollBar.fore") ?? (provider.TryGetBrush("app.scrollbar.fore", out D2D1Brush fore) ? fore : null);
             _scrollBarForeHoveredBrush = GetThemeBrush(provider, "scrollBar.fore.hovered") ?? _scrollBarForeBrush;
@@ -569,86 +595,68 @@ namespace ConcreteUI.Controls
         {
             get
             {
-                Rect bounds = Bounds;
                 Rect content = ContentBounds;
-                if (_surfaceSize.Height <= content.Height || content.Height <= 0)
+                if (!HasScrollBar || _surfaceSize.Height <= content.Height || content.Height <= 0)
                     return default;
-                float ratio = (float)content.Height / _surfaceSize.Height;
-                float height = Math.Max(20, content.Height * ratio);
-                float top = bounds.Top + (content.Height - height) * _viewportPoint.Y / Math.Max(1, _surfaceSize.Height - content.Height);
-                return new RectF(content.Right, top, bounds.Right, top + height);
+                float height = Math.Max(20, content.Height * (float)content.Height / _surfaceSize.Height);
+                float top = content.Top + (content.Height - height) * _viewportPoint.Y / Math.Max(1, _surfaceSize.Height - content.Height);
+                return new RectF(content.Right, top, content.Right + ScrollBarWidth, top + height);
             }
         }
 
-        public virtual void OnMouseScroll(in MouseInteractEventArgs args) => Scrolling(-args.Delta / 2);
+        public virtual void OnMouseScroll(in MouseInteractEventArgs args)
+        {
+            if (args.Delta > 0)
+                OnScrollBarUpButtonClicked();
+            else if (args.Delta < 0)
+                OnScrollBarDownButtonClicked();
+        }
 
-        public void OnMouseDown(in MouseInteractEventArgs args)
+        public virtual void OnMouseDown(in MouseInteractEventArgs args)
         {
             RectF thumb = ThumbBounds;
             if (!thumb.IsEmpty && thumb.Contains(args.Location))
             {
                 _draggingThumb = true;
                 _dragOffset = args.Y - thumb.Top;
-                return;
             }
-            if (!ContentBounds.Contains(args.Location))
+        }
+
+        public virtual void OnMouseUp(in MouseInteractEventArgs args) => _draggingThumb = false;
+
+        public virtual void OnMouseMove(in MouseInteractEventArgs args)
+        {
+            if (!_draggingThumb)
                 return;
-            OnMouseDownForContent(args);
-        }
-
-        public void OnMouseUp(in MouseInteractEventArgs args)
-        {
-            if (_draggingThumb)
-            {
-                _draggingThumb = false;
-                return;
-            }
-            OnMouseUpForContent(args);
-        }
-
-        public void OnMouseMove(in MouseInteractEventArgs args)
-        {
-            if (_draggingThumb)
-            {
-                Rect content = ContentBounds;
-                RectF thumb = ThumbBounds;
-                float range = content.Height - thumb.Height;
-                if (range > 0)
-                    ViewportPoint = new Point(0, (int)((args.Y - _dragOffset - Top) / range * (_surfaceSize.Height - content.Height)));
-                return;
-            }
-            OnMouseMoveForContent(args);
-        }
-
-        protected virtual void OnMouseDownForContent(in MouseInteractEventArgs args)
-        {
-        }
-
-        protected virtual void OnMouseUpForContent(in MouseInteractEventArgs args)
-        {
-        }
-
-        protected virtual void OnMouseMoveForContent(in MouseInteractEventArgs args)
-        {
+            Rect content = ContentBounds;
+            RectF thumb = ThumbBounds;
+            float range = content.Height - thumb.Height;
+            if (range > 0)
+                ViewportPoint = new Point(0, (int)((args.Y - _dragOffset - content.Top) / range * (_surfaceSize.Height - content.Height)));
         }
 
         protected sealed override bool RenderCore(DirtyAreaCollector collector)
         {
             D2D1DeviceContext context = Renderer.GetDeviceContext();
+            RectF bounds = Bounds;
+            context.FillRectangle(bounds, Enabled ? GetBackBrush() : GetBackDisabledBrush() ?? GetBackBrush());
             Rect content = ContentBounds;
             context.PushAxisAlignedClip((RectF)content, D2D1AntialiasMode.Aliased);
-            RenderContent(context, content);
+            RenderContent(collector);
             context.PopAxisAlignedClip();
-            Rect bounds = Bounds;
-            context.FillRectangle(new RectF(content.Right, bounds.Top, bounds.Right, bounds.Bottom), _scrollBarBackBrush);
-            RectF thumb = ThumbBounds;
-            if (!thumb.IsEmpty)
-                context.FillRectangle(new RectF(thumb.Left + 2, thumb.Top, thumb.Right - 2, thumb.Bottom), _draggingThumb ? _scrollBarForePressedBrush : _scrollBarForeBrush);
+            if (HasScrollBar)
+            {
+                context.FillRectangle(new RectF(content.Right, content.Top, content.Right + ScrollBarWidth, content.Bottom), _scrollBarBackBrush);
+                RectF thumb = ThumbBounds;
+                if (!thumb.IsEmpty)
+                    context.FillRectangle(new RectF(thumb.Left + 2, thumb.Top, thumb.Right - 2, thumb.Bottom), _draggingThumb ? _scrollBarForePressedBrush : _scrollBarForeBrush);
+            }
+            context.DrawRectangle(GraphicsUtils.AdjustRectangleFAsBorderBounds(bounds, 1), GetBorderBrush(), 1);
             return true;
         }
 
-        /// <summary>Draws the content in <paramref name="contentBounds"/>, moved up by the viewport.</summary>
-        protected abstract void RenderContent(D2D1DeviceContext context, in Rect contentBounds);
+        /// <summary>Draws the content inside <see cref="ContentBounds"/>, moved up by the viewport.</summary>
+        protected abstract bool RenderContent(DirtyAreaCollector collector);
 
         protected virtual void DisposeCore(bool disposing)
         {

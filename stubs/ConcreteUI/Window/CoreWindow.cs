@@ -98,8 +98,11 @@ namespace ConcreteUI.Window
 
         public IThemeResourceProvider? GetThemeResourceProvider() => _themeProvider;
 
-        public D2D1DeviceContext GetDeviceContext()
-            => _context ?? throw new InvalidOperationException("Elements are drawn only while the window paints.");
+        private static readonly D2D1DeviceContext _resourceContext = new D2D1DeviceContext(System.Drawing.Graphics.FromImage(new Bitmap(1, 1)));
+
+        /// <summary>The context of the frame being drawn; outside a frame, a context that only makes
+        /// resources (bitmaps) and draws nowhere.</summary>
+        public D2D1DeviceContext GetDeviceContext() => _context ?? _resourceContext;
 
         public D2D1Brush? GetBrush(Brush brush) => _brushes[(int)brush];
 
