@@ -18,7 +18,6 @@ using System.Windows.Forms;
 
 using ConcreteUI;
 using ConcreteUI.Graphics;
-using ConcreteUI.Graphics.Extensions;
 using ConcreteUI.Theme;
 using ConcreteUI.Utils;
 using ConcreteUI.Window;

@@ -1,11 +1,10 @@
 using System;
 using System.IO;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Common.Windows.Structures;
 using LorriVo.Windows.GUI.Forms;
 using LorriVo.Windows.Native;
 using LorriVo.Windows.Native.ObjectModels;
-using LorriVo.Windows.GUI.Controls.ServerList;
+using static LorriVo.Windows.GUI.Controls.ServerList;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Common.Helpers;
 

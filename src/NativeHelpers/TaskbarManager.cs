@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using ConcreteUI.Window;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Windows.Native;
 using LorriVo.Windows.Native.ObjectModels;
 

@@ -38,6 +38,7 @@ namespace LorriVo.Windows.Native
                 WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory,
                 RedirectStandardOutput = redirectOutput,
                 RedirectStandardError = redirectOutput,
+                RedirectStandardInput = redirectOutput,
             };
             if (redirectOutput)
             {
@@ -62,7 +63,7 @@ namespace LorriVo.Windows.Native
             return source is null ? null : OpenExists(source._id);
         }
 
-        internal static Win32NativeProcess? OpenExists(uint processId)
+        public static Win32NativeProcess? OpenExists(uint processId)
         {
             try
             {
@@ -112,6 +113,9 @@ namespace LorriVo.Windows.Native
         public IStreamReader Out => new LineReader(_process.StandardOutput);
 
         public IStreamReader Error => new LineReader(_process.StandardError);
+
+        /// <summary>The process's input, when its streams are redirected.</summary>
+        public TextWriter In => _process.StandardInput;
 
         public void Terminate()
         {

@@ -3,15 +3,17 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using LorriVo.PrivateComLib.Collections;
 using LorriVo.PrivateComLib.Helpers;
-using LorriVo.PrivateComLib.Threading;
-using LorriVo.PrivateComLib.Utils;
-using LorriVo.Windows.GUI.Controls.Calculation;
-using LorriVo.Windows.Graphics;
-using LorriVo.Windows.Graphics.Native.Direct2D;
-using LorriVo.Windows.Graphics.Native.Direct2D.Brushes;
-using LorriVo.Windows.Graphics.Native.DirectWrite;
+using ConcreteUI.Layout;
+using ConcreteUI.Controls;
+using LorriVo.Common.Collections;
+using LorriVo.Common.Threading;
+using LorriVo.Common.Helpers;
+using LorriVo.Common.Windows.Structures;
+using ConcreteUI.Graphics;
+using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
+using ConcreteUI.Graphics.Native.DirectWrite;
 using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.Native;
 
@@ -298,6 +300,9 @@ namespace LorriVo.Windows.GUI.Controls
 
         // 用於定位器與測量
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        /// <summary>The box draws no fill behind its children, so theirs is the window's.</summary>
+        public void RenderChildBackground(UIElement child, D2D1DeviceContext context) => Renderer.RenderElementBackground(child, context);
+
         public int GetContentBaseX()
         {
             // Child content begins 12 pixels in from the left edge. This must match

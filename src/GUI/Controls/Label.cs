@@ -4,15 +4,18 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 
 using LorriVo.PrivateComLib.Helpers;
-using LorriVo.PrivateComLib.Utils;
-using LorriVo.Windows.Graphics.Native.Direct2D.Brushes;
-using LorriVo.Windows.Graphics.Native.DirectWrite;
-using LorriVo.Windows.Graphics.Native.Direct2D;
-using LorriVo.Windows.GUI.Controls.Calculation;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
+using ConcreteUI.Graphics.Native.DirectWrite;
+using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Layout;
+using ConcreteUI.Controls;
+using LorriVo.Common.Collections;
+using LorriVo.Common.Threading;
+using LorriVo.Common.Helpers;
+using LorriVo.Common.Windows.Structures;
 using LorriVo.Windows.GUI.Utils;
-using LorriVo.Windows.GUI.Utils.Stylers;
 using LorriVo.Windows.Native;
-using LorriVo.Windows.Graphics;
+using ConcreteUI.Graphics;
 
 namespace LorriVo.Windows.GUI.Controls {
     internal sealed class Label : UIElement, IDisposable {

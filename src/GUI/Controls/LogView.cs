@@ -20,15 +20,12 @@ using ConcreteUI.Window;
 using LorriVo.Common.Collections;
 using LorriVo.Common.Extensions;
 using LorriVo.Common.Helpers;
-using LorriVo.Common.Library;
 using LorriVo.Common.Threading;
 using LorriVo.Common.Text;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Common.Windows.Structures;
 using LorriVo.PrivateComLib.Message;
 using LorriVo.Windows.Collections;
 using LorriVo.Windows.Extensions;
-using LorriVo.Windows.GUI.Factory;
 using LorriVo.Windows.GUI.Utils;
 
 namespace LorriVo.Windows.GUI.Controls

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using ConcreteUI;
-using ConcreteUI.Configuration;
 using ConcreteUI.Controls;
 using ConcreteUI.Graphics;
 using ConcreteUI.Graphics.Native;
@@ -22,11 +21,9 @@ using ConcreteUI.Utils;
 using LorriVo.Common.Extensions;
 using LorriVo.Common.Helpers;
 using LorriVo.Common.Threading;
-using LorriVo.Common.Windows.Enums;
 using LorriVo.Common.Windows.Helpers;
 using LorriVo.Common.Windows.Structures;
 using LorriVo.PrivateComLib.Localization;
-using LorriVo.Windows.GUI.Structures;
 using LorriVo.Windows.Servers.Modpacks;
 
 namespace LorriVo.Windows.GUI.Controls

@@ -14,12 +14,10 @@ using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 
 using LorriVo.Common.Extensions;
 using LorriVo.Common.Helpers;
-using LorriVo.Common.Windows.Constants;
 using LorriVo.Common.Windows.Structures;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.Servers.Modpacks;
 
-using Direct2DExtensions = LorriVo.Common.Extensions.NativeObjectExtensions;
 
 namespace LorriVo.Windows.GUI.Controls
 {
@@ -801,12 +799,17 @@ namespace LorriVo.Windows.GUI.Controls
 
         internal partial class ModpackFileEventArgs : EventArgs
         {
+            public IModpackProvider Provider { get; }
+            public IProvidedModpackFileInfo ModpackFile { get; }
+
             public ModpackFileEventArgs(IModpackProvider provider, IProvidedModpackFileInfo modpackFileInfo) : base()
             {
                 Provider = provider;
                 ModpackFile = modpackFileInfo;
             }
         }
+
+        public delegate void ModpackEventHandler(object sender, ModpackFileEventArgs e);
     }
 
     partial class OnlineModpackFileBrowser : ScrollableElementBase, IMouseEvents, ICursorPredicator

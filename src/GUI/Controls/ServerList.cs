@@ -22,7 +22,6 @@ using LorriVo.Common.Collections;
 using LorriVo.Common.Extensions;
 using LorriVo.Common.Helpers;
 using LorriVo.Common.Threading;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Common.Windows.Structures;
 using LorriVo.Core;
 using LorriVo.PrivateComLib.Localization;
@@ -37,6 +36,15 @@ namespace LorriVo.Windows.GUI.Controls
 {
     internal sealed partial class ServerList : ScrollableElementBase, IGlobalMouseEvents
     {
+        public delegate void ServerEventHandler(ServerList sender, Server server);
+
+        private enum UpdateState
+        {
+            None = 0,
+            OnlySelectedItemButtonBar = 1,
+            Full = 2
+        }
+
         /// <summary>
         /// These sentinel tasks are told apart by reference in the install dictionary. Their
         /// callback does nothing, and they are never started.

@@ -9,6 +9,7 @@ using ConcreteUI.Utils;
 using ConcreteUI.Window;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
@@ -20,6 +21,7 @@ using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.Language;
 using static ConcreteUI.Window.CoreWindow;
+using Button = ConcreteUI.Controls.Button;
 
 namespace LorriVo.Windows.GUI.Forms
 {

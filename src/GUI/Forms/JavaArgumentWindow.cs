@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using LorriVo.Common.Helpers;
 using LorriVo.Common.Extensions;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Common.Windows.Structures;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.GUI.Controls;
@@ -20,12 +19,12 @@ using ConcreteUI.Graphics.Native.Direct2D;
 using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 using ConcreteUI.Graphics.Native.DirectWrite;
 using ConcreteUI.Controls;
-using ConcreteUI.Input;
 using ConcreteUI.Layout;
 using ConcreteUI.Theme;
 using ConcreteUI.Window;
 using ConcreteUI.Utils;
 using ConcreteUI.Graphics;
+using TextBox = ConcreteUI.Controls.TextBox;
 
 namespace LorriVo.Windows.GUI.Forms {
     internal sealed partial class JavaArgumentWindow : CoreWindow {

@@ -11,11 +11,8 @@ using ConcreteUI.Controls;
 using LorriVo.Windows.NativeHelpers;
 using System.Runtime.CompilerServices;
 using LorriVo.Windows.GUI.Utils;
-using ConcreteUI.Graphics.Native.DirectX.Dxgi;
 using ConcreteUI.Layout;
-using LorriVo.Common.Windows.Structures.Interop;
 using ConcreteUI.Utils;
-using ConcreteUI.Graphics.Native.Constants;
 
 namespace LorriVo.Windows.GUI.Forms
 {

@@ -1,7 +1,5 @@
 using ConcreteUI;
 using ConcreteUI.Controls;
-using ConcreteUI.Graphics.Helpers;
-using ConcreteUI.Input;
 using ConcreteUI.Utils;
 using ConcreteUI.Window;
 using System;
@@ -17,28 +15,12 @@ using LorriVo.Common.Collections;
 using LorriVo.Common.Extensions;
 using LorriVo.PrivateComLib;
 using LorriVo.PrivateComLib.Extensions;
-using LorriVo.PrivateComLib.Java;
 using LorriVo.PrivateComLib.Localization;
-using LorriVo.PrivateComLib.Minecraft;
-using LorriVo.PrivateComLib.Minecraft.Vanilla;
-using LorriVo.PrivateComLib.NAT.CloudFlare;
-using LorriVo.PrivateComLib.NAT.NoIP;
-using LorriVo.PrivateComLib.Networking;
-using LorriVo.PrivateComLib.Networking.Web;
-using LorriVo.PrivateComLib.Networking.Web.Spider;
-using LorriVo.PrivateComLib.Server;
-using LorriVo.PrivateComLib.Updating.Mcmod;
 using LorriVo.Windows.GUI.Controls;
-using LorriVo.Windows.GUI.Controls.MessageBox;
-using LorriVo.Windows.GUI.Forms.MainWindowComponent;
 using LorriVo.Windows.GUI.Utils;
-using LorriVo.Windows.Java.Archives;
 using LorriVo.Windows.NativeHelpers;
-using LorriVo.Windows.Networking.AddressCheck;
 using LorriVo.Windows.Scheduling.Helpers;
 using LorriVo.Windows.Scheduling.Tasks;
-using LorriVo.Windows.Server.Helpers;
-using LorriVo.Windows.Utils;
 
 #pragma warning disable IDE1006 // 命名樣式
 

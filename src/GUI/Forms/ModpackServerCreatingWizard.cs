@@ -1,6 +1,5 @@
 using ConcreteUI.Controls;
 using ConcreteUI.Graphics;
-using ConcreteUI.Input;
 using ConcreteUI.Layout;
 using ConcreteUI.Theme;
 using System;
@@ -16,7 +15,6 @@ using LorriVo.Common;
 using LorriVo.Common.Helpers;
 using LorriVo.Common.Text;
 using LorriVo.Common.Threading;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Core;
 using LorriVo.Core.Property;
 using LorriVo.Core.Runtime;

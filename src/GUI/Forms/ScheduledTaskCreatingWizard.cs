@@ -7,7 +7,6 @@ using ConcreteUI;
 using ConcreteUI.Controls;
 using ConcreteUI.Graphics;
 using ConcreteUI.Graphics.Native.DirectWrite;
-using ConcreteUI.Input;
 using ConcreteUI.Layout;
 using ConcreteUI.Theme;
 using ConcreteUI.Utils;

@@ -1,6 +1,5 @@
 using ConcreteUI.Controls;
 using ConcreteUI.Graphics;
-using ConcreteUI.Input;
 using ConcreteUI.Layout;
 using ConcreteUI.Theme;
 using ConcreteUI.Window;
@@ -19,17 +18,13 @@ using LorriVo.Common.Extensions;
 using LorriVo.Common.Helpers;
 using LorriVo.Common.Text;
 using LorriVo.Common.Threading;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Core;
 using LorriVo.Core.Property;
 using LorriVo.Core.Runtime;
 using LorriVo.Core.Servers;
-using LorriVo.Core.Servers.Software;
-using LorriVo.Core.Servers.Utils;
 using LorriVo.Core.Software;
 using LorriVo.Core.Utils;
 using LorriVo.PrivateComLib.Localization;
-using LorriVo.PrivateComLib.Properties;
 using LorriVo.PrivateComLib.PropertyDescriptors;
 using LorriVo.Windows.GUI.Controls;
 using LorriVo.Windows.GUI.Utils;
@@ -38,10 +33,8 @@ using LorriVo.Windows.Native;
 using LorriVo.Windows.Native.ObjectModels;
 using LorriVo.Windows.NativeHelpers;
 using LorriVo.Windows.Servers;
-using LorriVo.Windows.Servers.Software;
 
 using ServerBuilder = LorriVo.PrivateComLib.Servers.ServerBuilder;
-using LorriVo.Common.Windows.Threading;
 
 using CloseReason = System.Windows.Forms.CloseReason;
 using DialogResult = System.Windows.Forms.DialogResult;

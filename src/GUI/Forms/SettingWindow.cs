@@ -1,6 +1,5 @@
 using ConcreteUI.Controls;
 using ConcreteUI.Graphics.Native.DirectWrite;
-using ConcreteUI.Input;
 using ConcreteUI.Layout;
 using ConcreteUI.Utils;
 using ConcreteUI.Window;
@@ -22,8 +21,8 @@ using LorriVo.Windows.Scheduling.Tasks;
 using LorriVo.Windows.Servers;
 using Button = ConcreteUI.Controls.Button;
 using CheckBox = ConcreteUI.Controls.CheckBox;
-using GroupBox = ConcreteUI.Controls.GroupBox;
-using Label = ConcreteUI.Controls.Label;
+using GroupBox = LorriVo.Windows.GUI.Controls.GroupBox;
+using Label = LorriVo.Windows.GUI.Controls.Label;
 using ListBox = ConcreteUI.Controls.ListBox;
 using TextBox = ConcreteUI.Controls.TextBox;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace LorriVo.Windows.Servers.Modpacks
 {
     /// <summary>A modpack on a modpack site.</summary>
-    internal interface IProvidedModpackInfo
+    public interface IProvidedModpackInfo
     {
         string Id { get; }
 
@@ -17,7 +17,7 @@ namespace LorriVo.Windows.Servers.Modpacks
     }
 
     /// <summary>One version (file) of a modpack.</summary>
-    internal interface IProvidedModpackFileInfo
+    public interface IProvidedModpackFileInfo
     {
         string Name { get; }
 
@@ -29,7 +29,7 @@ namespace LorriVo.Windows.Servers.Modpacks
         string DownloadUrl { get; }
     }
 
-    internal interface IModpackCategory
+    public interface IModpackCategory
     {
         string Id { get; }
 
@@ -37,7 +37,7 @@ namespace LorriVo.Windows.Servers.Modpacks
     }
 
     /// <summary>A page of a listing and the way to other pages; PageIndex counts from 0.</summary>
-    internal interface IPagedSession<TSession>
+    public interface IPagedSession<TSession>
     {
         int PageIndex { get; }
 
@@ -55,13 +55,13 @@ namespace LorriVo.Windows.Servers.Modpacks
     }
 
     /// <summary>A page of the modpacks a search found.</summary>
-    internal interface IModpackProviderBrowsingSession : IPagedSession<IModpackProviderBrowsingSession>
+    public interface IModpackProviderBrowsingSession : IPagedSession<IModpackProviderBrowsingSession>
     {
         IProvidedModpackInfo[] Modpacks { get; }
     }
 
     /// <summary>A page of the versions of a modpack.</summary>
-    internal interface IModpackProviderBrowsingFilesSession : IPagedSession<IModpackProviderBrowsingFilesSession>
+    public interface IModpackProviderBrowsingFilesSession : IPagedSession<IModpackProviderBrowsingFilesSession>
     {
         IProvidedModpackFileInfo[] Files { get; }
     }
@@ -70,7 +70,7 @@ namespace LorriVo.Windows.Servers.Modpacks
     /// A modpack site: its categories, a search over its modpacks, the versions of a modpack, and
     /// where a file of a mod in a modpack is downloaded from.
     /// </summary>
-    internal interface IModpackProvider
+    public interface IModpackProvider
     {
         string Name { get; }
 

@@ -13,7 +13,7 @@ namespace LorriVo.Windows.Servers.Modpacks
     /// own), reads its manifest, installs the loader server it runs on, downloads its mods and
     /// copies its override folders into the server.
     /// </summary>
-    internal sealed class ModpackInstallTask : ExtraFeaturedInstallTask
+    public sealed class ModpackInstallTask : ExtraFeaturedInstallTask
     {
         public ModpackInstallTask(ModpackServer owner, IModpackProvider provider, IProvidedModpackFileInfo fileInfo)
             : base(owner, fileInfo?.Name ?? "custom", (task, token) => ((ModpackInstallTask)task).InstallAsync(provider, fileInfo, token))

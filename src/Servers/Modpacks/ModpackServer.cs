@@ -14,7 +14,7 @@ namespace LorriVo.Windows.Servers.Modpacks
     /// A server installed from a modpack: the loader server it runs on (its inner server, kept in
     /// modpack_inner.json of the same folder) with the modpack's mods and files.
     /// </summary>
-    internal sealed class ModpackServer : Server
+    public sealed class ModpackServer : Server
     {
         public const string InnerServerInfoFileName = "modpack_inner.json";
 

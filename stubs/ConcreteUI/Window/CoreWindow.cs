@@ -13,12 +13,13 @@ using ConcreteUI.Graphics;
 using ConcreteUI.Graphics.Native.Direct2D;
 using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 using ConcreteUI.Layout;
+using ConcreteUI.Native;
 using ConcreteUI.Theme;
 using ConcreteUI.Utils;
 using ContextMenuItem = ConcreteUI.Controls.ContextMenu.ContextMenuItem;
 using ToolTip = ConcreteUI.Controls.ToolTip;
 
-namespace ConcreteUI.Window
+namespace ConcreteUI.Native
 {
     public enum HitTestValue
     {
@@ -29,7 +30,10 @@ namespace ConcreteUI.Window
         MaxButton = 9,
         Close = 20,
     }
+}
 
+namespace ConcreteUI.Window
+{
     public class CoreWindow : Form, IRenderer
     {
         /// <summary>The window's own brushes.</summary>
