@@ -17,6 +17,7 @@ namespace LorriVo.Windows.NativeHelpers
         private TaskBarProgressFlags _flags;
         private ulong _maximum;
         private ulong _current;
+        private TaskbarList3? _taskbarList;
 
         public TaskbarManager(CoreWindow window)
         {

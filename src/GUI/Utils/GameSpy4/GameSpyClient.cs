@@ -316,6 +316,30 @@ namespace LorriVo.Windows.GUI.Utils.GameSpy4 {
             return returnStr;
         }
 
+        /// <summary>
+        /// A request in a pooled buffer: the handshake header, or with <paramref name="withToken"/>
+        /// the data header with the challenge token and the four zero bytes that ask for the full
+        /// stat (with the player list).
+        /// </summary>
+        private byte[] Pack(byte type, bool withToken, out int length)
+        {
+            length = withToken ? sizeof(SendingHeaderForData) + 4 : sizeof(SendingHeaderForHandshake);
+            byte[] buffer = bufferPool.Rent(length);
+            fixed (byte* ptr = buffer)
+            {
+                if (withToken)
+                {
+                    *(SendingHeaderForData*)ptr = new SendingHeaderForData(type, sessionId, token);
+                    *(int*)(ptr + sizeof(SendingHeaderForData)) = 0;
+                }
+                else
+                {
+                    *(SendingHeaderForHandshake*)ptr = new SendingHeaderForHandshake(type, sessionId);
+                }
+            }
+            return buffer;
+        }
+
         public void Dispose()
         {
             Stop();
