@@ -26,6 +26,21 @@ namespace LorriVo.Common.Helpers
             return current;
         }
 
+        /// <summary>Raises <paramref name="location"/> to <paramref name="value"/> if it is lower, and
+        /// gives the value it holds afterwards.</summary>
+        public static float Max(ref float location, float value)
+        {
+            float current = Volatile.Read(ref location);
+            while (current < value)
+            {
+                float original = Interlocked.CompareExchange(ref location, value, current);
+                if (original == current)
+                    return value;
+                current = original;
+            }
+            return current;
+        }
+
         /// <summary>Sets the bits of <paramref name="value"/> in <paramref name="location"/> and gives
         /// the value it held before.</summary>
         public static long Or(ref long location, long value)

@@ -82,6 +82,8 @@ namespace LorriVo.Common.Text
                 Write(value[startIndex + i]);
         }
 
+        public void Append(StringBase value, int startIndex, int count) => Append(value.ToString(), startIndex, count);
+
         public void Append(string? value1, string? value2)
         {
             Append(value1);

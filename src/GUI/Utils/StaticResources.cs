@@ -34,6 +34,7 @@ namespace LorriVo.Windows.GUI.Utils
         public static bool clearServerConsoleMessageWhenRestart;
         public static bool autoRestartWhenShutdownFromServer;
         public static bool showPlayerListInServerConsole;
+        public static GUI.Controls.LogView.ScrollBehaviors serverConsoleScrollingBehavior;
 
         /// <summary>
         /// Registered window messages give the same id in every process that registers the same

@@ -498,6 +498,9 @@ namespace ConcreteUI.Controls
 
         public ScrollBarType ScrollBarType { get; set; } = ScrollBarType.AutoVertial;
 
+        /// <summary>Whether a viewport at the end of the content stays there as the content grows.</summary>
+        public bool StickBottom { get; set; }
+
         /// <summary>The size of the whole content.</summary>
         public Size SurfaceSize
         {
@@ -506,7 +509,10 @@ namespace ConcreteUI.Controls
             {
                 if (_surfaceSize == value)
                     return;
+                bool atBottom = _viewportPoint.Y >= Math.Max(0, _surfaceSize.Height - ContentBounds.Height);
                 _surfaceSize = value;
+                if (StickBottom && atBottom)
+                    _viewportPoint = new Point(0, int.MaxValue / 2);
                 ClampViewport();
                 Update();
             }
