@@ -32,6 +32,8 @@ using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.Properties;
 using LorriVo.Windows.Servers;
 
+using FileDialog = LorriVo.Windows.Native.ObjectModels.FileDialog;
+
 namespace LorriVo.Windows.GUI.Controls
 {
     internal sealed partial class ServerList : ScrollableElementBase, IGlobalMouseEvents
@@ -85,6 +87,21 @@ namespace LorriVo.Windows.GUI.Controls
 
         private readonly ConcurrentDictionary<Server, RenderItem> _renderItems;
         private readonly ConcurrentDictionary<Server, InstallTask> _installTasks;
+        private readonly D2D1Brush[] _brushes;
+        private readonly string[] _localizedStrings;
+        private readonly string[] _serverButtonToolTips;
+        private readonly CoreWindow _window;
+
+        private Server[]? _searchResult;
+        private string? _searchString;
+        private DWriteTextLayout? _descriptionTextLayout;
+        private int _itemHeight;
+        private int _refreshState;
+        private int _buttonIndex;
+        private int _itemIndex;
+        private bool _buttonPressed;
+
+        public ServerCollection Servers { get; }
 
         public event ServerEventHandler RequestServerRemove
         {
@@ -1096,6 +1113,8 @@ namespace LorriVo.Windows.GUI.Controls
 
         public sealed partial class ServerCollection : IList<Server>
         {
+            private readonly UnwrappableList<Server> _list = new UnwrappableList<Server>(4);
+
             public int Count => _list.Count;
 
             public bool IsReadOnly => _list.IsReadOnly;
@@ -1299,6 +1318,12 @@ namespace LorriVo.Windows.GUI.Controls
 
         private sealed partial class RenderItem : IDisposable
         {
+            private readonly ServerList _serverList;
+            private readonly Server _server;
+            private DWriteTextLayout? _serverNameLayout;
+            private DWriteTextLayout? _serverVersionLayout;
+            private bool _disposed;
+
             public Server Server => _server;
 
             public RenderItem(ServerList serverList, Server server)

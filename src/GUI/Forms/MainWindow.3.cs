@@ -27,7 +27,6 @@ using LorriVo.Windows.GUI.Utils.DDNS;
 using LorriVo.Windows.NativeHelpers;
 using LorriVo.Windows.Native;
 using LorriVo.Windows.Servers;
-using LorriVo.Windows.Servers.Modpacks;
 using LorriVo.Windows.GUI.Utils.DDNS.LoginHandlers;
 using System;
 using System.Collections.Concurrent;

@@ -490,8 +490,18 @@ namespace ConcreteUI.Controls
         private D2D1Brush? _backBrush, _backDisabledBrush, _borderBrush;
         protected D2D1Brush? _scrollBarBackBrush, _scrollBarForeBrush, _scrollBarForeHoveredBrush, _scrollBarForePressedBrush;
 
-        protected ScrollableElementBase(IRenderer renderer, string themePrefix) : base(renderer, themePrefix)
+        /// <summary>The theme keys scroll bars read when their element has none of its own.</summary>
+        protected const string DefaultPrefixForScrollBar = "app.scrollbar";
+
+        private readonly string _scrollBarPrefix;
+
+        protected ScrollableElementBase(IRenderer renderer, string themePrefix) : this(renderer, themePrefix, themePrefix + ".scrollBar")
         {
+        }
+
+        protected ScrollableElementBase(IRenderer renderer, string themePrefix, string scrollBarThemePrefix) : base(renderer, themePrefix)
+        {
+            _scrollBarPrefix = scrollBarThemePrefix;
         }
 
         public bool IsDisposed => _disposed;
@@ -554,6 +564,10 @@ namespace ConcreteUI.Controls
             _viewportPoint = new Point(0, Math.Max(0, Math.Min(maxY, _viewportPoint.Y)));
         }
 
+        private D2D1Brush? GetScrollBarBrush(IThemeResourceProvider provider, string suffix)
+            => provider.TryGetBrush(_scrollBarPrefix + suffix, out D2D1Brush own) ? own
+            : provider.TryGetBrush(DefaultPrefixForScrollBar + suffix, out D2D1Brush shared) ? shared : null;
+
         public void ScrollToStart() => ViewportPoint = Point.Empty;
 
         public void ScrollToEnd() => ViewportPoint = new Point(0, int.MaxValue / 2);
@@ -591,10 +605,10 @@ namespace ConcreteUI.Controls
             _backBrush = GetThemeBrush(provider, "back");
             _backDisabledBrush = GetThemeBrush(provider, "back.disabled");
             _borderBrush = GetThemeBrush(provider, "border");
-            _scrollBarBackBrush = GetThemeBrush(provider, "scrollBar.back") ?? (provider.TryGetBrush("app.scrollbar.back", out D2D1Brush back) ? back : null);
-            _scrollBarForeBrush = GetThemeBrush(provider, "scrollBar.fore") ?? (provider.TryGetBrush("app.scrollbar.fore", out D2D1Brush fore) ? fore : null);
-            _scrollBarForeHoveredBrush = GetThemeBrush(provider, "scrollBar.fore.hovered") ?? _scrollBarForeBrush;
-            _scrollBarForePressedBrush = GetThemeBrush(provider, "scrollBar.fore.pressed") ?? _scrollBarForeBrush;
+            _scrollBarBackBrush = GetScrollBarBrush(provider, ".back");
+            _scrollBarForeBrush = GetScrollBarBrush(provider, ".fore");
+            _scrollBarForeHoveredBrush = GetScrollBarBrush(provider, ".fore.hovered") ?? _scrollBarForeBrush;
+            _scrollBarForePressedBrush = GetScrollBarBrush(provider, ".fore.pressed") ?? _scrollBarForeBrush;
         }
 
         private RectF ThumbBounds

@@ -117,7 +117,8 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
     }
 
     /// <summary>How text is set: its font, size, alignment and wrapping.</summary>
-    public sealed class DWriteTextFormat : IDisposable
+    /// <summary>A text format; a layout is one too, with its text and box.</summary>
+    public class DWriteTextFormat : IDisposable
     {
         private Font? _font;
 
@@ -197,7 +198,7 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
     /// lines (wrapped at word breaks as the format says), measured, and hit-tested a character at a
     /// time.
     /// </summary>
-    public sealed class DWriteTextLayout : IDisposable, ICloneable
+    public sealed class DWriteTextLayout : DWriteTextFormat, ICloneable, IDisposable
     {
         private static readonly object MeasureLock = new object();
         private static readonly Bitmap MeasureBitmap = new Bitmap(1, 1);
@@ -220,6 +221,7 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
         }
 
         public DWriteTextLayout(string text, DWriteTextFormat format, float maxWidth, float maxHeight)
+            : base(format.FontFamilyName, format.FontSize, format.FontWeight, format.FontStyle)
         {
             _text = text ?? string.Empty;
             _format = format;
@@ -242,11 +244,11 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
 
         public DWriteTextFormat Format => _format;
 
-        public bool IsDisposed { get; private set; }
+        public new bool IsDisposed { get; private set; }
 
-        public DWriteTextAlignment TextAlignment { get; set; }
+        public new DWriteTextAlignment TextAlignment { get; set; }
 
-        public DWriteParagraphAlignment ParagraphAlignment { get; set; }
+        public new DWriteParagraphAlignment ParagraphAlignment { get; set; }
 
         public float MaxWidth
         {
@@ -266,7 +268,7 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
             set => _maxHeight = value;
         }
 
-        public DWriteWordWrapping WordWrapping
+        public new DWriteWordWrapping WordWrapping
         {
             get => _wordWrapping;
             set
@@ -539,7 +541,9 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
                 graphics.Restore(state);
         }
 
-        public object Clone()
+        object ICloneable.Clone() => Clone();
+
+        public new DWriteTextLayout Clone()
         {
             var clone = new DWriteTextLayout(_text, _format, _maxWidth, _maxHeight)
             {
@@ -551,7 +555,7 @@ namespace ConcreteUI.Graphics.Native.DirectWrite
             return clone;
         }
 
-        public void Dispose() => IsDisposed = true;
+        public new void Dispose() => IsDisposed = true;
     }
 
     public sealed class DWriteFont

@@ -87,6 +87,8 @@ namespace ConcreteUI.Utils
         public void Render(D2D1DeviceContext context, in RectF rect, D2D1Brush? brush)
             => context.DrawText(_glyph, _format, rect, brush, D2D1DrawTextOptions.Clip);
 
+        public void Render(D2D1DeviceContext context, in RectangleF rect, D2D1Brush? brush) => Render(context, (RectF)rect, brush);
+
         public void Render(D2D1DeviceContext context, PointF location, D2D1Brush? brush)
             => Render(context, RectF.FromXYWH(location.X, location.Y, Size.Width, Size.Height), brush);
 

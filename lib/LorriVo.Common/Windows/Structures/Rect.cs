@@ -128,6 +128,8 @@ namespace LorriVo.Common.Windows.Structures
 
         public static RectF FromXYWH(float x, float y, float width, float height) => new RectF(x, y, x + width, y + height);
 
+        public static RectF FromXYWH(System.Drawing.PointF location, System.Drawing.SizeF size) => FromXYWH(location.X, location.Y, size.Width, size.Height);
+
         /// <summary>Rounds each edge to the nearest whole pixel.</summary>
         public static explicit operator Rect(RectF rect)
             => new Rect((int)System.Math.Round(rect.Left), (int)System.Math.Round(rect.Top), (int)System.Math.Round(rect.Right), (int)System.Math.Round(rect.Bottom));

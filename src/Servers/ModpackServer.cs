@@ -7,8 +7,9 @@ using LorriVo.Core;
 using LorriVo.Core.Property;
 using LorriVo.Core.Runtime;
 using LorriVo.Core.Software;
+using LorriVo.Windows.Servers.Modpacks;
 
-namespace LorriVo.Windows.Servers.Modpacks
+namespace LorriVo.Windows.Servers
 {
     /// <summary>
     /// A server installed from a modpack: the loader server it runs on (its inner server, kept in
