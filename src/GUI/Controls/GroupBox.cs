@@ -11,6 +11,8 @@ using LorriVo.Common.Threading;
 using LorriVo.Common.Helpers;
 using LorriVo.Common.Windows.Structures;
 using ConcreteUI.Graphics;
+using ConcreteUI.Theme;
+using ConcreteUI.Utils;
 using ConcreteUI.Graphics.Native.Direct2D;
 using ConcreteUI.Graphics.Native.Direct2D.Brushes;
 using ConcreteUI.Graphics.Native.DirectWrite;
@@ -126,14 +128,14 @@ namespace LorriVo.Windows.GUI.Controls
             }
         }
 
-        public GroupBox(IRenderer renderer) : base(renderer)
+        public GroupBox(IRenderer renderer) : base(renderer, "app.groupBox")
         {
             // The child list is created lazily on the first add, with a capacity of 4. The remove
             // and read paths never create it.
             _childrenLazy = new LazyTiny<UnwrappableList<UIElement>>(() => new UnwrappableList<UIElement>(4), false);
 
-            DWriteFactory factory = StaticResources.writeFactory;
-            string fontName = StaticResources.CaptionFontFamilyName;
+            DWriteFactory factory = SharedResources.DWriteFactory;
+            string fontName = ThemeManager.CurrentTheme.FontName;
 
             DWriteTextFormat titleFormat = factory.CreateTextFormat(fontName, 14, DWriteFontWeight.Normal, DWriteFontStyle.Normal, DWriteFontStretch.Normal);
             titleFormat.ParagraphAlignment = DWriteParagraphAlignment.Center;
@@ -167,6 +169,14 @@ namespace LorriVo.Windows.GUI.Controls
             _updateFlags = 0L;
         }
 
+        protected override void ApplyThemeCore(IThemeResourceProvider provider)
+        {
+            BorderBrush = GetThemeBrush(provider, "border")!;
+            TitleForeBrush = GetThemeBrush(provider, "fore")!;
+            TextBrush = TitleForeBrush;
+            BackColor = TitleBackColor = (GetThemeBrush(provider, "back") as D2D1SolidColorBrush)?.Color ?? default;
+        }
+
         public void AddChild(UIElement element)
         {
             _childrenLazy.Value.Add(element);
@@ -191,7 +201,7 @@ namespace LorriVo.Windows.GUI.Controls
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void GetLayouts(out DWriteTextLayout titleLayout, out DWriteTextLayout textLayout)
         {
-            DWriteFactory factory = StaticResources.writeFactory;
+            DWriteFactory factory = SharedResources.DWriteFactory;
             // Take and clear the dirty bits in one atomic step, so a Title or Text set during this
             // render keeps its bit for the next pass. Bit 1 rebuilds the title layout and bit 2
             // rebuilds the body layout.
@@ -206,7 +216,7 @@ namespace LorriVo.Windows.GUI.Controls
                 titleLayout.MaxWidth = titleLayout.GetMetrics().Width + 12f;
                 // The new layout replaces the cached one, and the old one is disposed. The cached
                 // layout is what later renders reuse while bit 1 stays clear.
-                DisposeUtils.SwapDispose(ref _titleLayout, titleLayout);
+                DisposeHelper.SwapDispose(ref _titleLayout, titleLayout);
             }
             else
             {
@@ -225,7 +235,7 @@ namespace LorriVo.Windows.GUI.Controls
                 {
                     textLayout = factory.CreateTextLayout(text, _textFormat, float.PositiveInfinity, float.PositiveInfinity);
                 }
-                DisposeUtils.SwapDispose(ref _textLayout, textLayout);
+                DisposeHelper.SwapDispose(ref _textLayout, textLayout);
             }
             else
             {
@@ -247,9 +257,9 @@ namespace LorriVo.Windows.GUI.Controls
             if (textLayout is not null)
                 dctx.Clear(in backColor);
             // The frame starts at half the caption height, so the caption sits across the top
-            // edge. Decrease pulls the rectangle in by half the line width, so the stroke stays
-            // inside the bounds.
-            dctx.DrawRectangle(RectF.FromLTRB(left, top + (int)(titleLayout.MaxHeight * 0.5f), bounds.Right, bounds.Bottom).Decrease(lineWidth * 0.5f), BorderBrush, lineWidth, null);
+            // edge. The rectangle is pulled in by half the line width, so the stroke stays inside
+            // the bounds.
+            dctx.DrawRectangle(GraphicsUtils.AdjustRectangleFAsBorderBounds(new RectF(left, top + (int)(titleLayout.MaxHeight * 0.5f), bounds.Right, bounds.Bottom), lineWidth), BorderBrush, lineWidth, null);
             PointF titleOrigin = new PointF(left + 6, top);
             D2D1ColorF titleBackColor = TitleBackColor;
             // The caption clip is 6 pixels in from the left edge and uses the title layout's size.

@@ -16,6 +16,8 @@ using LorriVo.Common.Windows.Structures;
 using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.Native;
 using ConcreteUI.Graphics;
+using ConcreteUI.Theme;
+using ConcreteUI.Utils;
 
 namespace LorriVo.Windows.GUI.Controls {
     internal sealed class Label : UIElement, IDisposable {
@@ -35,10 +37,11 @@ namespace LorriVo.Windows.GUI.Controls {
         private DWriteTextFormat _format;
         private DWriteTextLayout _layout;
         private D2D1Brush _foreBrush;
+        private D2D1Brush? _themeForeBrush, _themeBackBrush;
         private string _text;
 
         public Label(IRenderer renderer)
-            : base(renderer) {
+            : base(renderer, "app.label") {
             _fontSize = 14.0f; // 預設字體大小：14
             _alignment = TextAlignment.MiddleLeft;
             // All bits set, so the first render builds both format and layout even though no
@@ -129,13 +132,20 @@ namespace LorriVo.Windows.GUI.Controls {
             }
         }
 
+        protected override void ApplyThemeCore(IThemeResourceProvider provider) {
+            _themeForeBrush = GetThemeBrush(provider, "fore");
+            _themeBackBrush = GetThemeBrush(provider, "back");
+            // The format takes the theme's font, so both are built again.
+            Interlocked.Exchange(ref _rawUpdateFlags, -1L);
+        }
+
         protected override bool RenderCore(DirtyAreaCollector collector) {
             IRenderer renderer = Renderer;
             D2D1DeviceContext context = renderer.GetDeviceContext();
-            // A null ForeBrush falls back to the styler's brush at render time, so style changes
+            // A null ForeBrush falls back to the theme's brush at render time, so theme changes
             // apply without setting a property.
-            D2D1Brush brush = _foreBrush ?? Stylers.ControlStyler.ForeBrush;
-            renderer.FillAppInner(context);
+            D2D1Brush brush = _foreBrush ?? _themeForeBrush!;
+            RenderBackground(context);
             Rect bounds = _bounds;
             // Flags are taken and cleared atomically, so a setter that ORs in a bit during this
             // render is kept for the next render rather than lost.
@@ -149,7 +159,7 @@ namespace LorriVo.Windows.GUI.Controls {
                 DWriteTextFormat format;
                 if ((flags & RenderObjectUpdateFlags.FormatAndLayout) == RenderObjectUpdateFlags.FormatAndLayout) {
                     format = TextFormatUtils.CreateTextFormat(_alignment, _fontSize);
-                    DisposeUtils.SwapDispose(ref _format, format);
+                    DisposeHelper.SwapDispose(ref _format, format);
                 } else {
                     format = _format;
                 }
@@ -158,11 +168,11 @@ namespace LorriVo.Windows.GUI.Controls {
                 } else {
                     // Built with unlimited size; the real bounds are applied on every render
                     // below, so a resize needs no rebuild.
-                    layout = StaticResources.writeFactory.CreateTextLayout(_text, format, float.PositiveInfinity, float.PositiveInfinity);
+                    layout = SharedResources.DWriteFactory.CreateTextLayout(_text, format, float.PositiveInfinity, float.PositiveInfinity);
                 }
                 // Swaps in the new layout and disposes the old one. For empty text this stores
                 // null, so nothing is drawn until the text changes.
-                DisposeUtils.SwapDispose(ref _layout, layout);
+                DisposeHelper.SwapDispose(ref _layout, layout);
             }
             if (layout == null) {
                 return true;
@@ -170,13 +180,8 @@ namespace LorriVo.Windows.GUI.Controls {
             layout.MaxWidth = bounds.Width;
             layout.MaxHeight = bounds.Height;
             layout.WordWrapping = _wordWrap ? DWriteWordWrapping.EmergencyBreak : DWriteWordWrapping.NoWrap;
-            // ClearType is switched to grayscale over a background that is not solid, then set
-            // back so later drawing on this context still uses ClearType.
-            if (StaticResources.enableClearType && !renderer.IsSolidBackground()) {
-                context.TextAntialiasMode = D2D1TextAntialiasMode.Grayscale;
-                context.DrawTextLayout(new PointF(bounds.X, bounds.Y), layout, brush, D2D1DrawTextOptions.None);
-                context.TextAntialiasMode = D2D1TextAntialiasMode.ClearType;
-            } else {
+            // ClearType is used only over a solid background; the token sets the mode back.
+            using (StaticResources.enableClearType && _themeBackBrush is not null ? ClearTypeToken.TryEnterClearTypeMode(renderer, context, _themeBackBrush) : default) {
                 context.DrawTextLayout(new PointF(bounds.X, bounds.Y), layout, brush, D2D1DrawTextOptions.None);
             }
             return true;
