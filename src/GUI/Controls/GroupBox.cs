@@ -308,11 +308,28 @@ namespace LorriVo.Windows.GUI.Controls
             return true;
         }
 
-        // 用於定位器與測量
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         /// <summary>The box draws no fill behind its children, so theirs is the window's.</summary>
         public void RenderChildBackground(UIElement child, D2D1DeviceContext context) => Renderer.RenderElementBackground(child, context);
 
+        /// <summary>Where child content lies, for layouts: 12 pixels in from the sides and the
+        /// bottom, and 6 below the caption band, as GetContentBaseX and GetContentBaseY.</summary>
+        public LayoutVariable GetContentLayoutReference(LayoutProperty property) => property switch
+        {
+            LayoutProperty.Left => new ContentXCalculation(this),
+            LayoutProperty.Top => new ContentYCalculation(this),
+            LayoutProperty.Right => GetLayoutReference(LayoutProperty.Right) - 12,
+            LayoutProperty.Bottom => GetLayoutReference(LayoutProperty.Bottom) - 12,
+            LayoutProperty.Width => GetLayoutReference(LayoutProperty.Width) - 24,
+            _ => throw new ArgumentOutOfRangeException(nameof(property)),
+        };
+
+        /// <summary>Where the body text starts, for layouts.</summary>
+        public LayoutVariable TextTopReference => new TextYCalculation(this);
+
+        public int ContentLeft => GetContentBaseX();
+
+        // 用於定位器與測量
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public int GetContentBaseX()
         {
             // Child content begins 12 pixels in from the left edge. This must match
