@@ -18,6 +18,8 @@ using LorriVo.Common.Windows.Structures;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.Servers.Modpacks;
 
+using Direct2DExtensions = ConcreteUI.Graphics.ResourceCloneExtensions;
+
 
 namespace LorriVo.Windows.GUI.Controls
 {
@@ -43,6 +45,37 @@ namespace LorriVo.Windows.GUI.Controls
         private bool loading;
 
         private CancellationTokenSource cancellationTokenSource;
+
+        private readonly D2D1Brush[] _brushes;
+        private DWriteTextFormat _modpackTitleFormat;
+        private DWriteTextFormat _modpackDescriptionFormat;
+        private DWriteTextFormat _modpackFileListFormat;
+        private DWriteTextFormat _pageNumberFormat;
+        private DWriteTextFormat _pageNumberFormatBold;
+        private DWriteTextLayout _fileNameHeaderLayout;
+        private DWriteTextLayout _releaseDateHeaderLayout;
+        private DWriteTextLayout _downloadCountHeaderLayout;
+        private DWriteTextLayout _questionMarkLayout;
+        private DWriteTextLayout _loadingStringLayout;
+
+        private Cursor _cursor;
+
+        private OnlineModpackBrowser.ProvidedModpackInfoWrapper _modpackInfo;
+        private int itemHeight;
+        private int itemTitleHeight;
+        private int pageNumberHeight;
+        private int releaseDateWidth;
+
+        private int selectedIndex = -1;
+        private int selectedPageIndex = -1;
+
+        private int currentMinPageIndex;
+        private int currentMaxPageIndex;
+
+        private IModpackProviderBrowsingFilesSession session;
+        private IModpackProvider provider;
+
+        private bool isPressed;
 
         public event ModpackEventHandler ItemClicked;
 

@@ -23,7 +23,7 @@ namespace LorriVo.Windows.Servers.Modpacks
 
         DateTime ReleaseDate { get; }
 
-        long DownloadCount { get; }
+        int DownloadCount { get; }
 
         /// <summary>Where the modpack file is downloaded from (null when the site gives no address).</summary>
         string DownloadUrl { get; }

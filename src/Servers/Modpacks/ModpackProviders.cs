@@ -39,7 +39,7 @@ namespace LorriVo.Windows.Servers.Modpacks
         {
             public string Name { get; set; }
             public DateTime ReleaseDate { get; set; }
-            public long DownloadCount { get; set; }
+            public int DownloadCount { get; set; }
             public string DownloadUrl { get; set; }
         }
 
@@ -144,7 +144,7 @@ namespace LorriVo.Windows.Servers.Modpacks
                     {
                         Name = node["displayName"]?.GetValue<string>() ?? node["fileName"]?.GetValue<string>(),
                         ReleaseDate = ParseDate(node["fileDate"]),
-                        DownloadCount = node["downloadCount"]?.GetValue<long>() ?? 0,
+                        DownloadCount = node["downloadCount"]?.GetValue<int>() ?? 0,
                         DownloadUrl = node["downloadUrl"]?.GetValue<string>(),
                     }).ToArray() ?? Array.Empty<IProvidedModpackFileInfo>();
                     return (items, root?["pagination"]?["totalCount"]?.GetValue<int>() ?? items.Length);
@@ -204,7 +204,7 @@ namespace LorriVo.Windows.Servers.Modpacks
                     {
                         Name = node["name"]?.GetValue<string>() ?? node["version_number"]?.GetValue<string>(),
                         ReleaseDate = ParseDate(node["date_published"]),
-                        DownloadCount = node["downloads"]?.GetValue<long>() ?? 0,
+                        DownloadCount = node["downloads"]?.GetValue<int>() ?? 0,
                         DownloadUrl = file?["url"]?.GetValue<string>(),
                     };
                 }).ToArray() ?? Array.Empty<IProvidedModpackFileInfo>();

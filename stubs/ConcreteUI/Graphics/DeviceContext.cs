@@ -108,6 +108,9 @@ namespace ConcreteUI.Graphics.Native.Direct2D
             layout.Draw(_graphics, origin, brush, (options & D2D1DrawTextOptions.Clip) != 0);
         }
 
+        public void DrawBitmap(D2D1Bitmap? bitmap, in RectF destination, float opacity, D2D1InterpolationMode interpolationMode)
+            => DrawBitmap(bitmap, destination, opacity, interpolationMode == D2D1InterpolationMode.NearestNeighbor ? D2D1BitmapInterpolationMode.NearestNeighbor : D2D1BitmapInterpolationMode.Linear);
+
         public void DrawBitmap(D2D1Bitmap? bitmap, in RectF destination, float opacity = 1f, D2D1BitmapInterpolationMode interpolationMode = D2D1BitmapInterpolationMode.Linear)
         {
             if (bitmap is null || bitmap.IsDisposed)

@@ -75,6 +75,13 @@ namespace ConcreteUI.Graphics.Native.Direct2D
         DisableColorBitmapSnapping = 8,
     }
 
+    public enum D2D1InterpolationMode
+    {
+        NearestNeighbor,
+        Linear,
+        Cubic,
+    }
+
     public enum D2D1BitmapInterpolationMode
     {
         NearestNeighbor,

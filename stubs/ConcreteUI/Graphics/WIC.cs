@@ -30,6 +30,8 @@ namespace ConcreteUI.Graphics.Native.WIC
         /// <summary>The frame of the picture (these pictures have one).</summary>
         public WICBitmapSource GetFrame(int index) => new WICBitmapSource(new Bitmap(_image));
 
+        public WICBitmapSource this[int index] => GetFrame(index);
+
         public void Dispose() => _image.Dispose();
     }
 
@@ -45,5 +47,30 @@ namespace ConcreteUI.Graphics.Native.WIC
             copy.Position = 0;
             return new WICBitmapDecoder(Image.FromStream(copy));
         }
+    }
+
+    public static class WICPixelFormatGuids
+    {
+        public static readonly Guid WICPixelFormat32bppPBGRA = new Guid("6fddc324-4e03-4bfe-b185-3d77768dc910");
+    }
+
+    public static class WIC
+    {
+        /// <summary>The picture as 32-bit premultiplied BGRA (System.Drawing's 32bppPArgb).</summary>
+        public static WICBitmapSource? WICConvertBitmapSource(WICBitmapSource source, in Guid pixelFormat)
+        {
+            if (pixelFormat != WICPixelFormatGuids.WICPixelFormat32bppPBGRA)
+                return null;
+            var converted = new Bitmap(source.Image.Width, source.Image.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+            using (var graphics = System.Drawing.Graphics.FromImage(converted))
+                graphics.DrawImage(source.Image, 0, 0, source.Image.Width, source.Image.Height);
+            return new WICBitmapSource(converted);
+        }
+    }
+
+    public static class StreamExtensions
+    {
+        /// <summary>The stream as the imaging factory reads it; here it is read as it is.</summary>
+        public static Stream ToWin32Stream(this Stream stream) => stream;
     }
 }
