@@ -268,7 +268,7 @@ namespace LorriVo.Windows.GUI.Forms
             // The settings tab is the one page whose content changes without a page switch, so its
             // elements come from the sub-page picked by _settingPage; every other page index reads
             // pageElements directly and must be in that array's range.
-            if (pageIndex != (int)Page.Settings)
+            if (pageIndex != (int)Page.Setting)
                 return pageElements[pageIndex];
             return settingPageElements[(int)_settingPage];
         }

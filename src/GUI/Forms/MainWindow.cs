@@ -1,6 +1,8 @@
 using ConcreteUI.Controls;
 using ConcreteUI.Graphics;
 using ConcreteUI.Graphics.Native.Direct2D;
+using ConcreteUI.Graphics.Native.Direct2D.Brushes;
+using ConcreteUI.Graphics.Native.DirectWrite;
 using ConcreteUI.Window;
 using LorriVo.Common;
 using LorriVo.Common.Collections;
@@ -12,6 +14,7 @@ using LorriVo.Common.Windows.Structures;
 using LorriVo.Core;
 using LorriVo.Core.Runtime;
 using LorriVo.PrivateComLib.Localization;
+using LorriVo.Windows.GUI.Controls;
 using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.GUI.Utils.DDNS;
 using LorriVo.Windows.Native;
@@ -177,7 +180,32 @@ namespace LorriVo.Windows.GUI.Forms
         private ComboBox UIThemeBox, UIBlurBox, UILanguageBox;
         private ComboBox serverConsoleScrollingBehaviorBox, graphicsAccelerationModeBox;
         private RectF[] settingMenuButtonRects;
+        private DWriteTextLayout[] settingMenuButtonLayouts;
+        private DWriteTextLayout UIThemeLabelLayout, UIBlurLabelLayout, UILanguageLabelLayout, UILookDescriptionLabelLayout;
+        private DWriteTextLayout serverConsoleMaxHistoryCountLabelLayout, ServerConsoleScrollingBehaviorLabelLayout;
+        private DWriteTextLayout javaMemMinLabelLayout, javaMemMaxLabelLayout;
+        private DWriteTextLayout javaPathLabelLayout, javaPreArgsLabelLayout, javaPostArgsLabelLayout;
+        private DWriteTextLayout noIPUsernameLabelLayout, noIPPasswordLabelLayout, noIPDomainLabelLayout;
+        private DWriteTextLayout cloudFlareUsernameLabelLayout, cloudFlareAPIKeyLabelLayout, cloudFlareDomainLabelLayout;
+        private DWriteTextLayout displaySettingDescriptionLabelLayout, graphicsAccelerationModeLabelLayout;
+        private DWriteTextLayout experimentalSettingDescriptionLabelLayout;
         #endregion
+
+        /// <summary>The main menu's pages, in menu order.</summary>
+        private enum MainPage
+        {
+            Status,
+            ServerList,
+            ModpackServerList,
+            ScheduledTaskList,
+            Settings
+        }
+
+        private ServerList serverList, modpackServerList;
+        private ScheduledTaskList scheduledTaskList;
+
+        private D2D1Brush _textBrush, _descriptionBrush, _naviBarBrush;
+        private D2D1Brush _menuSelectBrush2, _menuHoverBrush2;
 
         // Localization Strings
         private readonly string[] localizedStrings = new string[] {
