@@ -33,5 +33,7 @@ namespace LorriVo.Common.Extensions
             }
             return result;
         }
+
+        public static bool EndsWith(this string value, char character) => value.Length > 0 && value[value.Length - 1] == character;
     }
 }

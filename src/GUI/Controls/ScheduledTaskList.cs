@@ -36,7 +36,7 @@ namespace LorriVo.Windows.GUI.Controls
 
     internal sealed class ScheduledTaskList : ScrollableElementBase, IGlobalMouseEvents
     {
-        public delegate void ScheduledTaskEventHandler(object sender, ScheduledTask task);
+        public delegate void ScheduledTaskEventHandler(ScheduledTaskList sender, ScheduledTask task);
 
         private enum UpdateState
         {
@@ -895,6 +895,9 @@ namespace LorriVo.Windows.GUI.Controls
 
             public int Count
                 => _list.Count;
+
+            /// <summary>A copy of the tasks, in list order.</summary>
+            public ScheduledTask[] Snapshot => _list.ToArray();
 
             public bool IsReadOnly
                 => _list.IsReadOnly;

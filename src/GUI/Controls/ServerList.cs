@@ -1111,7 +1111,7 @@ namespace LorriVo.Windows.GUI.Controls
             SequenceHelper.Clear(_brushes);
         }
 
-        public sealed partial class ServerCollection : IList<Server>
+        public sealed partial class ServerCollection : IList<Server>, IReadOnlyList<Server>
         {
             private readonly UnwrappableList<Server> _list = new UnwrappableList<Server>(4);
 

@@ -319,7 +319,7 @@ namespace LorriVo.Windows.GUI.Forms
             base.RenderTitle(deviceContext, collector, force);
             // The about button is repainted only when its hover state changed or the whole title
             // is forced.
-            if (changedStatus[(int)Button.About] || force)
+            if (changedStatus[AboutButtonMenuIndex] || force)
             {
                 RectF aboutButtonRect = this.aboutButtonRect;
                 deviceContext.PushAxisAlignedClip(in aboutButtonRect, D2D1AntialiasMode.Aliased);
@@ -330,7 +330,7 @@ namespace LorriVo.Windows.GUI.Forms
                 // deactivated brush.
                 FontIconResources.Instance.RenderAboutIcon(deviceContext,
                                                            in aboutButtonRect,
-                                                           buttonStatus[(int)Button.About]
+                                                           buttonStatus[AboutButtonMenuIndex]
                                                                ? GetBrush(CoreWindow.Brush.TitleForeBrush)
                                                                : GetBrush(CoreWindow.Brush.TitleForeDeactiveBrush));
                 deviceContext.PopAxisAlignedClip();

@@ -43,6 +43,7 @@ namespace LorriVo.Windows.GUI.Forms
         private sealed partial class ScheduledTaskListController
         {
             private readonly MainWindow _window;
+            private readonly ScheduledTaskList _list;
             private readonly ContextMenuItem[] _items;
 
             public ContextMenuItem[] ContextMenuItems
@@ -169,6 +170,7 @@ namespace LorriVo.Windows.GUI.Forms
         private sealed partial class ServerListController
         {
             private readonly MainWindow _window;
+            private readonly ServerList _list;
             private readonly ContextMenuItem[] _items;
             private readonly string[] localizedStrings;
 

@@ -112,7 +112,7 @@ namespace LorriVo.Windows.GUI.Forms
 
             internal void ShowLoginFailedMessage()
             {
-                User32.MessageBox(_this.Handle, _this._localizationProvider[LanguageConstants.MessageNoIPLoginFailed], "LorriVo", MessageBoxFlags.IconHand);
+                User32.MessageBox(_this.Handle, _this._localizationProvider["message.no_ip_login_failed"], "LorriVo", MessageBoxFlags.IconHand);
             }
         }
 

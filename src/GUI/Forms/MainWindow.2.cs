@@ -8,10 +8,10 @@ using ConcreteUI.Controls;
 using ConcreteUI.Window;
 
 using LorriVo.Common.Extensions;
-using LorriVo.Common.Windows.ObjectModels;
 using LorriVo.Core;
 using LorriVo.Core.Utils;
 using LorriVo.PrivateComLib.Helpers;
+using LorriVo.Common.Helpers;
 using LorriVo.Windows.GUI.Controls;
 using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.Native;
@@ -398,7 +398,7 @@ internal sealed partial class MainWindow : TabbedWindow
         scheduledTaskListController.SetScheduledTask(task);
         var mousePos = PointToClient(MousePosition);
         // Client coordinates are floored to whole pixels for the menu position.
-        OpenContextMenu(scheduledTaskListController.ContextMenuItems, new((int)Math.Floor(mousePos.X), (int)Math.Floor(mousePos.Y)));
+        OpenContextMenu(scheduledTaskListController.ContextMenuItems, new((int)Math.Floor((double)mousePos.X), (int)Math.Floor((double)mousePos.Y)));
     }
 
     private SettingWindow CreateSettingWindowFactory(Server server, StrongBox<bool> isCreatingNew)
@@ -515,7 +515,7 @@ internal sealed partial class MainWindow : TabbedWindow
         installProgressDict.Remove(installTask);
         // Only the progress this install added to Value is taken back. Maximum is not reduced
         // here.
-        BeginInvoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Value -= progress; }), _taskbarManager);
+        BeginInvoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Current -= progress; }), _taskbarManager);
     }
 
     private void Task_PercentageChanged(object sender, EventArgs e)
@@ -534,7 +534,7 @@ internal sealed partial class MainWindow : TabbedWindow
         installProgressDict[installTask] = newProgress;
         // Invoke is synchronous, so each delta is applied on the UI thread before this handler
         // returns.
-        Invoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Value += newProgress - progress; }), _taskbarManager);
+        Invoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Current += newProgress - progress; }), _taskbarManager);
     }
 
     private void ServerList_RequestServerRemove(ServerList sender, Server server)
@@ -560,7 +560,7 @@ internal sealed partial class MainWindow : TabbedWindow
             // shown depends on how the combined value maps to a button set. The result is read as
             // Yes (remove and delete folder), No (remove entry only) or Cancel (keep everything).
             commandId = User32.MessageBox(handle, localizationProvider["message.should_remove_server_and_whole_folder"], "LorriVo", MessageBoxFlags.IconQuestion | MessageBoxFlags.OkCancel | MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.DefaultButton3);
-            if (commandId == DialogCommandId.Yes && serverDir.IsSpecialFolder())
+            if (commandId == DialogCommandId.Yes && FileSystemUtils.IsSpecialFolder(serverDir))
             {
                 // A special folder is emptied rather than deleted. isSpecial routes the background
                 // work to TruncateDirectory, so the folder itself stays in place.

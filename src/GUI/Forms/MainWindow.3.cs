@@ -71,10 +71,10 @@ namespace LorriVo.Windows.GUI.Forms
             taskbarManager.ProgressStates &= ~TaskBarProgressFlags.Paused;
             switch (returnValue)
             {
-                case DialogResult.Cancel:
+                case DialogCommandId.Cancel:
                     callbackEventArgs.Cancel();
                     break;
-                case DialogResult.Retry:
+                case DialogCommandId.Retry:
                     callbackEventArgs.Retry();
                     break;
                 default:
@@ -886,7 +886,7 @@ namespace LorriVo.Windows.GUI.Forms
             }
             // Answering No cancels the close. Any other answer unsubscribes this handler before
             // RealClosing so the check is not run again.
-            if (jobActive && User32.MessageBox(this.Handle, _localizationProvider["message.server_still_running"], "LorriVo", MessageBoxFlags.YesNo | MessageBoxFlags.IconQuestion) == DialogResult.No)
+            if (jobActive && User32.MessageBox(this.Handle, _localizationProvider["message.server_still_running"], "LorriVo", MessageBoxFlags.YesNo | MessageBoxFlags.IconQuestion) == DialogCommandId.No)
             {
                 e.Cancel = true;
                 return;

@@ -368,7 +368,7 @@ namespace LorriVo.Windows.GUI.Forms
                 // a non-critical shutdown is delayed, a critical one falls through to the default
                 // handling.
                 case 0x11:
-                    if ((((nint)m.LParam).ToInt64() & 0x40000000) != 0x40000000)
+                    if ((((long)m.LParam) & 0x40000000) != 0x40000000)
                     {
                         IntPtr handle = Handle;
                         // Pins the localized text so the native call gets a stable char pointer;

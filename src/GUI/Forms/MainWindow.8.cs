@@ -13,6 +13,10 @@ using LorriVo.Core.Utils;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.GUI.Controls;
 
+using Button = ConcreteUI.Controls.Button;
+using GroupBox = LorriVo.Windows.GUI.Controls.GroupBox;
+using TextBox = ConcreteUI.Controls.TextBox;
+
 namespace LorriVo.Windows.GUI.Forms
 {
     internal sealed partial class MainWindow : TabbedWindow

@@ -102,7 +102,7 @@ namespace LorriVo.Windows.GUI.Forms
             // which needs the constructed instance.
             openAppLocationButton
                 .SetLayoutVariable(LayoutProperty.Width, LayoutVariable.Min(openAppLocationButton.AutoWidthReference, genericMiscSettingBox.GetContentLayoutReference(LayoutProperty.Width)))
-                .Click += openAppLocationButton_Click;
+                .Click += cb_openAppDir;
             // The bottom gap is 12 here, against 6 between rows, which leaves extra room under the
             // last control. The same 12 is used for each group box that ends on a control.
             genericMiscSettingBox

@@ -11,7 +11,7 @@ namespace LorriVo.Windows.Scheduling.Helpers
         private static ScheduledTask[] _taskArraySnapshot;
 
         /// <summary>Raised when the snapshot of every task has been taken again.</summary>
-        public static event EventHandler TaskSnapshotRefreshed;
+        public static event Action? TaskSnapshotRefreshed;
 
         /// <summary>Where the task named <paramref name="taskName"/> is kept: Tasks/NAME.wttask in
         /// the current folder, where the splash screen loads the tasks from.</summary>
@@ -67,7 +67,7 @@ namespace LorriVo.Windows.Scheduling.Helpers
         public static void RefreshTaskArraySnapshot()
         {
             _taskArraySnapshot = _taskArraySnapshotGetter?.Invoke();
-            TaskSnapshotRefreshed?.Invoke(null, EventArgs.Empty);
+            TaskSnapshotRefreshed?.Invoke();
         }
     }
 }

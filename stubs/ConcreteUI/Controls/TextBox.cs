@@ -37,6 +37,14 @@ namespace ConcreteUI.Controls
 
         public bool MultiLine { get; set; }
 
+        /// <summary>Whether an input method may compose text here; this stand-in types plain keys either way.</summary>
+        public bool IMEEnabled { get; set; } = true;
+
+        /// <summary>The character shown for each character typed; '\0' shows the text itself.</summary>
+        public char PasswordChar { get; set; }
+
+        private string ShownText => PasswordChar == '\0' ? Text : new string(PasswordChar, Text.Length);
+
         public Cursor? PredicatedCursor => Cursors.IBeam;
 
         public override string Text
@@ -220,7 +228,7 @@ namespace ConcreteUI.Controls
         private int IndexAt(float x)
         {
             RectF bounds = Bounds;
-            using DWriteTextLayout layout = DWriteFactory.Shared.CreateTextLayout(Text, Format);
+            using DWriteTextLayout layout = DWriteFactory.Shared.CreateTextLayout(ShownText, Format);
             DWriteHitTestMetrics hit = layout.HitTestPoint(x - bounds.Left - 4, layout.LineHeight / 2, out bool trailing, out _);
             return Math.Min(Text.Length, (int)hit.TextPosition + (trailing ? 1 : 0));
         }
@@ -258,7 +266,7 @@ namespace ConcreteUI.Controls
             context.DrawRectangle(GraphicsUtils.AdjustRectangleFAsBorderBounds(bounds, 1), _focused ? _borderActiveBrush : _borderBrush, 1);
             var inner = new RectF(bounds.Left + 4, bounds.Top + 2, bounds.Right - 4, bounds.Bottom - 2);
             context.PushAxisAlignedClip(inner, D2D1AntialiasMode.Aliased);
-            string text = Text;
+            string text = ShownText;
             if (text.Length == 0 && !_focused && !string.IsNullOrEmpty(Watermark))
             {
                 DrawAlignedText(context, Watermark!, inner, _watermarkBrush);

@@ -259,4 +259,20 @@ namespace ConcreteUI.Layout
 
         public override string ToString() => _value.ToString();
     }
+
+    /// <summary>The page's edges and size, for layouts.</summary>
+    public static class PageReference
+    {
+        public static LayoutVariable Left => LayoutVariable.PageReference(LayoutProperty.Left);
+
+        public static LayoutVariable Top => LayoutVariable.PageReference(LayoutProperty.Top);
+
+        public static LayoutVariable Right => LayoutVariable.PageReference(LayoutProperty.Right);
+
+        public static LayoutVariable Bottom => LayoutVariable.PageReference(LayoutProperty.Bottom);
+
+        public static LayoutVariable Width => LayoutVariable.PageReference(LayoutProperty.Width);
+
+        public static LayoutVariable Height => LayoutVariable.PageReference(LayoutProperty.Height);
+    }
 }

@@ -130,3 +130,13 @@ namespace ConcreteUI.Utils
         public bool TryCreateWebdingsFontIcon(uint codePoint, SizeF size, out FontIcon icon) => TryCreate("Webdings", true, codePoint, size, out icon);
     }
 }
+
+namespace ConcreteUI.Utils
+{
+    public static class GraphicsHostHelper
+    {
+        /// <summary>The names of the graphics adapters <paramref name="deviceProvider"/> can draw
+        /// with; the System.Drawing renderer draws with none.</summary>
+        public static string[] EnumAdapters(object? deviceProvider) => System.Array.Empty<string>();
+    }
+}

@@ -70,6 +70,24 @@ namespace ConcreteUI.Window
         /// <summary>The colour the back buffer is cleared to before the page is drawn.</summary>
         protected D2D1ColorF _clearDCColor = new D2D1ColorF(0, 0, 0, 0);
 
+        /// <summary>The colour under everything the window draws (its back colour).</summary>
+        protected D2D1ColorF _windowBaseColor = new D2D1ColorF(0, 0, 0, 0);
+
+        private readonly RenderingController _renderingController = new RenderingController();
+
+        /// <summary>The width of the frame around the page; Windows Forms draws the frame outside the client area.</summary>
+        protected float FormBorderWidth => 0f;
+
+        protected IThemeContext CurrentTheme => ThemeManager.CurrentTheme;
+
+        /// <summary>The lock the window holds while it draws a frame.</summary>
+        protected RenderingController? GetRenderingController() => _renderingController;
+
+        /// <summary>The graphics device the window draws with; the System.Drawing renderer has none.</summary>
+        protected object? GetGraphicsDeviceProvider() => null;
+
+        public void ChangeFocusElement(UIElement? element) => SetFocus(element);
+
         /// <summary>The width the window keeps free at the right of its title strip.</summary>
         protected float _drawingOffsetX;
 
@@ -157,6 +175,7 @@ namespace ConcreteUI.Window
                 old?.Dispose();
             }
             BackColor = _brushes[(int)Brush.TitleBackBrush]?.GetPaintColor() ?? SystemColors.Control;
+            _windowBaseColor = new D2D1ColorF(BackColor.R / 255f, BackColor.G / 255f, BackColor.B / 255f, BackColor.A / 255f);
             foreach (UIElement element in _overlayElements)
                 element.ApplyTheme(provider);
             _toolTip?.ApplyTheme(provider);
@@ -228,6 +247,7 @@ namespace ConcreteUI.Window
                 return;
             var context = new D2D1DeviceContext(e.Graphics);
             _context = context;
+            _renderingController.Lock();
             try
             {
                 var collector = new DirtyAreaCollector();
@@ -244,6 +264,7 @@ namespace ConcreteUI.Window
             finally
             {
                 _context = null;
+                _renderingController.Unlock();
             }
         }
 
@@ -524,5 +545,15 @@ namespace ConcreteUI.Window
             }
             base.Dispose(disposing);
         }
+    }
+
+    /// <summary>Keeps a frame from being drawn while a window changes what it shows.</summary>
+    public sealed class RenderingController
+    {
+        private readonly object _syncRoot = new object();
+
+        public void Lock() => System.Threading.Monitor.Enter(_syncRoot);
+
+        public void Unlock() => System.Threading.Monitor.Exit(_syncRoot);
     }
 }

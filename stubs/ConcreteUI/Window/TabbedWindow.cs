@@ -26,6 +26,7 @@ namespace ConcreteUI.Window
         private RectF[] _menuBarButtonBounds = Array.Empty<RectF>();
         private DWriteTextFormat? _menuFormat;
         private int _currentPage;
+        private int _laidOutPage = -1;
 
         /// <summary>Which menu bar buttons the pointer is over (a bit a button; the window may use
         /// bits past its tabs for buttons of its own).</summary>
@@ -92,7 +93,45 @@ namespace ConcreteUI.Window
             base.RecalculateLayout(windowSize, callRecalculatePageLayout);
         }
 
-        protected sealed override void RecalculatePageLayout(in Rect pageRect) => RecalculatePageLayout(pageRect, _currentPage);
+        protected sealed override void RecalculatePageLayout(in Rect pageRect)
+        {
+            _laidOutPage = _currentPage;
+            RecalculatePageLayout(pageRect, _currentPage);
+        }
+
+        /// <summary>Lays the current page out when it is not the page laid out last; true when it did.</summary>
+        protected bool RecalculateLayoutIfPageChanged(in RectF pageRect)
+        {
+            if (_laidOutPage == _currentPage)
+                return false;
+            RecalculatePageLayout(GraphicsUtils.AdjustRectangle(pageRect));
+            return true;
+        }
+
+        /// <summary>
+        /// Lays out a row of menu buttons from (<paramref name="x"/>, <paramref name="y"/>): each
+        /// button is its title's text in the theme's font with <paramref name="padding"/> around it.
+        /// </summary>
+        protected void GenerateMenu(string[] titles, float x, float y, float padding, out RectF[] buttonRects, out DWriteTextLayout[] buttonLayouts)
+        {
+            buttonRects = new RectF[titles.Length];
+            buttonLayouts = new DWriteTextLayout[titles.Length];
+            using DWriteTextFormat format = DWriteFactory.Shared.CreateTextFormat(CurrentTheme.FontName, 14);
+            format.TextAlignment = DWriteTextAlignment.Center;
+            format.ParagraphAlignment = DWriteParagraphAlignment.Center;
+            format.WordWrapping = DWriteWordWrapping.NoWrap;
+            for (int i = 0; i < titles.Length; i++)
+            {
+                DWriteTextLayout layout = DWriteFactory.Shared.CreateTextLayout(titles[i], format);
+                DWriteTextMetrics metrics = layout.GetMetrics();
+                float width = metrics.Width + padding * 2, height = metrics.Height + padding;
+                layout.MaxWidth = width;
+                layout.MaxHeight = height;
+                buttonLayouts[i] = layout;
+                buttonRects[i] = new RectF(x, y, x + width, y + height);
+                x += width;
+            }
+        }
 
         protected virtual void RecalculatePageLayout(in Rect pageRect, int pageIndex)
         {
