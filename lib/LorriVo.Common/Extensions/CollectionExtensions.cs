@@ -40,5 +40,17 @@ namespace LorriVo.Common.Extensions
             value?.Dispose();
             return true;
         }
+
+        /// <summary>The index of the first string equal to <paramref name="value"/> under
+        /// <paramref name="comparison"/>; -1 when none is.</summary>
+        public static int IndexOf(this string[] array, string value, StringComparison comparison)
+        {
+            for (int i = 0; i < array.Length; i++)
+            {
+                if (string.Equals(array[i], value, comparison))
+                    return i;
+            }
+            return -1;
+        }
     }
 }

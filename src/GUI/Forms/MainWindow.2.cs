@@ -515,7 +515,7 @@ internal sealed partial class MainWindow : TabbedWindow
         installProgressDict.Remove(installTask);
         // Only the progress this install added to Value is taken back. Maximum is not reduced
         // here.
-        BeginInvoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Current -= progress; }), _taskbarManager);
+        BeginInvoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Current -= (ulong)progress; }), _taskbarManager);
     }
 
     private void Task_PercentageChanged(object sender, EventArgs e)
@@ -534,7 +534,7 @@ internal sealed partial class MainWindow : TabbedWindow
         installProgressDict[installTask] = newProgress;
         // Invoke is synchronous, so each delta is applied on the UI thread before this handler
         // returns.
-        Invoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Current += newProgress - progress; }), _taskbarManager);
+        Invoke(new Action<TaskbarManager>(delegate (TaskbarManager taskbarManager) { taskbarManager.Current += (ulong)(newProgress - progress); }), _taskbarManager);
     }
 
     private void ServerList_RequestServerRemove(ServerList sender, Server server)

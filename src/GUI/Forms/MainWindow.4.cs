@@ -336,7 +336,7 @@ namespace LorriVo.Windows.GUI.Forms
             BeginInvoke((Action)(() => ShellHelper.GenerateJumpList(this)));
             if (Program.isStartupRunning)
             {
-                StartServerWhenStartupAsync();
+                StartServerWhenStartup();
             }
             else if (Interlocked.Exchange(ref Program.restartServerPath, null) is string serverPath && serverPath.Length > 0)
             {

@@ -685,5 +685,64 @@ namespace LorriVo.Windows.GUI.Forms
         #endregion
 
         #endregion
+
+        private void ServerCreatingButton_Click(UIElement sender, in MouseInteractEventArgs e)
+        {
+            using var wizard = new ServerCreatingWizard(this, _localizationProvider);
+            if (wizard.ShowDialog() == DialogResult.OK)
+                AddServer(wizard.Result, true);
+        }
+
+        private void ModpackServerCreatingButton_Click(UIElement sender, in MouseInteractEventArgs e)
+        {
+            using var wizard = new ModpackServerCreatingWizard(this, _localizationProvider);
+            if (wizard.ShowDialog() == DialogResult.OK)
+                AddModpackServer(wizard.Result, true);
+        }
+
+        private void ScheduledTaskCreatingButton_Click(UIElement sender, in MouseInteractEventArgs e)
+        {
+            using var wizard = new ScheduledTaskCreatingWizard(this, _localizationProvider);
+            if (wizard.ShowDialog() == DialogResult.OK)
+                AddScheduledTask(wizard.Result, true);
+        }
+
+        /// <summary>Writes the memory boxes and the other arguments of the setting box the button
+        /// sits in into its runtime (the modpack servers' for the second box).</summary>
+        private void JavaArgsCheckButton_Click(UIElement sender, in MouseInteractEventArgs e)
+        {
+            if (ReferenceEquals(sender, javaArgsCheckButton2))
+                MemoryCalculationUtils.SaveMemInfo(ModpackServer.JavaDefault, memMaxBox2, memMinBox2, javaPreArgList2, true);
+            else
+                MemoryCalculationUtils.SaveMemInfo(RuntimeEnvironment.JavaDefault, memMaxBox, memMinBox, javaPreArgList, false);
+        }
+
+        /// <summary>Applies the boxes, lets the user edit the whole argument lines, then reads the
+        /// memory sizes back into the boxes.</summary>
+        private void JavaArgsEditButton_Click(UIElement sender, in MouseInteractEventArgs e)
+        {
+            bool isModpack = ReferenceEquals(sender, javaArgsEditButton2);
+            JavaRuntimeEnvironment environment = isModpack ? ModpackServer.JavaDefault : RuntimeEnvironment.JavaDefault;
+            TextBox maxBox = isModpack ? memMaxBox2 : memMaxBox, minBox = isModpack ? memMinBox2 : memMinBox;
+            UnwrappableList<string> preArgList = isModpack ? javaPreArgList2 : javaPreArgList;
+            MemoryCalculationUtils.SaveMemInfo(environment, maxBox, minBox, preArgList, isModpack);
+            using var window = new JavaArgumentWindow(this, environment, _localizationProvider, false);
+            if (window.ShowDialog() == DialogResult.OK)
+                MemoryCalculationUtils.ReadMemInfo(environment, maxBox, minBox, preArgList);
+        }
+
+        /// <summary>Opens the console of every server marked to run at system startup in
+        /// <paramref name="list"/>; a console starts its server.</summary>
+        private void StartServerWhenStartupCore(ServerList list)
+        {
+            foreach (Server server in list.Servers.ToArray())
+            {
+                if (server.Tag is ServerMetaTag metaTag && metaTag.IsRunningOnSystemStartup)
+                    ServerList_RequestServerLaunch(list, server);
+            }
+        }
+
+        /// <summary>Ends the program's message loop; Main returns after it.</summary>
+        private void ExitApplication() => context.ExitThread();
     }
 }
