@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.IO.MemoryMappedFiles;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Runtime;
@@ -45,6 +46,8 @@ using LorriVo.Windows.Native;
 using LorriVo.Windows.NativeHelpers;
 using LorriVo.Windows.Servers;
 using LorriVo.Windows.Scheduling.Tasks;
+
+using RuntimeEnvironment = LorriVo.Core.Runtime.RuntimeEnvironment;
 
 namespace LorriVo.Windows
 {
@@ -198,6 +201,33 @@ namespace LorriVo.Windows
         /// Hex digits used by ToFixedWidthHexString to build the mapping name from the id.
         /// </summary>
         private static readonly Char[] NibbleCharacters = { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9', 'A', 'B', 'C', 'D', 'E', 'F' };
+
+        /// <summary>
+        /// Writes <paramref name="value"/> in the layout OpenSharedMemoryMappedFileAndReadString
+        /// reads, in a mapping named after this process's id, which <paramref name="id"/> gives
+        /// back. The mapping lives until the returned file is disposed.
+        /// </summary>
+        private static MemoryMappedFile CreateSharedMemoryMappedFileAndStoreString(String value, out nuint id)
+        {
+            id = (nuint)Process.GetCurrentProcess().Id;
+            MemoryMappedFile memoryMappedFile = MemoryMappedFile.CreateNew(MemoryMappedFileNamePrefix + ToFixedWidthHexString(id), sizeof(int) + value.Length * sizeof(Char), MemoryMappedFileAccess.ReadWrite);
+            using MemoryMappedViewAccessor viewAccessor = memoryMappedFile.CreateViewAccessor();
+            viewAccessor.Write(0, value.Length);
+            viewAccessor.WriteArray(sizeof(int), value.ToCharArray(), 0, value.Length);
+            return memoryMappedFile;
+        }
+
+        /// <summary>All the hex digits of <paramref name="value"/>, two a byte, most significant first.</summary>
+        private static String ToFixedWidthHexString(nuint value)
+        {
+            Char[] digits = new Char[IntPtr.Size * 2];
+            for (int i = digits.Length - 1; i >= 0; i--)
+            {
+                digits[i] = NibbleCharacters[(int)(value & 0xF)];
+                value >>= 4;
+            }
+            return new String(digits);
+        }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static void SafeMain(String settingPath, String[] args)
         {

@@ -92,6 +92,9 @@ namespace LorriVo.Windows.GUI.Forms
         private TextBox serverDirectoryTextBox;
         private TextBox searchBox;
         private ProgressBar installProgressBar;
+        private OnlineModpackBrowser modpackBrowser;
+        private OnlineModpackFileBrowser modpackFileBrowser;
+        private readonly LazyTiny<LogView> _installerLogViewLazy;
 
         public ModpackServer Result
         {

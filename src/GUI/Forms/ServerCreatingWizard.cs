@@ -109,6 +109,7 @@ namespace LorriVo.Windows.GUI.Forms {
         /// </summary>
         private readonly UIElement[][] _pageElements = new UIElement[4][];
         private readonly LazyTiny<Placeholder> _specificVersionPlaceholderLazy;
+        private readonly LazyTiny<LogView> _installerLogViewLazy;
         private InputMethod ime;
         private Label softwareDescriptionLabel;
         private Label installProgressLabel;

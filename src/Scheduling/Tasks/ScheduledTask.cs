@@ -61,7 +61,7 @@ namespace LorriVo.Windows.Scheduling.Tasks
             }
             return (T)task;
         }
-        public static ScheduledTask Create(Type type, string name, string description, TaskExecutor executor)
+        public static ScheduledTask Create(Type type, string name, string description, TaskExecutor executor = null)
         {
             if (type is null || !type.IsSubclassOf(typeof(ScheduledTask)))
             {

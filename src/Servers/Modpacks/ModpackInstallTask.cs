@@ -22,6 +22,9 @@ namespace LorriVo.Windows.Servers.Modpacks
 
         public new ModpackServer Owner => (ModpackServer)base.Owner;
 
+        /// <summary>The server of the modpack's loader, once the manifest is read.</summary>
+        public Server? InnerServer => Owner.InnerServer;
+
         private async ValueTask<bool> InstallAsync(IModpackProvider provider, IProvidedModpackFileInfo fileInfo, CancellationToken token)
         {
             ModpackServer server = Owner;
