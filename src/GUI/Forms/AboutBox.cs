@@ -33,6 +33,8 @@ namespace LorriVo.Windows.GUI.Forms
     {
         private readonly ILocalizationProvider _localizationProvider;
         private Button okButton;
+        private D2D1Brush? foreBrush;
+        private DWriteTextLayout? aboutLayout1, aboutLayout2, aboutLayout3, aboutLayout4, aboutLayout5, aboutLayout6;
 
         private PointF aboutRect1;
         private PointF aboutRect2;
@@ -56,8 +58,8 @@ namespace LorriVo.Windows.GUI.Forms
             Name = "AboutBox";
             MaximizeBox = false;
             MinimizeBox = false;
-            ClientSize = new SizeF(500, 350);
-            MinimumSize = new SizeF(500, 350);
+            ClientSize = new Size(500, 350);
+            MinimumSize = new Size(500, 350);
             Text = string.Format(this._localizationProvider["about_box"], "LorriVo");
             StartPosition = FormStartPosition.CenterScreen;
             Icon = StaticResources.appIcon;
@@ -88,25 +90,25 @@ namespace LorriVo.Windows.GUI.Forms
             // A cloned brush is kept when cloning succeeds, and the shared resource is used
             // otherwise; without the key the brush becomes null, which RenderOnceContent does not
             // allow for.
-            foreBrush.SwapDispose(provider.TryGetBrush("app.control.fore", out D2D1Brush? resource) ? resource.CloneOrNull() ?? resource : null);
+            DisposeHelper.SwapDispose(ref foreBrush, provider.TryGetBrush("app.control.fore", out D2D1Brush? resource) ? resource.CloneOrNull() ?? resource : null);
             ILocalizationProvider lp = this._localizationProvider;
             using DWriteTextFormat format = ConcreteUI.Utils.SharedResources.DWriteFactory.CreateTextFormat(provider.FontName, 16,
                 DWriteFontWeight.Normal, DWriteFontStyle.Normal, DWriteFontStretch.Normal);
             // An infinite max width keeps each text on its own unwrapped lines, so the line breaks
             // come only from the newlines.
-            aboutLayout1.SwapDispose(GraphicsUtils.CreateCustomTextLayout(
+            DisposeHelper.SwapDispose(ref aboutLayout1, GraphicsUtils.CreateCustomTextLayout(
                 "LorriVo for Windows",
                 format, float.PositiveInfinity));
-            aboutLayout2.SwapDispose(GraphicsUtils.CreateCustomTextLayout(
+            DisposeHelper.SwapDispose(ref aboutLayout2, GraphicsUtils.CreateCustomTextLayout(
                 string.Format(lp["about_box.version.label"], "1.8.4 alpha 2"), format,
                 float.PositiveInfinity));
             string indentation = lp["indentation"];
-            aboutLayout3.SwapDispose(CreateLabeledListLayout(lp["about_box.developers.label"], indentation, Developers, format));
-            aboutLayout4.SwapDispose(CreateLabeledListLayout(lp["about_box.testers.label"], indentation, Testers, format));
-            aboutLayout5.SwapDispose(CreateLabeledListLayout(lp["about_box.reference_libraries.label"], indentation, ReferenceLibrariesLeftSide, format));
+            DisposeHelper.SwapDispose(ref aboutLayout3, CreateLabeledListLayout(lp["about_box.developers.label"], indentation, Developers, format));
+            DisposeHelper.SwapDispose(ref aboutLayout4, CreateLabeledListLayout(lp["about_box.testers.label"], indentation, Testers, format));
+            DisposeHelper.SwapDispose(ref aboutLayout5, CreateLabeledListLayout(lp["about_box.reference_libraries.label"], indentation, ReferenceLibrariesLeftSide, format));
             // The right column of libraries has an empty label, so its first line is blank and its
             // entries line up with the left column below its heading.
-            aboutLayout6.SwapDispose(CreateLabeledListLayout(string.Empty, indentation, ReferenceLibrariesRightSide, format));
+            DisposeHelper.SwapDispose(ref aboutLayout6, CreateLabeledListLayout(string.Empty, indentation, ReferenceLibrariesRightSide, format));
         }
 
         /// <summary>
@@ -171,7 +173,7 @@ namespace LorriVo.Windows.GUI.Forms
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         protected override unsafe void RenderPageBackground(D2D1DeviceContext deviceContext, DirtyAreaCollector collector, in RectF pageRect)
         {
-            GraphicsUtils.ClearAndFill(deviceContext, GetBrush(Brush.TitleBackBrush), _clearDCColor.Ptr);
+            GraphicsUtils.ClearAndFill(deviceContext, GetBrush(Brush.TitleBackBrush), in _clearDCColor);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -199,9 +201,9 @@ namespace LorriVo.Windows.GUI.Forms
                 new Point((int)(pageRect.Right - okButton.Width - 6), (int)(pageRect.Bottom - 30));
             // Column x values are floored and then offset by half a pixel so text starts on a
             // pixel centre; with a page X of 0 and a width of 500, col1 is 10.5 and col2 is 250.5.
-            float col1 = (float)Math.Floor(pageRect.X + 10) + 0.5f;
+            float col1 = (float)Math.Floor(pageRect.X + 10f) + 0.5f;
             float col2 = (float)Math.Floor(col1 + (pageRect.Width - 20) / 2f) + 0.5f;
-            float row1 = (float)Math.Floor(pageRect.Y + 8);
+            float row1 = (float)Math.Floor(pageRect.Y + 8f);
             // Each row starts below the taller of the two layouts above it, plus a 6 pixel gap, so
             // the columns never overlap vertically.
             float row2 = (float)Math.Floor(row1 + Math.Max(aboutLayout1!.MaxHeight, aboutLayout2!.MaxHeight) + 6);

@@ -46,6 +46,9 @@ namespace LorriVo.Windows.GUI.Forms
 
         private string _status, _previousStatus;
         private D2D1ColorF _backColor;
+        private D2D1Brush? _textBrush;
+        private DWriteTextFormat? _titleFormat, _leftHintFormat, _rightHintFormat;
+        private RectangleF _pageRect;
 
         public SplashScreen(ApplicationContext context, ILocalizationProvider localizationProvider) : base(null)
         {

@@ -48,6 +48,8 @@ namespace ConcreteUI.Graphics.Native.Direct2D
         private static Brush Paint(D2D1Brush brush) => new SolidBrush(brush.GetPaintColor());
 
         /// <summary>Fills the whole clip area with <paramref name="color"/>.</summary>
+        public D2D1SolidColorBrush CreateSolidColorBrush(in D2D1ColorF color) => new D2D1SolidColorBrush(color);
+
         public void Clear(in D2D1ColorF color)
         {
             CompositingMode mode = _graphics.CompositingMode;
