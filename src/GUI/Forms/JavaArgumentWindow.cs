@@ -25,6 +25,8 @@ using ConcreteUI.Window;
 using ConcreteUI.Utils;
 using ConcreteUI.Graphics;
 using TextBox = ConcreteUI.Controls.TextBox;
+using Button = ConcreteUI.Controls.Button;
+using FileDialog = LorriVo.Windows.Native.ObjectModels.FileDialog;
 
 namespace LorriVo.Windows.GUI.Forms {
     internal sealed partial class JavaArgumentWindow : CoreWindow {
@@ -41,6 +43,8 @@ namespace LorriVo.Windows.GUI.Forms {
         private PointF javaPathLabelLocation;
         private PointF javaPreArgsLabelLocation;
         private PointF javaPostArgsLabelLocation;
+        private DWriteTextLayout javaPathLabelLayout, javaPreArgsLabelLayout, javaPostArgsLabelLayout;
+        private D2D1Brush _textBrush;
 
         public JavaArgumentWindow(CoreWindow parent, ILocalizationProvider localizationProvider) : base(parent) {
             _localizationProvider = localizationProvider;

@@ -184,7 +184,6 @@ namespace LorriVo.Windows.GUI.Forms
         private DWriteTextLayout UIThemeLabelLayout, UIBlurLabelLayout, UILanguageLabelLayout, UILookDescriptionLabelLayout;
         private DWriteTextLayout serverConsoleMaxHistoryCountLabelLayout, ServerConsoleScrollingBehaviorLabelLayout;
         private DWriteTextLayout javaMemMinLabelLayout, javaMemMaxLabelLayout;
-        private DWriteTextLayout javaPathLabelLayout, javaPreArgsLabelLayout, javaPostArgsLabelLayout;
         private DWriteTextLayout noIPUsernameLabelLayout, noIPPasswordLabelLayout, noIPDomainLabelLayout;
         private DWriteTextLayout cloudFlareUsernameLabelLayout, cloudFlareAPIKeyLabelLayout, cloudFlareDomainLabelLayout;
         private DWriteTextLayout displaySettingDescriptionLabelLayout, graphicsAccelerationModeLabelLayout;
