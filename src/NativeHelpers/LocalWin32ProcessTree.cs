@@ -9,7 +9,7 @@ namespace LorriVo.Windows.NativeHelpers
     /// A server's process together with the processes it started, such as the Java a batch file
     /// runs.
     /// </summary>
-    internal sealed class LocalWin32ProcessTree : LocalWin32ProcessWrapper
+    internal sealed class LocalWin32ProcessTree : LocalWin32ProcessBase
     {
         /// <summary>The processes of the tree, the root first, each opened anew for the caller to
         /// dispose.</summary>

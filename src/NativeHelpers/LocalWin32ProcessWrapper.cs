@@ -16,7 +16,12 @@ namespace LorriVo.Windows.NativeHelpers
     /// lines are raised as they come, as <see cref="StringBase"/> through MessageReceived2 and as
     /// strings through MessageReceived.
     /// </summary>
-    internal class LocalWin32ProcessWrapper : ILocalProcess
+    internal sealed class LocalWin32ProcessWrapper : LocalWin32ProcessBase
+    {
+    }
+
+    /// <summary>What the process wrapper and the process tree share: one process they start and read.</summary>
+    internal abstract class LocalWin32ProcessBase : ILocalProcess
     {
         public sealed class MessageReceived2EventArgs : EventArgs
         {

@@ -94,6 +94,9 @@ namespace LorriVo.Windows.GUI.Forms
         /// holds the player list and is null while the list is hidden.
         /// </summary>
         private readonly UIElement[][] _pageElements = new UIElement[3][];
+        private LogView logView;
+        /// <summary>The level of the last line that had one, for the lines after it that have none.</summary>
+        private LogView.MessageType _previousMessageType;
         private readonly Timer serverInformationUpdater;
         private readonly Timer processInformationUpdater;
         private readonly ServerRuntimeObject _baseRuntimeObject;
@@ -2292,6 +2295,77 @@ namespace LorriVo.Windows.GUI.Forms
                 taskDict.Remove(task);
             }
             arrayPool?.Return(removingTasks.AsArray(), true);
+        }
+
+        /// <summary>
+        /// Fires each system-time task whose set fields all match the clock, once per schedule
+        /// window: its finest set field becomes the window (see
+        /// SystemTimeScheduledTaskRunner_CanTriggerAgain). The trigger time is kept in the task
+        /// data storage, so a restart inside the same window does not fire the task again.
+        /// </summary>
+        private unsafe void SystemTimeScheduledTaskRunner_LoopWork(IProcess process, Dictionary<SystemTimeScheduledTask, SystemTimedTaskRunner<SystemTimeScheduledTask>.RunnerData> taskDict, ScheduledTaskDataStorage storage)
+        {
+            if (taskDict.Count <= 0)
+            {
+                return;
+            }
+            DateTime now = DateTime.Now;
+            int* nowDateTimeFields = stackalloc int[7];
+            for (int i = 0; i < 7; i++)
+            {
+                nowDateTimeFields[i] = -1;
+            }
+            foreach (var pair in taskDict)
+            {
+                SystemTimeScheduledTask task = pair.Key;
+                SystemTimedTaskRunner<SystemTimeScheduledTask>.RunnerData data = pair.Value;
+                int finestField = -1;
+                bool matches = true;
+                for (int field = 0; field < 7 && matches; field++)
+                {
+                    int wanted = task.GetField((SystemTimeScheduledTask.DateTimeField)field);
+                    if (wanted < 0)
+                    {
+                        continue;
+                    }
+                    finestField = field;
+                    if (nowDateTimeFields[field] < 0)
+                    {
+                        nowDateTimeFields[field] = GetDateTimeField(now, field);
+                    }
+                    matches = nowDateTimeFields[field] == wanted;
+                }
+                // A task with every field a wildcard is invalid and never fires.
+                if (!matches || finestField < 0)
+                {
+                    continue;
+                }
+                data.firstValidDateTimeField = finestField;
+                if (data.lastTriggerTime != default && !SystemTimeScheduledTaskRunner_CanTriggerAgain(now, nowDateTimeFields, data))
+                {
+                    continue;
+                }
+                data.lastTriggerTime = now;
+                JsonObject jsonData = storage[task] ?? new JsonObject();
+                jsonData["last_trigger_time"] = JsonValue.Create(now.Ticks);
+                storage[task] = jsonData;
+                storage.Save(false);
+                ServerRuntimeObject runtimeObject = RentTaskRuntimeObject();
+                IBuiltinTaskExecutor builtinTaskExecutor = task.Executor as IBuiltinTaskExecutor;
+                object handledObject = builtinTaskExecutor is null ? null : GetCurrentExecutorHandledObject(builtinTaskExecutor.GetBuiltinExecutorType());
+                Task.Factory.StartNew(() =>
+                {
+                    try
+                    {
+                        task.Executor.Run(runtimeObject, handledObject);
+                    }
+                    catch (Exception e)
+                    {
+                        Program.LogUnhandledException(e, false);
+                    }
+                }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
+                ReturnTaskRuntimeObject(runtimeObject);
+            }
         }
 
         /// <summary>

@@ -99,6 +99,15 @@ namespace ConcreteUI.Window
             RecalculatePageLayout(pageRect, _currentPage);
         }
 
+        /// <summary>Lays page <paramref name="pageIndex"/> out again: now when it is shown, else when it is shown next.</summary>
+        public void TriggerResize(int pageIndex)
+        {
+            if (pageIndex == _currentPage)
+                TriggerResize();
+            else if (pageIndex == _laidOutPage)
+                _laidOutPage = -1;
+        }
+
         /// <summary>Lays the current page out when it is not the page laid out last; true when it did.</summary>
         protected bool RecalculateLayoutIfPageChanged(in RectF pageRect)
         {
