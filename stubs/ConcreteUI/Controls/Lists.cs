@@ -380,13 +380,6 @@ namespace ConcreteUI.Controls
                 child.ApplyTheme(provider);
         }
 
-        public override void Render(DirtyAreaCollector collector)
-        {
-            base.Render(collector);
-            foreach (UIElement child in _children)
-                child.Render(collector);
-        }
-
         protected override bool RenderCore(DirtyAreaCollector collector)
         {
             D2D1DeviceContext context = Renderer.GetDeviceContext();

@@ -284,6 +284,11 @@ namespace ConcreteUI.Controls
         public void ApplyTheme(IThemeResourceProvider provider)
         {
             ApplyThemeCore(provider);
+            if (this is IContainerElement container && this is not PopupPanel)
+            {
+                foreach (UIElement child in container.Children)
+                    child.ApplyTheme(provider);
+            }
             Update();
         }
 
@@ -316,8 +321,23 @@ namespace ConcreteUI.Controls
         /// <summary>Draws the element; each frame is drawn whole here.</summary>
         public virtual void Render(DirtyAreaCollector collector)
         {
-            if (RenderCore(collector))
-                ResetNeedRefreshFlag();
+            // Drawing is kept inside the element's bounds, so a Clear paints only the element.
+            D2D1DeviceContext context = _renderer.GetDeviceContext();
+            context.PushAxisAlignedClip((RectF)_bounds, D2D1AntialiasMode.Aliased);
+            try
+            {
+                if (RenderCore(collector))
+                    ResetNeedRefreshFlag();
+            }
+            finally
+            {
+                context.PopAxisAlignedClip();
+            }
+            if (this is IContainerElement container)
+            {
+                foreach (UIElement child in container.Children)
+                    child.Render(collector);
+            }
         }
 
         /// <summary>Draws the element; true when it is done.</summary>
