@@ -333,11 +333,6 @@ namespace ConcreteUI.Controls
             {
                 context.PopAxisAlignedClip();
             }
-            if (this is IContainerElement container)
-            {
-                foreach (UIElement child in container.Children)
-                    child.Render(collector);
-            }
         }
 
         /// <summary>Draws the element; true when it is done.</summary>

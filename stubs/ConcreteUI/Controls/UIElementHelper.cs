@@ -31,8 +31,13 @@ namespace ConcreteUI.Controls
                 return;
             foreach (UIElement? element in elements)
             {
-                if (element is not null && (force || element.NeedRefresh))
+                if (element is null)
+                    continue;
+                if (force || element.NeedRefresh)
                     element.Render(collector);
+                // A container's children are drawn after it, over it.
+                if (element is IContainerElement container)
+                    RenderElements(collector, container.Children, force);
             }
         }
     }

@@ -257,8 +257,7 @@ namespace ConcreteUI.Window
                 RenderPageBackground(context, collector, pageRect);
                 RenderPage(context, collector, pageRect, true);
                 RenderOnceContent(context, collector, pageRect);
-                foreach (UIElement element in _overlayElements.ToArray())
-                    element.Render(collector);
+                RenderElements(_overlayElements.ToArray(), collector);
                 _toolTip?.RenderTip(context);
             }
             finally
@@ -293,10 +292,7 @@ namespace ConcreteUI.Window
 
         protected static void RenderElements(IEnumerable<UIElement?>? elements, DirtyAreaCollector collector)
         {
-            if (elements is null)
-                return;
-            foreach (UIElement? element in elements)
-                element?.Render(collector);
+            UIElementHelper.RenderElements(collector, elements, true);
         }
 
         /// <summary>Draws the window's background behind <paramref name="element"/>.</summary>
