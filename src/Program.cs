@@ -679,10 +679,10 @@ namespace LorriVo.Windows
             {
                 using (StreamReader streamReader = new StreamReader(legacySettingPath))
                 {
-                    String line = streamReader.ReadLine();
+                    String line;
                     Int32 index;
-                    // Only the first line is read, so at most one legacy key is imported. A file
-                    // with no "=" imports nothing.
+                    // Every "key=value" line is imported; a line with no "=" is passed over.
+                    while ((line = streamReader.ReadLine()) != null)
                     if ((index = line.IndexOf('=')) != -1)
                     {
                         String key = line.Substring(0, index);

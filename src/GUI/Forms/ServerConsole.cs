@@ -669,7 +669,7 @@ namespace LorriVo.Windows.GUI.Forms
                         if (StaticResources.enableServerConsoleStringCompress
                             && StringBaseUtils.TryCompressUtf8StringForLogView(message, out message))
                         {
-                            processedResult = new MessageProcessEngine.ProcessedMessage(processedResult.Time, processedResult.Message, processedResult.Extra);
+                            processedResult = new MessageProcessEngine.ProcessedMessage(processedResult.Time, message, processedResult.Extra);
                         }
                         logView.AddMessage(LogView.MessageType.Error, processedResult);
                         goto InvokeScheduledTasks;
@@ -775,7 +775,7 @@ namespace LorriVo.Windows.GUI.Forms
                         if (StaticResources.enableServerConsoleStringCompress
                             && StringBaseUtils.TryCompressUtf8StringForLogView(message, out message))
                         {
-                            processedResult = new MessageProcessEngine.ProcessedMessage(processedResult.Time, processedResult.Message, processedResult.Extra);
+                            processedResult = new MessageProcessEngine.ProcessedMessage(processedResult.Time, message, processedResult.Extra);
                         }
                         logView.AddMessage(messageType, processedResult);
                         goto InvokeScheduledTasks;
@@ -1527,11 +1527,11 @@ namespace LorriVo.Windows.GUI.Forms
                     continue;
                 }
                 ServerRuntimeObject runtimeObject = RentTaskRuntimeObject();
-                // A message filter whose DoMessageCheck returns true is skipped for this message.
+                // A message filter runs only for a message its DoMessageCheck matches.
                 // arg is the processed message for MessageFilter events and null for start and
                 // stop events. Only MessageFilter tasks reach the ToString call here, because the
                 // target type is chosen by the event.
-                if (task is MessageFilterScheduledTask messageFilter && messageFilter.DoMessageCheck(runtimeObject, arg.ToString()))
+                if (task is MessageFilterScheduledTask messageFilter && !messageFilter.DoMessageCheck(runtimeObject, arg.ToString()))
                 {
                     continue;
                 }
