@@ -41,8 +41,18 @@ namespace ConcreteUI.Utils
             return new RectF(rect.Left + half, rect.Top + half, rect.Right - half, rect.Bottom - half);
         }
 
+        /// <summary>A layout whose box fits its text where no bound is given, so callers can place
+        /// things by its MaxWidth and MaxHeight.</summary>
         public static DWriteTextLayout CreateCustomTextLayout(string text, DWriteTextFormat format, float maxWidth = float.PositiveInfinity, float maxHeight = float.PositiveInfinity)
-            => DWriteFactory.Shared.CreateTextLayout(text ?? string.Empty, format, maxWidth, maxHeight);
+        {
+            DWriteTextLayout layout = DWriteFactory.Shared.CreateTextLayout(text ?? string.Empty, format, maxWidth, maxHeight);
+            DWriteTextMetrics metrics = layout.GetMetrics();
+            if (float.IsInfinity(maxWidth))
+                layout.MaxWidth = (float)Math.Ceiling(metrics.WidthIncludingTrailingWhitespace);
+            if (float.IsInfinity(maxHeight))
+                layout.MaxHeight = (float)Math.Ceiling(metrics.Height);
+            return layout;
+        }
 
         public static SizeF MeasureTextSizeF(string text, DWriteTextFormat format)
         {
