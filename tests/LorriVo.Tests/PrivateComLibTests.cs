@@ -11,6 +11,7 @@ using Xunit;
 
 namespace LorriVo.Tests
 {
+    [Collection("AppSetting")]
     public class PrivateComLibTests
     {
         [Fact]
