@@ -62,7 +62,17 @@ namespace LorriVo.Windows.NativeHelpers
             _startTime = DateTime.Now;
             ProcessStarted?.Invoke(this, EventArgs.Empty);
             Task.WhenAll(ReadLinesAsync(process.Out, false), ReadLinesAsync(process.Error, true), process.WaitForExitAsync())
-                .ContinueWith(_ => ProcessEnded?.Invoke(this, EventArgs.Empty));
+                .ContinueWith(_ =>
+                {
+                    try
+                    {
+                        ProcessEnded?.Invoke(this, EventArgs.Empty);
+                    }
+                    catch (Exception ex)
+                    {
+                        Program.LogUnhandledException(ex);
+                    }
+                });
             return true;
         }
 
