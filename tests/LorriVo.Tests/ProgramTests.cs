@@ -6,9 +6,13 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using LorriVo.Core;
 using LorriVo.PrivateComLib.Localization;
+using LorriVo.Windows.Scheduling;
+using LorriVo.Windows.Scheduling.Executors;
 using LorriVo.Windows.GUI.Utils.GameSpy4;
 using LorriVo.Windows.Language;
 using LorriVo.Windows.NativeHelpers;
@@ -36,6 +40,43 @@ namespace LorriVo.Tests
             Assert.Contains(("oops", true), lines);
             Assert.False(process.IsAlive);
             Assert.False(process.StartProcess("/nonexistent/program", string.Empty, Path.GetTempPath()));
+        }
+
+        [Fact]
+        public void ConsoleCommandTaskSendsItsCommandsToTheServer()
+        {
+            SoftwareRegister.TryRegisterServerSoftwareAsync(JavaDedicated.Software).Wait();
+            Server server = Server.CreateServer<JavaDedicated>(CoreTests.NewDirectory());
+            var process = new LocalWin32ProcessWrapper();
+            var lines = new ConcurrentQueue<string>();
+            using var ended = new ManualResetEventSlim();
+            process.MessageReceived2 += (sender, e) => lines.Enqueue(e.Message.ToString());
+            process.ProcessEnded += (sender, e) => ended.Set();
+            Assert.True(process.StartProcess("/bin/sh", "-c \"read a; read b; echo $a/$b\"", server.ServerDirectory));
+
+            new ConsoleCommandTaskExecutor { Commands = new[] { "say hi", "save-all" } }.Run(new ServerRuntimeObject(server), process);
+
+            Assert.True(ended.Wait(10000));
+            Assert.Equal("say hi/save-all", Assert.Single(lines));
+        }
+
+        [Fact]
+        public void EnglishTextsCoverEveryKeyTheWindowsAskFor()
+        {
+            ResourcesData english = Resources.GetLanguageResources().Single(resource => resource.Culture.Name == "en-US");
+            var provider = new FileLocalizationProvider(english.Culture);
+            provider.Initialize(english.OpenResourceStream);
+            string source = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location)!;
+            while (!File.Exists(Path.Combine(source, "src", "LorriVo.Windows.csproj")))
+                source = Path.GetDirectoryName(source)!;
+            string[] builtFiles = Directory.GetFiles(Path.Combine(source, "src"), "*.cs", SearchOption.AllDirectories)
+                .Where(file => !file.Contains("/obj/") && !Regex.IsMatch(file, @"\.2\.cs$|LogView2|LogView\.3|Stylers|FontIconStorer|ThemedNormalWindow|ControlHelper|ButtonBase")).ToArray();
+
+            var missing = builtFiles.SelectMany(file => Regex.Matches(File.ReadAllText(file), @"(?:[Pp]rovider|localization\w*|lp)\[""([a-z][a-z0-9_.]*)""\s*[\],]")
+                .Cast<Match>().Select(match => match.Groups[1].Value))
+                .Where(key => !provider.TryGetValue(key, out _)).Distinct().ToArray();
+
+            Assert.Empty(missing);
         }
 
         [Fact]

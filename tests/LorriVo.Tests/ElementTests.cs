@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using ConcreteUI.Controls;
+using ConcreteUI.Layout;
+using ConcreteUI.Window;
+using LorriVo.Common.Windows.Structures;
+using Xunit;
+using Button = ConcreteUI.Controls.Button;
+using TextBox = ConcreteUI.Controls.TextBox;
+
+namespace LorriVo.Tests
+{
+    public class ElementTests
+    {
+        /// <summary>A window that shows the test's elements and takes pointer and key input from it.</summary>
+        private sealed class ElementTestWindow : CoreWindow
+        {
+            public readonly List<UIElement> Elements = new List<UIElement>();
+
+            public ElementTestWindow() : base(null)
+            {
+            }
+
+            protected override IEnumerable<UIElement?>? GetRenderingElements() => Elements;
+
+            public void LayOut(Rect pageRect) => new LayoutEngine().RecalculateLayout(pageRect, Elements);
+
+            public void Click(Point point)
+            {
+                OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
+                OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, point.X, point.Y, 0));
+            }
+
+            public void Type(string text)
+            {
+                foreach (char character in text)
+                    OnKeyPress(new KeyPressEventArgs(character));
+            }
+        }
+
+        [Fact]
+        public void LayoutVariablesGiveTheBoundsTheyDescribe()
+        {
+            using var window = new ElementTestWindow();
+            var left = new Button(window).SetLayoutVariable(LayoutProperty.Left, LayoutVariable.PageReference(LayoutProperty.Left) + 6)
+                .SetLayoutVariable(LayoutProperty.Top, LayoutVariable.PageReference(LayoutProperty.Top) + 6)
+                .SetLayoutVariable(LayoutProperty.Width, 100).SetLayoutVariable(LayoutProperty.Height, 30);
+            var right = new Button(window).SetLayoutVariable(LayoutProperty.Left, left.GetLayoutReference(LayoutProperty.Right) + 6)
+                .SetLayoutVariable(LayoutProperty.Top, left.GetLayoutReference(LayoutProperty.Top))
+                .SetLayoutVariable(LayoutProperty.Right, LayoutVariable.PageReference(LayoutProperty.Right) - 6)
+                .SetLayoutVariable(LayoutProperty.Bottom, left.GetLayoutReference(LayoutProperty.Bottom));
+            window.Elements.AddRange(new UIElement[] { right, left });
+
+            window.LayOut(new Rect(0, 40, 500, 300));
+
+            Assert.Equal(new Rect(6, 46, 106, 76), left.Bounds);
+            Assert.Equal(new Rect(112, 46, 494, 76), right.Bounds);
+        }
+
+        [Fact]
+        public void ClickingAButtonRaisesItsClickAndTypedTextReachesTheFocusedBox()
+        {
+            using var window = new ElementTestWindow();
+            var button = new Button(window).SetLayoutVariable(LayoutProperty.Left, 10).SetLayoutVariable(LayoutProperty.Top, 10)
+                .SetLayoutVariable(LayoutProperty.Width, 80).SetLayoutVariable(LayoutProperty.Height, 24);
+            var box = new TextBox(window, null).SetLayoutVariable(LayoutProperty.Left, 10).SetLayoutVariable(LayoutProperty.Top, 50)
+                .SetLayoutVariable(LayoutProperty.Width, 200).SetLayoutVariable(LayoutProperty.Height, 24);
+            int clicks = 0;
+            button.Click += (UIElement sender, in MouseInteractEventArgs e) => clicks++;
+            window.Elements.AddRange(new UIElement[] { button, box });
+            window.LayOut(new Rect(0, 0, 300, 100));
+
+            window.Click(new Point(40, 20));
+            window.Click(new Point(200, 20));
+            window.Click(new Point(50, 60));
+            window.Type("say hi");
+
+            Assert.Equal(1, clicks);
+            Assert.Equal("say hi", box.Text);
+        }
+    }
+}
