@@ -254,8 +254,12 @@ namespace ConcreteUI.Window
                 Rect page = GetPageRect();
                 RectF pageRect = page;
                 RenderTitle(context, collector, true);
+                // The page draws inside its own area, so a page that clears its background leaves
+                // the title strip alone.
+                context.PushAxisAlignedClip(pageRect, D2D1AntialiasMode.Aliased);
                 RenderPageBackground(context, collector, pageRect);
                 RenderPage(context, collector, pageRect, true);
+                context.PopAxisAlignedClip();
                 RenderOnceContent(context, collector, pageRect);
                 RenderElements(_overlayElements.ToArray(), collector);
                 _toolTip?.RenderTip(context);
