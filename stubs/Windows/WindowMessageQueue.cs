@@ -64,11 +64,24 @@ namespace LorriVo.Windows.Native
             return true;
         }
 
+        /// <summary>Mono's list of the message filters Application.AddMessageFilter added.</summary>
+        private static readonly FieldInfo? _messageFilters = typeof(Application).GetField("message_filters", BindingFlags.Static | BindingFlags.NonPublic);
+
+        /// <summary>Hands the message on as a posted one is: first to the application's message
+        /// filters, then, unless one of them took it, to the window.</summary>
         private static void Deliver(Control control, int message, nint wParam, nint lParam)
         {
             control.BeginInvoke((Action)(() =>
             {
                 Message m = Message.Create(control.Handle, message, wParam, lParam);
+                if (_messageFilters?.GetValue(null) is System.Collections.IList filters)
+                {
+                    foreach (IMessageFilter filter in new System.Collections.ArrayList(filters))
+                    {
+                        if (filter.PreFilterMessage(ref m))
+                            return;
+                    }
+                }
                 _wndProc.Invoke(control, new object[] { m });
             }));
         }
