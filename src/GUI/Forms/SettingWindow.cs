@@ -402,7 +402,10 @@ namespace LorriVo.Windows.GUI.Forms
 
         private void ApplyFont(string fontName)
         {
-            // This reads javaMemMaxLabel, which exists only when the Java group was built.
+            // The memory labels exist only when the Java group was built (not for .exe and .bat
+            // servers); without them there is nothing to measure.
+            if (javaMemMaxLabel is null)
+                return;
             using (DWriteTextFormat format = SharedResources.DWriteFactory.CreateTextFormat(fontName, javaMemMaxLabel.FontSize, DWriteFontWeight.Normal, DWriteFontStyle.Normal, DWriteFontStretch.Normal))
             {
                 this.SuspendLayout();
