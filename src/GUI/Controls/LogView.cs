@@ -127,22 +127,19 @@ namespace LorriVo.Windows.GUI.Controls
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void AddMessage(MessageType type, MessageProcessEngine.ProcessedMessage message)
         {
-            SurfaceSize = new Size(0, _store.PushItem(type, message));
-            Update();
+            OnItemPushed(_store.PushItem(type, message));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void AddMessage(MessageType type, StringBase message)
         {
-            SurfaceSize = new Size(0, _store.PushItem(type, message));
-            Update();
+            OnItemPushed(_store.PushItem(type, message));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public void AddMessage(MessageType type, string message)
         {
-            SurfaceSize = new Size(0, _store.PushItem(type, message));
-            Update();
+            OnItemPushed(_store.PushItem(type, message));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -767,6 +764,7 @@ namespace LorriVo.Windows.GUI.Controls
                             // 0 again. Keys [0,20,43] with a limit of 3, after adding 66, become
                             // [20,43,66] minus 20, which is [0,23,46].
                             int topHeight = limitedBigList[0];
+                            _evictedHeight = topHeight;
                             SequenceHelper.Substract(limitedBigList.Unwrap(), topHeight);
                             height -= topHeight;
                         }
@@ -1511,6 +1509,120 @@ namespace LorriVo.Windows.GUI.Controls
                 }
             }
             #endregion
+        }
+    }
+
+    partial class LogView
+    {
+        /// <summary>What the view keeps in place when old messages drop off the top.</summary>
+        public enum ScrollBehaviors
+        {
+            KeepItem = 0,
+            KeepScrollBar = 1,
+        }
+
+        /// <summary>The kind of a message; its value picks the fore brush after "fore" in the brush list.</summary>
+        public enum MessageType
+        {
+            Info = 0,
+            Warning = 1,
+            Error = 2,
+        }
+
+        /// <summary>A message line the view measures, draws and selects, ordered by its id.</summary>
+        private interface IRenderedItem : IComparable<IRenderedItem>, IDisposable
+        {
+            ulong Id { get; }
+            StringBase Message { get; }
+            MessageType Type { get; }
+
+            bool IsInitialized();
+            int InitializeAndMeasure(DWriteTextFormat format, DWriteTextFormat timeFormat, int currentWidth);
+            int SetLayoutWidthAndMeasure(int currentWidth);
+            int MeasureLayoutHeight();
+            void Render(D2D1DeviceContext context, PointF location, D2D1Brush foreBrush, D2D1Brush selectionBackBrush, D2D1Brush selectionForeBrush);
+            void MarkSelection(PointF startPoint, PointF endPoint);
+            Cursor? OnMouseMove(float x, float y);
+            void AppendSelectionText(ref StringBuilderTiny builder);
+        }
+
+        private static readonly string[] _brushNames;
+
+        public ScrollBehaviors ScrollBehavior { get; set; }
+
+        /// <summary>
+        /// Takes the new content height. When the oldest line was dropped to make room and the
+        /// view is scrolled up from the end, KeepItem moves the view up by that line's height so
+        /// the same lines stay in view; KeepScrollBar leaves the view where it is.
+        /// </summary>
+        private void OnItemPushed(int height)
+        {
+            int evictedHeight = _store.TakeEvictedHeight();
+            int viewportY = ViewportPoint.Y;
+            bool atEnd = viewportY >= SurfaceSize.Height - ContentBounds.Height;
+            SurfaceSize = new Size(0, height);
+            if (evictedHeight > 0 && viewportY > 0 && !atEnd && ScrollBehavior == ScrollBehaviors.KeepItem)
+                ScrollingTo(Math.Max(0, viewportY - evictedHeight));
+            Update();
+        }
+
+        private readonly D2D1Brush[] _brushes;
+        private readonly CoreWindow _window;
+        private readonly ItemStore _store;
+        private UnwrappableList<IRenderedItem> _selectedItems;
+        private IRenderedItem? _hoveredItem;
+        private Cursor? _cursor;
+        private bool _isPressing;
+        private PointF _pressingPoint;
+        private PointF _recordedPoint;
+
+        partial class ItemStore
+        {
+            private const float FontSize = 14.0f;
+
+            private readonly object _syncLock;
+            private readonly bool _allowTimeField;
+            private readonly IBigList<int> _sortedItemMapping_Keys;
+            private readonly IBigList<IRenderedItem> _sortedItemMapping_Values;
+            private string _fontName;
+            private int _itemWidth;
+            private ulong _idCounter;
+            private int _evictedHeight;
+
+            /// <summary>The height of the line the last push dropped, once; 0 when none was dropped.</summary>
+            public int TakeEvictedHeight()
+            {
+                int height = _evictedHeight;
+                _evictedHeight = 0;
+                return height;
+            }
+        }
+
+        partial class RenderedItem : IRenderedItem
+        {
+            /// <summary>The widest time field measured so far; every item lines its message up after it.</summary>
+            private static float _maxTimeFieldWidth;
+
+            private readonly ulong _id;
+            private readonly MessageType _type;
+            private readonly StringBase _time;
+            private readonly StringBase _message;
+            private DWriteTextLayout? _layout;
+            private DWriteTextLayout? _timeLayout;
+            private PointF _selectionStartPoint;
+            private PointF _selectionEndPoint;
+            private bool _disposed;
+        }
+
+        partial class SimpleRenderedItem : IRenderedItem
+        {
+            private readonly ulong _id;
+            private readonly MessageType _type;
+            private readonly StringBase _message;
+            private DWriteTextLayout? _layout;
+            private PointF _selectionStartPoint;
+            private PointF _selectionEndPoint;
+            private bool _disposed;
         }
     }
 }
