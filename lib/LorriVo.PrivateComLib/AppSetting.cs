@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using LorriVo.Common.Helpers;
 
 namespace LorriVo.PrivateComLib
 {
@@ -54,38 +55,13 @@ namespace LorriVo.PrivateComLib
             get
             {
                 lock (_syncLock)
-                {
-                    JsonNode? node = _root;
-                    foreach (string part in key.Split('.'))
-                    {
-                        if (node is not JsonObject obj || !obj.TryGetPropertyValue(part, out node))
-                            return null;
-                    }
-                    return node;
-                }
+                    return JsonTreeHelper.GetNode(_root, key);
             }
             set
             {
                 lock (_syncLock)
                 {
-                    string[] parts = key.Split('.');
-                    JsonObject parent = _root;
-                    for (int i = 0; i < parts.Length - 1; i++)
-                    {
-                        if (parent[parts[i]] is not JsonObject child)
-                        {
-                            if (value is null)
-                                return;
-                            child = new JsonObject();
-                            parent[parts[i]] = child;
-                        }
-                        parent = child;
-                    }
-                    string last = parts[parts.Length - 1];
-                    if (value is null)
-                        parent.Remove(last);
-                    else
-                        parent[last] = value.Parent is null ? value : value.DeepClone();
+                    JsonTreeHelper.SetNode(_root, key, value);
                 }
             }
         }

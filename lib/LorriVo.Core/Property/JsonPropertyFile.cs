@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using LorriVo.Common.Helpers;
 
 namespace LorriVo.Core.Property
 {
@@ -28,41 +29,14 @@ namespace LorriVo.Core.Property
             get
             {
                 lock (SyncLock)
-                {
-                    JsonNode? node = _root;
-                    foreach (string part in key.Split('.'))
-                    {
-                        if (node is not JsonObject obj || !obj.TryGetPropertyValue(part, out node))
-                            return null;
-                    }
-                    return node;
-                }
+                    return JsonTreeHelper.GetNode(_root, key);
             }
             set
             {
                 lock (SyncLock)
                 {
-                    string[] parts = key.Split('.');
-                    JsonObject parent = _root;
-                    for (int i = 0; i < parts.Length - 1; i++)
-                    {
-                        if (parent[parts[i]] is JsonObject child)
-                        {
-                            parent = child;
-                            continue;
-                        }
-                        if (value is null)
-                            return;
-                        child = new JsonObject();
-                        parent[parts[i]] = child;
-                        parent = child;
-                    }
-                    string last = parts[parts.Length - 1];
-                    if (value is null)
-                        parent.Remove(last);
-                    else
-                        parent[last] = value.Parent is null ? value : value.DeepClone();
-                    MarkChanged();
+                    if (JsonTreeHelper.SetNode(_root, key, value))
+                        MarkChanged();
                 }
             }
         }
