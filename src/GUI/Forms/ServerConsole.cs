@@ -1535,23 +1535,31 @@ namespace LorriVo.Windows.GUI.Forms
                 {
                     continue;
                 }
-                // Built-in executors receive the object they act on: this console for console and
-                // server-control executors, and the server process for console commands. Other
-                // executors receive null.
-                object handledObject = task.Executor is IBuiltinTaskExecutor builtinTaskExecutor ? GetCurrentExecutorHandledObject(builtinTaskExecutor.GetBuiltinExecutorType()) : null;
-                Task.Factory.StartNew(() =>
-                {
-                    try
-                    {
-                        task.Executor.Run(runtimeObject, handledObject);
-                    }
-                    catch (Exception e)
-                    {
-                        Program.LogUnhandledException(e, false);
-                    }
-                }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
-                ReturnTaskRuntimeObject(runtimeObject);
+                StartTaskExecutor(task, runtimeObject);
             }
+        }
+
+        /// <summary>
+        /// Queues the task's executor with <paramref name="runtimeObject"/> and hands the object
+        /// back. Built-in executors receive the object they act on: this console for console and
+        /// server-control executors, and the server process for console commands. Other
+        /// executors receive null.
+        /// </summary>
+        private void StartTaskExecutor(ScheduledTask task, ServerRuntimeObject runtimeObject)
+        {
+            object handledObject = task.Executor is IBuiltinTaskExecutor builtinTaskExecutor ? GetCurrentExecutorHandledObject(builtinTaskExecutor.GetBuiltinExecutorType()) : null;
+            Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    task.Executor.Run(runtimeObject, handledObject);
+                }
+                catch (Exception e)
+                {
+                    Program.LogUnhandledException(e, false);
+                }
+            }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
+            ReturnTaskRuntimeObject(runtimeObject);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -2254,20 +2262,7 @@ namespace LorriVo.Windows.GUI.Forms
                 // IsModified is false, so an executor that changes it causes a fresh clone on the
                 // next rent.
                 ServerRuntimeObject runtimeObject = RentTaskRuntimeObject();
-                IBuiltinTaskExecutor builtinTaskExecutor = task.Executor as IBuiltinTaskExecutor;
-                object handledObject = builtinTaskExecutor is null ? null : GetCurrentExecutorHandledObject(builtinTaskExecutor.GetBuiltinExecutorType());
-                Task.Factory.StartNew(() =>
-                {
-                    try
-                    {
-                        task.Executor.Run(runtimeObject, handledObject);
-                    }
-                    catch (Exception e)
-                    {
-                        Program.LogUnhandledException(e, false);
-                    }
-                }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
-                ReturnTaskRuntimeObject(runtimeObject);
+                StartTaskExecutor(task, runtimeObject);
             }
             if (removingTasks is null)
             {
@@ -2351,20 +2346,7 @@ namespace LorriVo.Windows.GUI.Forms
                 storage[task] = jsonData;
                 storage.Save(false);
                 ServerRuntimeObject runtimeObject = RentTaskRuntimeObject();
-                IBuiltinTaskExecutor builtinTaskExecutor = task.Executor as IBuiltinTaskExecutor;
-                object handledObject = builtinTaskExecutor is null ? null : GetCurrentExecutorHandledObject(builtinTaskExecutor.GetBuiltinExecutorType());
-                Task.Factory.StartNew(() =>
-                {
-                    try
-                    {
-                        task.Executor.Run(runtimeObject, handledObject);
-                    }
-                    catch (Exception e)
-                    {
-                        Program.LogUnhandledException(e, false);
-                    }
-                }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
-                ReturnTaskRuntimeObject(runtimeObject);
+                StartTaskExecutor(task, runtimeObject);
             }
         }
 
