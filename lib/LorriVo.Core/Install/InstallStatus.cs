@@ -60,42 +60,9 @@ namespace LorriVo.Core
         public string Filename { get; }
     }
 
-    /// <summary>Spigot's BuildTools: getting ready, updating its sources, then building.</summary>
-    public sealed class SpigotBuildToolsStatus : AbstractInstallStatus
-    {
-        public enum ToolState
-        {
-            Initialize,
-            Update,
-            Build,
-        }
-
-        private ToolState _state;
-        private double _percentage = -1;
-
-        public ToolState State
-        {
-            get => _state;
-            set
-            {
-                _state = value;
-                OnUpdated();
-            }
-        }
-
-        public double Percentage
-        {
-            get => _percentage;
-            set
-            {
-                _percentage = value;
-                OnUpdated();
-            }
-        }
-    }
-
-    /// <summary>A loader's installer (Fabric, Quilt), in the same three steps as BuildTools.</summary>
-    public sealed class FabricInstallerStatus : AbstractInstallStatus
+    /// <summary>A tool's run in three steps (getting ready, updating, working), with its
+    /// percentage, or -1 while it is not known.</summary>
+    public abstract class ToolInstallStatus : AbstractInstallStatus
     {
         private SpigotBuildToolsStatus.ToolState _state;
         private double _percentage = -1;
@@ -119,6 +86,22 @@ namespace LorriVo.Core
                 OnUpdated();
             }
         }
+    }
+
+    /// <summary>Spigot's BuildTools: getting ready, updating its sources, then building.</summary>
+    public sealed class SpigotBuildToolsStatus : ToolInstallStatus
+    {
+        public enum ToolState
+        {
+            Initialize,
+            Update,
+            Build,
+        }
+    }
+
+    /// <summary>A loader's installer (Fabric, Quilt), in the same three steps as BuildTools.</summary>
+    public sealed class FabricInstallerStatus : ToolInstallStatus
+    {
     }
 
     /// <summary>An installer process running; its output lines are raised as they come.</summary>
