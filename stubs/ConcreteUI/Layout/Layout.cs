@@ -185,8 +185,11 @@ namespace ConcreteUI.Layout
                 all[i].Bounds = bounds[i];
         }
 
-        private static void Collect(IEnumerable<UIElement?> elements, List<UIElement> all)
+        /// <summary>Adds the elements and, after each container, its children, to <paramref name="all"/>.</summary>
+        internal static void Collect(IEnumerable<UIElement?>? elements, List<UIElement> all)
         {
+            if (elements is null)
+                return;
             foreach (UIElement? element in elements)
             {
                 if (element is null)

@@ -384,23 +384,9 @@ namespace ConcreteUI.Window
             for (int i = _overlayElements.Count - 1; i >= 0; i--)
                 yield return _overlayElements[i];
             var elements = new List<UIElement>();
-            CollectElements(GetRenderingElements(), elements);
+            ConcreteUI.Layout.LayoutEngine.Collect(GetRenderingElements(), elements);
             for (int i = elements.Count - 1; i >= 0; i--)
                 yield return elements[i];
-        }
-
-        private static void CollectElements(IEnumerable<UIElement?>? source, List<UIElement> result)
-        {
-            if (source is null)
-                return;
-            foreach (UIElement? element in source)
-            {
-                if (element is null)
-                    continue;
-                result.Add(element);
-                if (element is IContainerElement container)
-                    CollectElements(container.Children, result);
-            }
         }
 
         /// <summary>The topmost enabled element that takes mouse events at <paramref name="point"/>.</summary>
