@@ -45,10 +45,6 @@ namespace ConcreteUI.Graphics
         private readonly List<RectF> _areas = new List<RectF>();
         private bool _presentAll;
 
-        public DirtyAreaCollector() : this(false)
-        {
-        }
-
         private DirtyAreaCollector(bool isEmptyInstance) => IsEmptyInstance = isEmptyInstance;
 
         /// <summary>The instance that collects nothing (used when a frame is drawn whole).</summary>

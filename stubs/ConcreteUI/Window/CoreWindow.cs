@@ -250,7 +250,8 @@ namespace ConcreteUI.Window
             _renderingController.Lock();
             try
             {
-                var collector = new DirtyAreaCollector();
+                // Every paint draws the whole window, which elements read from the empty collector.
+                DirtyAreaCollector collector = DirtyAreaCollector.Empty;
                 Rect page = GetPageRect();
                 RectF pageRect = page;
                 RenderTitle(context, collector, true);
