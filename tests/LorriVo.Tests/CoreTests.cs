@@ -13,6 +13,7 @@ using Xunit;
 
 namespace LorriVo.Tests
 {
+    [Collection("ServerProcesses")]
     public class CoreTests
     {
         static CoreTests()
