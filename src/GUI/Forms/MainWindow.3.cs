@@ -192,6 +192,7 @@ namespace LorriVo.Windows.GUI.Forms
             cloudFlareLoginButton.Click -= CloudFlareLoginButton_Click;
             cloudFlareLoginButton.Text = _localizationProvider["main_window.cloudflare_login.progress"];
             cloudFlareDomainListBox.Items.Clear();
+            cloudflareHostDict ??= new Dictionary<string, (string?, string)>();
             Task.Run(async delegate
             {
                 CloudflareClient client = this.cloudflareClient = await CloudflareLoginHandler.LoginAsync(username, apiKey);

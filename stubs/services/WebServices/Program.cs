@@ -152,7 +152,7 @@ byte[] Pack(JsonNode pack, JsonNode version, bool curseForge)
         }
         : new JsonObject
         {
-            ["formatVersion"] = 1, ["game"] = "minecraft", ["versionId"] = (string)version["id"]!, ["name"] = (string)pack["name"]!,
+            ["formatVersion"] = 1, ["game"] = "minecraft", ["versionId"] = (string)version["name"]!, ["name"] = (string)pack["name"]!,
             ["files"] = new JsonArray(mods.Select(m => (JsonNode)new JsonObject
             {
                 ["path"] = $"mods/{m!["name"]}", ["hashes"] = new JsonObject { ["sha1"] = Hex(SHA1.HashData(Mod((string)m["name"]!))), ["sha512"] = Hex(SHA512.HashData(Mod((string)m["name"]!))) },
@@ -227,7 +227,7 @@ app.MapGet("/v2/search", (string? facets, string? query, int? offset, int? limit
 app.MapGet("/v2/project/{id}/version", (string id) => Packs("modrinth").FirstOrDefault(p => (string)p["id"]! == id) is JsonNode pack
     ? Results.Json(Versions(pack).Select(v => new
     {
-        id = (string)v["id"]!, project_id = id, name = (string)v["name"]!, version_number = (string)v["id"]!, date_published = (string)v["date"]!,
+        id = (string)v["id"]!, project_id = id, name = (string)v["name"]!, version_number = (string)v["name"]!, date_published = (string)v["date"]!,
         downloads = (int)v["downloads"]!, game_versions = new[] { (string)v["minecraft"]! }, loaders = new[] { ((string)v["loader"]!).Replace("-loader", "") },
         files = new[] { new { url = $"https://cdn.modrinth.com/data/{id}/versions/{v["id"]}/{v["id"]}.mrpack", filename = $"{v["id"]}.mrpack", primary = true } },
     }))
