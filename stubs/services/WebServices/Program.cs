@@ -90,15 +90,15 @@ app.MapGet("/releases/net/neoforged/neoforge/{version}/{name}", (string version,
 // Fabric's and Quilt's meta services (game versions are the catalogue's Minecraft versions, stable
 // when released), Fabric's server launcher and Quilt's installer.
 object Games() => Releases().Select(v => new { version = (string)v["id"]!, stable = (string)v["type"]! == "release" });
-object Loaders(string name) => Strings(name).Reverse().Select(v => new { separator = ".", maven = $"{name}:{v}", version = v, stable = true });
+object Loaders(string name, string artifact) => Strings(name).Reverse().Select(v => new { separator = ".", maven = $"{artifact}:{v}", version = v, stable = true });
 app.MapGet("/v2/versions/game", () => Results.Json(Games())).RequireHost("meta.fabricmc.net");
-app.MapGet("/v2/versions/loader", () => Results.Json(Loaders("fabricLoader"))).RequireHost("meta.fabricmc.net");
-app.MapGet("/v2/versions/installer", () => Results.Json(Loaders("fabricInstaller"))).RequireHost("meta.fabricmc.net");
+app.MapGet("/v2/versions/loader", () => Results.Json(Loaders("fabricLoader", "net.fabricmc:fabric-loader"))).RequireHost("meta.fabricmc.net");
+app.MapGet("/v2/versions/installer", () => Results.Json(Loaders("fabricInstaller", "net.fabricmc:fabric-installer"))).RequireHost("meta.fabricmc.net");
 app.MapGet("/v2/versions/loader/{game}/{loader}/{installer}/server/jar", (string game, string loader, string installer)
     => Releases().Any(v => (string)v["id"]! == game) && Strings("fabricLoader").Contains(loader) && Strings("fabricInstaller").Contains(installer) ? Jar() : Results.NotFound())
     .RequireHost("meta.fabricmc.net");
 app.MapGet("/v3/versions/game", () => Results.Json(Games())).RequireHost("meta.quiltmc.org");
-app.MapGet("/v3/versions/loader", () => Results.Json(Loaders("quiltLoader"))).RequireHost("meta.quiltmc.org");
+app.MapGet("/v3/versions/loader", () => Results.Json(Loaders("quiltLoader", "org.quiltmc:quilt-loader"))).RequireHost("meta.quiltmc.org");
 app.MapGet("/repository/release/org/quiltmc/quilt-installer/maven-metadata.xml", () => Xml(MavenMetadata("quilt-installer", Strings("quiltInstaller"))))
     .RequireHost("maven.quiltmc.org");
 app.MapGet("/repository/release/org/quiltmc/quilt-installer/{version}/{name}", (string version, string name)
