@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using LorriVo.Core.Property;
 using LorriVo.Core.Runtime;
 using LorriVo.Core.Servers;
 using LorriVo.Core.Software;
@@ -17,25 +16,15 @@ namespace LorriVo.Core
     /// A loader that runs on any Minecraft version, started through the launcher jar its installer
     /// gives.
     /// </summary>
-    public abstract class FabricLikeServerBase : JavaEditionServerBase
+    public abstract class FabricLikeServerBase : LoaderServerBase
     {
-        public string LoaderVersion { get; protected set; } = string.Empty;
+        protected FabricLikeServerBase() : base("loaderVersion")
+        {
+        }
 
         public override string GetReadableVersion() => $"{ServerVersion} ({LoaderVersion})";
 
-        protected override bool LoadServerCore(JsonPropertyFile info)
-        {
-            LoaderVersion = (info["loaderVersion"] as JsonValue)?.GetValue<string>() ?? string.Empty;
-            return true;
-        }
-
-        protected override void SaveServerCore(JsonPropertyFile info) => info["loaderVersion"] = JsonValue.Create(LoaderVersion);
-
-        public override InstallTask? GenerateInstallServerTask(string version) => GenerateInstallServerTask(version, null);
-
-        public override InstallTask? GenerateUpdateServerTask() => GenerateInstallServerTask(ServerVersion, LoaderVersion);
-
-        public InstallTask? GenerateInstallServerTask(string version, string? loaderVersion)
+        public override InstallTask? GenerateInstallServerTask(string version, string? loaderVersion)
         {
             return new InstallTask(this, version, async (task, token) =>
             {

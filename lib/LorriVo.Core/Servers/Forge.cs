@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using LorriVo.Core.Property;
 using LorriVo.Core.Runtime;
 using LorriVo.Core.Servers;
 using LorriVo.Core.Software;
@@ -16,8 +15,38 @@ namespace LorriVo.Core
     /// A server set up by a loader's installer (<c>--installServer</c>): newer ones start through
     /// the argument file the installer writes, older ones from the jar it leaves.
     /// </summary>
-    public abstract class InstallerServerBase : JavaEditionServerBase
+    public abstract class InstallerServerBase : LoaderServerBase
     {
+        protected InstallerServerBase(string loaderVersionKey) : base(loaderVersionKey)
+        {
+        }
+
+        public override string GetReadableVersion() => $"{ServerVersion}-{LoaderVersion}";
+
+        /// <summary>The software whose loader versions are listed per Minecraft version.</summary>
+        protected abstract IForgeLikeSoftwareContext LoaderSoftware { get; }
+
+        /// <summary>Where the installer of <paramref name="loaderVersion"/> for
+        /// <paramref name="version"/> is.</summary>
+        protected abstract string GetInstallerUrl(string version, string loaderVersion);
+
+        /// <summary>Installs <paramref name="loaderVersion"/>, or the newest loader of
+        /// <paramref name="version"/> when it is null.</summary>
+        public override InstallTask? GenerateInstallServerTask(string version, string? loaderVersion)
+        {
+            return new InstallTask(this, version, async (task, token) =>
+            {
+                loaderVersion ??= (await LoaderSoftware.GetForgeVersionsFromMinecraftVersionAsync(version).ConfigureAwait(false)).FirstOrDefault();
+                if (loaderVersion is null)
+                    return false;
+                if (!await RunInstallerAsync(task, GetInstallerUrl(version, loaderVersion), "--installServer", token).ConfigureAwait(false))
+                    return false;
+                LoaderVersion = loaderVersion;
+                OnServerVersionInstalled(version);
+                return true;
+            });
+        }
+
         /// <summary>The argument file of newer installers, relative to the folder; null for none.</summary>
         protected abstract string? GetArgumentFileName();
 
@@ -33,7 +62,7 @@ namespace LorriVo.Core
 
         /// <summary>Downloads the installer from <paramref name="installerUrl"/> and runs it in the
         /// server's folder.</summary>
-        protected async ValueTask<bool> RunInstallerAsync(InstallTask task, string installerUrl, string installerArguments, CancellationToken token)
+        private async ValueTask<bool> RunInstallerAsync(InstallTask task, string installerUrl, string installerArguments, CancellationToken token)
         {
             string installer = Path.Combine(ServerDirectory, Path.GetFileName(new Uri(installerUrl).AbsolutePath));
             if (!await task.DownloadFileAsync(installerUrl, installer, null, 0, 30, token).ConfigureAwait(false))
@@ -64,9 +93,11 @@ namespace LorriVo.Core
 
         public static IForgeLikeSoftwareContext Software { get; } = new SoftwareContext();
 
-        public string ForgeVersion { get; private set; } = string.Empty;
+        public Forge() : base("forgeVersion")
+        {
+        }
 
-        public override string GetReadableVersion() => $"{ServerVersion}-{ForgeVersion}";
+        public string ForgeVersion => LoaderVersion;
 
         private string FullVersion => $"{ServerVersion}-{ForgeVersion}";
 
@@ -82,34 +113,10 @@ namespace LorriVo.Core
             return $"forge-{FullVersion}.jar";
         }
 
-        protected override bool LoadServerCore(JsonPropertyFile info)
-        {
-            ForgeVersion = (info["forgeVersion"] as JsonValue)?.GetValue<string>() ?? string.Empty;
-            return true;
-        }
+        protected override IForgeLikeSoftwareContext LoaderSoftware => Software;
 
-        protected override void SaveServerCore(JsonPropertyFile info) => info["forgeVersion"] = JsonValue.Create(ForgeVersion);
-
-        /// <summary>Installs the newest Forge of <paramref name="version"/>.</summary>
-        public override InstallTask? GenerateInstallServerTask(string version) => GenerateInstallServerTask(version, null);
-
-        public override InstallTask? GenerateUpdateServerTask() => GenerateInstallServerTask(ServerVersion, ForgeVersion);
-
-        public InstallTask? GenerateInstallServerTask(string version, string? forgeVersion)
-        {
-            return new InstallTask(this, version, async (task, token) =>
-            {
-                forgeVersion ??= (await Software.GetForgeVersionsFromMinecraftVersionAsync(version).ConfigureAwait(false)).FirstOrDefault();
-                if (forgeVersion is null)
-                    return false;
-                string full = $"{version}-{forgeVersion}";
-                if (!await RunInstallerAsync(task, $"{MavenAddress}/{full}/forge-{full}-installer.jar", "--installServer", token).ConfigureAwait(false))
-                    return false;
-                ForgeVersion = forgeVersion;
-                OnServerVersionInstalled(version);
-                return true;
-            });
-        }
+        protected override string GetInstallerUrl(string version, string loaderVersion)
+            => $"{MavenAddress}/{version}-{loaderVersion}/forge-{version}-{loaderVersion}-installer.jar";
 
         private sealed class SoftwareContext : SoftwareContextBase<Forge>, IForgeLikeSoftwareContext
         {
@@ -173,41 +180,20 @@ namespace LorriVo.Core
 
         public static IForgeLikeSoftwareContext Software { get; } = new SoftwareContext();
 
-        public string NeoForgeVersion { get; private set; } = string.Empty;
+        public NeoForge() : base("neoForgeVersion")
+        {
+        }
 
-        public override string GetReadableVersion() => $"{ServerVersion}-{NeoForgeVersion}";
+        public string NeoForgeVersion => LoaderVersion;
 
         protected override string? GetArgumentFileName() => $"libraries/net/neoforged/neoforge/{NeoForgeVersion}/{ArgumentFileName}";
 
         protected override string GetJarFileName() => $"neoforge-{NeoForgeVersion}.jar";
 
-        protected override bool LoadServerCore(JsonPropertyFile info)
-        {
-            NeoForgeVersion = (info["neoForgeVersion"] as JsonValue)?.GetValue<string>() ?? string.Empty;
-            return true;
-        }
+        protected override IForgeLikeSoftwareContext LoaderSoftware => Software;
 
-        protected override void SaveServerCore(JsonPropertyFile info) => info["neoForgeVersion"] = JsonValue.Create(NeoForgeVersion);
-
-        public override InstallTask? GenerateInstallServerTask(string version) => GenerateInstallServerTask(version, null);
-
-        public override InstallTask? GenerateUpdateServerTask() => GenerateInstallServerTask(ServerVersion, NeoForgeVersion);
-
-        public InstallTask? GenerateInstallServerTask(string version, string? neoForgeVersion)
-        {
-            return new InstallTask(this, version, async (task, token) =>
-            {
-                neoForgeVersion ??= (await Software.GetForgeVersionsFromMinecraftVersionAsync(version).ConfigureAwait(false)).FirstOrDefault();
-                if (neoForgeVersion is null)
-                    return false;
-                string url = $"{MavenAddress}/releases/net/neoforged/neoforge/{neoForgeVersion}/neoforge-{neoForgeVersion}-installer.jar";
-                if (!await RunInstallerAsync(task, url, "--installServer", token).ConfigureAwait(false))
-                    return false;
-                NeoForgeVersion = neoForgeVersion;
-                OnServerVersionInstalled(version);
-                return true;
-            });
-        }
+        protected override string GetInstallerUrl(string version, string loaderVersion)
+            => $"{MavenAddress}/releases/net/neoforged/neoforge/{loaderVersion}/neoforge-{loaderVersion}-installer.jar";
 
         /// <summary>"20.4.237" is for 1.20.4; "21.0.1-beta" for 1.21.</summary>
         internal static string GetMinecraftVersion(string neoForgeVersion)

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using LorriVo.Core;
+using LorriVo.Core.Servers;
 using LorriVo.Windows.Servers.Utils;
 
 namespace LorriVo.Windows.Servers.Modpacks
@@ -84,9 +85,7 @@ namespace LorriVo.Windows.Servers.Modpacks
             Server inner = Server.CreateServer(GetLoaderServerType(manifest.Loader), directory, ModpackServer.InnerServerInfoFileName);
             InstallTask task = inner switch
             {
-                Forge forge => forge.GenerateInstallServerTask(manifest.MinecraftVersion, manifest.LoaderVersion),
-                NeoForge neoForge => neoForge.GenerateInstallServerTask(manifest.MinecraftVersion, manifest.LoaderVersion),
-                FabricLikeServerBase fabricLike => fabricLike.GenerateInstallServerTask(manifest.MinecraftVersion, manifest.LoaderVersion),
+                LoaderServerBase loaderServer => loaderServer.GenerateInstallServerTask(manifest.MinecraftVersion, manifest.LoaderVersion),
                 _ => inner.GenerateInstallServerTask(manifest.MinecraftVersion),
             };
             if (task is null)
