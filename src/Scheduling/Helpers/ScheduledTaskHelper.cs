@@ -19,27 +19,21 @@ namespace LorriVo.Windows.Scheduling.Helpers
             => Path.Combine(Environment.CurrentDirectory, "Tasks", taskName + ".wttask");
 
         /// <summary>The names of the time units, in the order of ScheduledTaskTimeUnit.</summary>
-        public static string[] GetTimeUnitStrings()
-        {
-            ILocalizationProvider provider = LocalizationProviders.GetCurrentProvider();
-            string[] names = Enum.GetNames(typeof(ScheduledTaskTimeUnit));
-            string[] result = new string[names.Length];
-            for (int i = 0; i < names.Length; i++)
-            {
-                result[i] = provider["scheduled_task.time_unit." + names[i].ToLowerInvariant()];
-            }
-            return result;
-        }
+        public static string[] GetTimeUnitStrings() => GetEnumStrings(typeof(ScheduledTaskTimeUnit), "scheduled_task.time_unit.");
 
         /// <summary>The names of the days of the week, Sunday first as DayOfWeek numbers them.</summary>
-        public static string[] GetDayOfWeekStrings()
+        public static string[] GetDayOfWeekStrings() => GetEnumStrings(typeof(DayOfWeek), "day_of_week.");
+
+        /// <summary>The texts of <paramref name="enumType"/>'s members in their order, each under
+        /// <paramref name="keyPrefix"/> and its lower-case name.</summary>
+        private static string[] GetEnumStrings(Type enumType, string keyPrefix)
         {
             ILocalizationProvider provider = LocalizationProviders.GetCurrentProvider();
-            string[] names = Enum.GetNames(typeof(DayOfWeek));
+            string[] names = Enum.GetNames(enumType);
             string[] result = new string[names.Length];
             for (int i = 0; i < names.Length; i++)
             {
-                result[i] = provider["day_of_week." + names[i].ToLowerInvariant()];
+                result[i] = provider[keyPrefix + names[i].ToLowerInvariant()];
             }
             return result;
         }
