@@ -153,10 +153,10 @@ byte[] Pack(JsonNode pack, JsonNode version, bool curseForge)
         : new JsonObject
         {
             ["formatVersion"] = 1, ["game"] = "minecraft", ["versionId"] = (string)version["name"]!, ["name"] = (string)pack["name"]!,
-            ["files"] = new JsonArray(mods.Select(m => (JsonNode)new JsonObject
+            ["files"] = new JsonArray(mods.Select(m => (Entry: m!, Content: Mod((string)m!["name"]!))).Select(mod => (JsonNode)new JsonObject
             {
-                ["path"] = $"mods/{m!["name"]}", ["hashes"] = new JsonObject { ["sha1"] = Hex(SHA1.HashData(Mod((string)m["name"]!))), ["sha512"] = Hex(SHA512.HashData(Mod((string)m["name"]!))) },
-                ["env"] = new JsonObject { ["client"] = "required", ["server"] = "required" }, ["downloads"] = new JsonArray(ModrinthUrl(m)), ["fileSize"] = Mod((string)m["name"]!).Length,
+                ["path"] = $"mods/{mod.Entry["name"]}", ["hashes"] = new JsonObject { ["sha1"] = Hex(SHA1.HashData(mod.Content)), ["sha512"] = Hex(SHA512.HashData(mod.Content)) },
+                ["env"] = new JsonObject { ["client"] = "required", ["server"] = "required" }, ["downloads"] = new JsonArray(ModrinthUrl(mod.Entry)), ["fileSize"] = mod.Content.Length,
             }).ToArray()),
             ["dependencies"] = new JsonObject { ["minecraft"] = (string)version["minecraft"]!, [loader] = loaderVersion },
         };
