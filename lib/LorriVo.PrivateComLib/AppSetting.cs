@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization.Metadata;
 using LorriVo.Common.Helpers;
 
 namespace LorriVo.PrivateComLib
@@ -14,7 +15,7 @@ namespace LorriVo.PrivateComLib
     /// </summary>
     public sealed class AppSetting
     {
-        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true };
+        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 
         private readonly object _syncLock = new object();
         private readonly FileStream _stream;

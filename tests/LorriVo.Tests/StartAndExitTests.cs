@@ -21,6 +21,7 @@ namespace LorriVo.Tests
             string oldJavaPath = RuntimeEnvironment.JavaDefault.JavaPath;
             RuntimeEnvironment.JavaDefault.JavaPath = "/usr/lib/jvm/bin/java";
             StaticResources.serverConsoleScrollingBehavior = LogView.ScrollBehaviors.KeepScrollBar;
+            StaticResources.AddPathToRecentJavaPaths("/usr/lib/jvm");
             try
             {
                 Program.StaticExit();
@@ -33,6 +34,7 @@ namespace LorriVo.Tests
             AppSetting reread = AppSetting.Initialize(path);
             Assert.Equal("/usr/lib/jvm/bin/java", reread["java.path"]?.ToString());
             Assert.Equal("keep_scrollbar", reread["userProfile.serverConsoleScrollingBehavior"]?.ToString());
+            Assert.Equal("/usr/lib/jvm", reread["userProfile.javaRecentPaths"]?[0]?.ToString());
         }
 
         [Fact]

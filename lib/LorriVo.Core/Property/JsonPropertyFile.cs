@@ -1,6 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization.Metadata;
 using LorriVo.Common.Helpers;
 
 namespace LorriVo.Core.Property
@@ -47,7 +48,7 @@ namespace LorriVo.Core.Property
     /// </summary>
     public sealed class JsonPropertyFile : TreePropertyFile
     {
-        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true };
+        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
 
         public JsonPropertyFile(string path) : base(path)
         {
