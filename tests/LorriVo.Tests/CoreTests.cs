@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 using LorriVo.Core;
 using LorriVo.Core.Property;
 using LorriVo.Core.Runtime;
+using LorriVo.Windows.GUI.Utils;
+using LorriVo.Windows.Servers;
 using Xunit;
 
 namespace LorriVo.Tests
@@ -18,7 +20,7 @@ namespace LorriVo.Tests
     {
         static CoreTests()
         {
-            foreach (var software in new Core.Software.ISoftwareContext[] { JavaDedicated.Software, Forge.Software, CustomJarServer.Software })
+            foreach (var software in new Core.Software.ISoftwareContext[] { JavaDedicated.Software, Forge.Software, CustomJarServer.Software, Paper.Software, Spigot.Software, BedrockDedicated.Software })
                 SoftwareRegister.TryRegisterServerSoftwareAsync(software).Wait();
         }
 
@@ -38,19 +40,41 @@ namespace LorriVo.Tests
             server.OnServerVersionInstalled("1.20.1");
             server.SetRuntimeEnvironment(new JavaRuntimeEnvironment("/opt/java/bin/java", "-Xmx2G", "nogui"));
             server.ServerInfoJson["metaTags.isRunningOnSystemStartup"] = true;
+            new ServerMetaTag(server).ActiveScheduledTasks = new[] { "Backup", "Restart" };
             Assert.True(server.SaveServer());
 
             var loaded = Assert.IsType<JavaDedicated>(Server.LoadServer(directory));
             Assert.Equal("Survival", loaded.ServerName);
             Assert.Equal("1.20.1", loaded.ServerVersion);
-            Assert.Equal("vanilla", loaded.GetSoftwareId());
+            Assert.Equal("javaDedicated", loaded.GetSoftwareId());
             var java = Assert.IsType<JavaRuntimeEnvironment>(loaded.GetRuntimeEnvironment());
             Assert.Equal("/opt/java/bin/java", java.JavaPath);
             Assert.True(loaded.ServerInfoJson["metaTags.isRunningOnSystemStartup"]!.GetValue<bool>());
+            Assert.Equal(new[] { "Backup", "Restart" }, new ServerMetaTag(loaded).ActiveScheduledTasks);
 
             File.WriteAllText(Path.Combine(directory, Server.ServerInfoFileName), "{\"software\":\"unknown\"}");
             Assert.Throws<ServerSoftwareIsNotRegisteredException>(() => Server.LoadServer(directory));
             Assert.Null(Server.LoadServer(NewDirectory()));
+        }
+
+        [Fact]
+        public void OldServerInfoLoadsWithTheSoftwareAndKeysItNames()
+        {
+            static Server Import(params string[] lines)
+            {
+                string directory = NewDirectory();
+                File.WriteAllLines(Path.Combine(directory, "server.info"), lines);
+                StaticResources.UpgradeOldServerInfo(Path.Combine(directory, "server.info"));
+                return Server.LoadServer(directory)!;
+            }
+
+            var vanilla = Assert.IsType<JavaDedicated>(Import("server-version-type=vanilla", "server-version=1.20.4", "server-memory-min=1024", "server-memory-max=2048"));
+            Assert.Equal("1.20.4", vanilla.ServerVersion);
+            Assert.Equal("-Xms1024M -Xmx2048M", Assert.IsType<JavaRuntimeEnvironment>(vanilla.GetRuntimeEnvironment()).JavaPreArguments);
+            Assert.IsType<BedrockDedicated>(Import("server-version-type=vanillabedrock", "server-version=1.21.50.07"));
+            Assert.IsType<Spigot>(Import("server-version-type=spigot_git", "server-version=1.20.4", "spigot-build-version=4100"));
+            Assert.Equal("1.20.4-496", Import("server-version-type=paper", "server-version=1.20.4", "paper-build-version=496").GetReadableVersion());
+            Assert.Equal("1.20.1-47.3.0", Import("server-version-type=forge", "server-version=1.20.1", "forge-build-version=47.3.0").GetReadableVersion());
         }
 
         private sealed class RecordingProcess : ILocalProcess
@@ -93,7 +117,7 @@ namespace LorriVo.Tests
             Assert.True(process.Killed);
 
             string forgeDirectory = NewDirectory();
-            File.WriteAllText(Path.Combine(forgeDirectory, Server.ServerInfoFileName), "{\"software\":\"forge\",\"version\":\"1.20.1\",\"forgeVersion\":\"47.1.0\"}");
+            File.WriteAllText(Path.Combine(forgeDirectory, Server.ServerInfoFileName), "{\"software\":\"forge\",\"version\":\"1.20.1\",\"forge-version\":\"47.1.0\"}");
             string argumentFile = "libraries/net/minecraftforge/forge/1.20.1-47.1.0/unix_args.txt";
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(forgeDirectory, argumentFile))!);
             File.WriteAllText(Path.Combine(forgeDirectory, argumentFile), "-cp x");

@@ -92,10 +92,16 @@ namespace LorriVo.Tests
         [Fact]
         public async Task EachSoftwareInstallsTheServerItStartsFrom()
         {
-            var paper = Server.CreateServer<Paper>(NewDirectory());
+            string paperDirectory = NewDirectory(), paperJar = Path.Combine(paperDirectory, "paper.jar");
+            byte[] build496 = await WTCore.HttpClient.GetByteArrayAsync($"{Paper.ApiAddress}/versions/1.20.4/builds/496/downloads/paper-1.20.4-496.jar");
+            File.WriteAllBytes(paperJar, build496);
+            File.WriteAllText(Path.Combine(paperDirectory, Server.ServerInfoFileName), "{\"software\":\"paper\",\"version\":\"1.20.4\",\"build\":496}");
+            var paper = Assert.IsType<Paper>(Server.LoadServer(paperDirectory));
             Assert.Equal("1.21.1", (await Paper.Software.GetSoftwareVersionsAsync())[0]);
-            Assert.True(await InstallAsync(paper.GenerateInstallServerTask("1.20.4")));
-            Assert.True(File.Exists(Path.Combine(paper.ServerDirectory, "paper.jar")));
+            Assert.True(await InstallAsync(paper.GenerateUpdateServerTask()));
+            Assert.NotEqual(build496, File.ReadAllBytes(paperJar));
+            Assert.True(paper.SaveServer());
+            Assert.Equal("1.20.4-499", Server.LoadServer(paperDirectory)!.GetReadableVersion());
 
             var forge = Server.CreateServer<Forge>(NewDirectory());
             Assert.Equal(new[] { "49.1.0", "49.0.50" }, await Forge.Software.GetForgeVersionsFromMinecraftVersionAsync("1.20.4"));

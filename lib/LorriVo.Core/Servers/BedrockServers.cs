@@ -89,7 +89,7 @@ namespace LorriVo.Core
 
         private sealed class SoftwareContext : SoftwareContextBase<BedrockDedicated>
         {
-            public SoftwareContext() : base("bedrock")
+            public SoftwareContext() : base("bedrockDedicated")
             {
             }
 

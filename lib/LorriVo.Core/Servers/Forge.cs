@@ -93,7 +93,7 @@ namespace LorriVo.Core
 
         public static IForgeLikeSoftwareContext Software { get; } = new SoftwareContext();
 
-        public Forge() : base("forgeVersion")
+        public Forge() : base("forge-version")
         {
         }
 

@@ -20,7 +20,7 @@ namespace LorriVo.Core
 
         private sealed class SoftwareContext : SoftwareContextBase<JavaDedicated>
         {
-            public SoftwareContext() : base("vanilla")
+            public SoftwareContext() : base("javaDedicated")
             {
             }
 

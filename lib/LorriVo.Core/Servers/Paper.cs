@@ -24,8 +24,24 @@ namespace LorriVo.Core
 
         protected override string GetJarFileName() => "paper.jar";
 
+        /// <summary>The Paper build installed, kept under "build" in the server's info file; 0
+        /// when it is not known.</summary>
+        private int _build;
+
+        public override string GetReadableVersion() => _build > 0 ? $"{ServerVersion}-{_build}" : ServerVersion;
+
+        protected override bool LoadServerCore(JsonPropertyFile info)
+        {
+            _build = (info["build"] as JsonValue)?.GetValue<int>() ?? 0;
+            return true;
+        }
+
+        protected override void SaveServerCore(JsonPropertyFile info) => info["build"] = _build > 0 ? JsonValue.Create(_build) : null;
+
         public override InstallTask? GenerateInstallServerTask(string version)
-            => CreateDownloadJarTask(version, async _ =>
+        {
+            int installing = 0;
+            InstallTask task = CreateDownloadJarTask(version, async _ =>
             {
                 JsonNode? builds = JsonNode.Parse(await WTCore.HttpClient.GetStringAsync($"{ApiAddress}/versions/{version}/builds").ConfigureAwait(false))?["builds"];
                 JsonNode? latest = builds?.AsArray().LastOrDefault();
@@ -33,9 +49,13 @@ namespace LorriVo.Core
                 string? name = application?["name"]?.GetValue<string>();
                 if (name is null)
                     return null;
-                int build = latest!["build"]!.GetValue<int>();
+                int build = installing = latest!["build"]!.GetValue<int>();
                 return ($"{ApiAddress}/versions/{version}/builds/{build}/downloads/{name}", application!["sha256"]?.GetValue<string>());
             });
+            // Subscribed before the caller's own handlers, so the build is recorded when they save the server.
+            task.InstallFinished += (_, _) => _build = installing;
+            return task;
+        }
 
         private sealed class SoftwareContext : SoftwareContextBase<Paper>
         {

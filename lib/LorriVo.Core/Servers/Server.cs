@@ -134,7 +134,7 @@ namespace LorriVo.Core
             server._serverInfoJson = info;
             server._serverName = (info["name"] as JsonValue)?.GetValue<string>() ?? server._serverName;
             server._serverVersion = (info["version"] as JsonValue)?.GetValue<string>() ?? string.Empty;
-            if (info["runtime.java"] is JsonObject java)
+            if (info["java"] is JsonObject java)
             {
                 server._runtimeEnvironment = new JavaRuntimeEnvironment(
                     (java["path"] as JsonValue)?.GetValue<string>() ?? RuntimeEnvironment.JavaDefault.JavaPath,
@@ -153,7 +153,7 @@ namespace LorriVo.Core
             info["version"] = JsonValue.Create(_serverVersion);
             if (_runtimeEnvironment is JavaRuntimeEnvironment java)
             {
-                info["runtime.java"] = new JsonObject
+                info["java"] = new JsonObject
                 {
                     ["path"] = java.JavaPath,
                     ["preArgs"] = java.JavaPreArguments,
@@ -162,7 +162,7 @@ namespace LorriVo.Core
             }
             else
             {
-                info["runtime"] = null;
+                info["java"] = null;
             }
             SaveServerCore(info);
             try

@@ -51,6 +51,9 @@ app.MapGet("/v1/objects/{hash}/server.jar", (string hash) => hash == jarSha1 ? J
 
 // Paper's downloads service (v2).
 JsonObject Paper() => catalogue["paper"]!.AsObject();
+// Each build is the stand-in jar with a file that names it, so that two builds differ and an update is downloaded.
+Dictionary<string, byte[]> paperJars = Paper().SelectMany(pair => pair.Value!.AsArray().Select(b => $"paper-{pair.Key}-{b}.jar"))
+    .ToDictionary(name => name, name => WithEntry(jar, "paper-build.txt", name));
 app.MapGet("/v2/projects/paper", () => Results.Json(new { project_id = "paper", project_name = "Paper", versions = Paper().Select(pair => pair.Key) }))
     .RequireHost("api.papermc.io");
 app.MapGet("/v2/projects/paper/versions/{version}/builds", (string version) => Paper()[version] is JsonArray builds
@@ -60,12 +63,12 @@ app.MapGet("/v2/projects/paper/versions/{version}/builds", (string version) => P
         builds = builds.Select(b => new
         {
             build = b!.GetValue<int>(), channel = "default", promoted = false,
-            downloads = new { application = new { name = $"paper-{version}-{b}.jar", sha256 = Hex(SHA256.HashData(jar)) } },
+            downloads = new { application = new { name = $"paper-{version}-{b}.jar", sha256 = Hex(SHA256.HashData(paperJars[$"paper-{version}-{b}.jar"])) } },
         }),
     })
     : Results.NotFound()).RequireHost("api.papermc.io");
 app.MapGet("/v2/projects/paper/versions/{version}/builds/{build:int}/downloads/{name}", (string version, int build, string name)
-    => Paper()[version]?.AsArray().Any(b => b!.GetValue<int>() == build) == true && name == $"paper-{version}-{build}.jar" ? Jar() : Results.NotFound())
+    => name == $"paper-{version}-{build}.jar" && paperJars.TryGetValue(name, out byte[]? paperJar) ? Results.Bytes(paperJar, "application/java-archive") : Results.NotFound())
     .RequireHost("api.papermc.io");
 
 // Spigot's hub: the versions BuildTools can build, and BuildTools itself.
@@ -318,6 +321,16 @@ app.MapPut("/client/v4/zones/{zone}/dns_records/{id}", async (HttpRequest reques
 app.Run();
 
 static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
+
+static byte[] WithEntry(byte[] archive, string name, string content)
+{
+    using var stream = new MemoryStream();
+    stream.Write(archive);
+    using (var zip = new ZipArchive(stream, ZipArchiveMode.Update))
+    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+        writer.Write(content);
+    return stream.ToArray();
+}
 
 static byte[] Zip(params (string Name, byte[] Content)[] entries)
 {
