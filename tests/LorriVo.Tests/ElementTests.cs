@@ -7,6 +7,8 @@ using ConcreteUI.Window;
 using LorriVo.Common.Windows.Structures;
 using Xunit;
 using Button = ConcreteUI.Controls.Button;
+using Label = LorriVo.Windows.GUI.Controls.Label;
+using ListBox = ConcreteUI.Controls.ListBox;
 using TextBox = ConcreteUI.Controls.TextBox;
 
 namespace LorriVo.Tests
@@ -78,6 +80,38 @@ namespace LorriVo.Tests
 
             Assert.Equal(1, clicks);
             Assert.Equal("say hi", box.Text);
+        }
+
+        [Fact]
+        public void SomeListsKeepEveryCheckedRowAndAnyListsOnlyThePick()
+        {
+            using var window = new ElementTestWindow();
+            var hosts = new ListBox(window) { Mode = ListBoxMode.Some };
+            var adapters = new ListBox(window) { Mode = ListBoxMode.Any };
+            foreach (ListBox list in new[] { hosts, adapters })
+            {
+                list.Items.Add("first");
+                list.Items.Add("second");
+                list.SetChecked(0, true);
+                list.SetChecked(1, true);
+            }
+
+            Assert.Equal(new[] { "first", "second" }, hosts.SelectedItems);
+            Assert.Equal(new[] { "second" }, adapters.SelectedItems);
+        }
+
+        [Fact]
+        public void LabelsTakeTheSizeOfTheirText()
+        {
+            using var window = new ElementTestWindow();
+            var label = new Label(window) { Text = "Year:" }.SetLayoutVariable(LayoutProperty.Left, 6).SetLayoutVariable(LayoutProperty.Top, 6)
+                .WithAutoWidth().WithAutoHeight();
+            window.Elements.Add(label);
+
+            window.LayOut(new Rect(0, 0, 300, 100));
+
+            Assert.InRange(label.Bounds.Width, 20, 100);
+            Assert.InRange(label.Bounds.Height, 10, 40);
         }
     }
 }

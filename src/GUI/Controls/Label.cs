@@ -132,6 +132,10 @@ namespace LorriVo.Windows.GUI.Controls {
             }
         }
 
+        public override LayoutVariable? AutoWidthReference => new AutoWidthCalculation(this);
+
+        public override LayoutVariable? AutoHeightReference => new AutoHeightCalculation(this);
+
         protected override void ApplyThemeCore(IThemeResourceProvider provider) {
             _themeForeBrush = GetThemeBrush(provider, "fore");
             _themeBackBrush = GetThemeBrush(provider, "back");

@@ -151,7 +151,9 @@ namespace ConcreteUI.Controls
             SetLayoutVariableCore(LayoutProperty.Left, owner.GetLayoutReference(LayoutProperty.Left));
             SetLayoutVariableCore(LayoutProperty.Right, owner.GetLayoutReference(LayoutProperty.Right));
             SetLayoutVariableCore(LayoutProperty.Top, owner.GetLayoutReference(LayoutProperty.Bottom));
-            SetLayoutVariableCore(LayoutProperty.Height, LayoutVariable.Fixed(visible * itemHeight));
+            // Whole rows down to the page's lower edge at most; the wheel scrolls the rest.
+            SetLayoutVariableCore(LayoutProperty.Height, LayoutVariable.Min(visible * itemHeight,
+                (LayoutVariable.PageReference(LayoutProperty.Bottom) - owner.GetLayoutReference(LayoutProperty.Bottom)) / itemHeight * itemHeight));
             _bounds = new Rect(owner.Left, owner.Bottom, owner.Right, owner.Bottom + visible * itemHeight);
             _firstIndex = Math.Max(0, Math.Min(owner.SelectedIndex, owner.Items.Count - visible));
         }
@@ -239,9 +241,9 @@ namespace ConcreteUI.Controls
     {
         /// <summary>Items cannot be chosen.</summary>
         None,
-        /// <summary>Any number of items can be checked.</summary>
+        /// <summary>One item at most is checked: a pick is the one choice.</summary>
         Any,
-        /// <summary>One item at most is checked.</summary>
+        /// <summary>Any number of items can be checked.</summary>
         Some,
     }
 
@@ -270,7 +272,10 @@ namespace ConcreteUI.Controls
 
         public string[] SelectedItems => SelectedIndices.Select(i => _items[i]).ToArray();
 
-        private int ItemHeight => (int)Math.Ceiling(FontSize * 1.6f);
+        private int _itemHeight;
+
+        /// <summary>A row is as tall as a line of its text and 2 more, as callers size the list.</summary>
+        private int ItemHeight => _itemHeight > 0 ? _itemHeight : (int)Math.Ceiling(FontSize * 1.6f);
 
         public void SetChecked(int index, bool value)
         {
@@ -279,7 +284,7 @@ namespace ConcreteUI.Controls
             bool changed;
             if (value)
             {
-                if (Mode == ListBoxMode.Some)
+                if (Mode == ListBoxMode.Any)
                     _checked.Clear();
                 changed = _checked.Add(index);
             }
@@ -312,6 +317,7 @@ namespace ConcreteUI.Controls
             _format = DWriteFactory.Shared.CreateTextFormat(provider.FontName, FontSize);
             _format.ParagraphAlignment = DWriteParagraphAlignment.Center;
             _format.WordWrapping = DWriteWordWrapping.NoWrap;
+            _itemHeight = (int)Math.Ceiling(GraphicsUtils.MeasureTextSizeF("Ag", _format).Height) + 2;
         }
 
         public override void OnMouseUp(in MouseInteractEventArgs args)

@@ -1,5 +1,5 @@
 // Stand-in for ConcreteUI's system queries and settings. This replacement runs on Linux under
-// Mono: no Windows version matches, and windows have no backdrop materials beyond Default and None.
+// Mono: no Windows version matches, and windows have no backdrop material but None.
 using System;
 
 namespace ConcreteUI.Utils
@@ -30,9 +30,9 @@ namespace ConcreteUI.Utils
 
         public static bool IsWindows11() => IsWindowsVersion(10, 0) && Environment.OSVersion.Version.Build >= 22000;
 
-        /// <summary>The materials windows can have here: without a compositor's effects, only plain
-        /// backgrounds.</summary>
-        public static WindowMaterial[] GetAvailableMaterials() => new[] { WindowMaterial.Default, WindowMaterial.None };
+        /// <summary>The real materials windows can have here: without a compositor's effects, only
+        /// plain backgrounds.</summary>
+        public static WindowMaterial[] GetAvailableMaterials() => new[] { WindowMaterial.None };
 
         public static WindowMaterial GetDefaultMaterial() => WindowMaterial.None;
     }

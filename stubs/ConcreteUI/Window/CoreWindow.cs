@@ -105,7 +105,8 @@ namespace ConcreteUI.Window
         /// <summary>Whether the window draws its title text (the system's title bar shows it here).</summary>
         public bool ShowTitle { get; set; }
 
-        public WindowMaterial WindowMaterial => ConcreteSettings.WindowMaterial;
+        /// <summary>The material in use: the system's default one when the setting is Default.</summary>
+        public WindowMaterial WindowMaterial => ConcreteSettings.WindowMaterial == WindowMaterial.Default ? SystemHelper.GetDefaultMaterial() : ConcreteSettings.WindowMaterial;
 
         /// <summary>The height of the strip the window draws at its top.</summary>
         protected virtual int TitleBarHeight => 0;
@@ -196,6 +197,9 @@ namespace ConcreteUI.Window
                 _overlayElements.Add(element);
                 if (_themeProvider is not null)
                     element.ApplyTheme(_themeProvider);
+                LayoutEngine engine = RentLayoutEngine();
+                engine.RecalculateLayout(GetPageRect(), new UIElement[] { element });
+                ReturnLayoutEngine(engine);
             }
             Invalidate();
         }
@@ -309,6 +313,20 @@ namespace ConcreteUI.Window
             context.PopAxisAlignedClip();
         }
 
+        /// <summary>Draws the window again: at once on its own thread, else as soon as it can.</summary>
+        public new void Update()
+        {
+            if (_initializingElements || IsDisposed || !IsHandleCreated)
+                return;
+            if (InvokeRequired)
+            {
+                BeginInvoke((Action)Invalidate);
+                return;
+            }
+            Invalidate();
+            base.Update();
+        }
+
         public void Update(UIElement element)
         {
             if (_initializingElements || IsDisposed || !IsHandleCreated)
@@ -401,16 +419,34 @@ namespace ConcreteUI.Window
             return null;
         }
 
+        // A click may change what the window draws itself (a page, a tab), so a frame follows it,
+        // as the library's render loop gives one.
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
             OnMouseDownForElements(new MouseInteractEventArgs(e.Location, e.Button));
+            Invalidate();
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
             OnMouseUpForElements(new MouseInteractEventArgs(e.Location, e.Button));
+            Invalidate();
+        }
+
+        /// <summary>The pointer left the window: no tool tip stays.</summary>
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            base.OnMouseLeave(e);
+            _toolTip?.OnMouseMove(PointF.Empty, null);
+        }
+
+        /// <summary>Another window took the input (a dialog the pointer opened): no tool tip stays.</summary>
+        protected override void OnDeactivate(EventArgs e)
+        {
+            base.OnDeactivate(e);
+            _toolTip?.OnMouseMove(PointF.Empty, null);
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
