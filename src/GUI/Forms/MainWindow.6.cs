@@ -115,8 +115,7 @@ namespace LorriVo.Windows.GUI.Forms
             };
 
             // Saved logins are restored only when both the name and the secret are present. Auto
-            // login runs immediately with a null sender, after the boxes are filled, because the
-            // click handler reads them.
+            // login runs immediately with a null sender, after the boxes are filled.
             string noIPUsername = appSetting["noIP.username"]?.GetValue<string>();
             if (noIPUsername != null)
             {
@@ -128,9 +127,10 @@ namespace LorriVo.Windows.GUI.Forms
                     if (appSetting["noIP.autoLogin"]?.ToBoolean() == true)
                     {
                         noIPAutoLoginCheckBox.Checked = true;
-                        // Called after the Click hookup above, so this runs the same path as a
-                        // user click.
-                        NoIPLoginButton_Click(null, default);
+                        // The login context signs in with a null sender, so the saved hosts are
+                        // checked again; it leaves one Click handler on the button, as a click does.
+                        noIPLoginButton.Click -= NoIPLoginButton_Click;
+                        _ = new NoIPLoginContext { _this = this, username = noIPUsername, password = noIPPassword }.LoginAsync();
                     }
                 }
             }
@@ -145,7 +145,8 @@ namespace LorriVo.Windows.GUI.Forms
                     if (appSetting["cloudFlare.autoLogin"]?.ToBoolean() == true)
                     {
                         cloudFlareAutoLoginCheckBox.Checked = true;
-                        CloudFlareLoginButton_Click(null, default);
+                        cloudFlareLoginButton.Click -= CloudFlareLoginButton_Click;
+                        _ = new CloudflareLoginContext { _this = this, username = cloudFlareUsername, apiKey = cloudFlareAPIKey }.LoginAsync();
                     }
                 }
             }

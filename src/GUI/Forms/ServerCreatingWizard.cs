@@ -801,6 +801,7 @@ namespace LorriVo.Windows.GUI.Forms {
                     string serverDirectory = serverDirectoryTextBox.Text;
                     if (String.IsNullOrWhiteSpace(serverDirectory)) {
                         errMsg = "message.server_directory_cannot_be_empty";
+                        goto NotifyError;
                     } else {
                         // The full path is used both for the occupied-directory check and as the
                         // value stored in the builder.
