@@ -22,8 +22,13 @@ namespace ConcreteUI.Controls
     internal sealed class ItemList : Collection<string>
     {
         private readonly UIElement _owner;
+        private readonly Action? _cleared;
 
-        public ItemList(UIElement owner) => _owner = owner;
+        public ItemList(UIElement owner, Action? cleared = null)
+        {
+            _owner = owner;
+            _cleared = cleared;
+        }
 
         protected override void InsertItem(int index, string item)
         {
@@ -40,6 +45,7 @@ namespace ConcreteUI.Controls
         protected override void ClearItems()
         {
             base.ClearItems();
+            _cleared?.Invoke();
             _owner.Update();
         }
 
@@ -257,7 +263,14 @@ namespace ConcreteUI.Controls
 
         public ListBox(IRenderer renderer) : base(renderer, "app.listbox")
         {
-            _items = new ItemList(this);
+            // Clearing the items clears their checks too.
+            _items = new ItemList(this, () =>
+            {
+                if (_checked.Count == 0)
+                    return;
+                _checked.Clear();
+                SelectedIndicesChanged?.Invoke(this, EventArgs.Empty);
+            });
         }
 
         public IList<string> Items => _items;
@@ -274,7 +287,8 @@ namespace ConcreteUI.Controls
 
         private int _itemHeight;
 
-        /// <summary>A row is as tall as a line of its text and 2 more, as callers size the list.</summary>
+        /// <summary>A row is as tall as a line of its text: callers size a list as that and 2 more a
+        /// row, which leaves room for its border.</summary>
         private int ItemHeight => _itemHeight > 0 ? _itemHeight : (int)Math.Ceiling(FontSize * 1.6f);
 
         public void SetChecked(int index, bool value)
@@ -317,7 +331,7 @@ namespace ConcreteUI.Controls
             _format = DWriteFactory.Shared.CreateTextFormat(provider.FontName, FontSize);
             _format.ParagraphAlignment = DWriteParagraphAlignment.Center;
             _format.WordWrapping = DWriteWordWrapping.NoWrap;
-            _itemHeight = (int)Math.Ceiling(GraphicsUtils.MeasureTextSizeF("Ag", _format).Height) + 2;
+            _itemHeight = (int)Math.Ceiling(GraphicsUtils.MeasureTextSizeF("Ag", _format).Height);
         }
 
         public override void OnMouseUp(in MouseInteractEventArgs args)

@@ -374,6 +374,9 @@ namespace ConcreteUI.Window
         public void OpenContextMenu(ContextMenuItem[] items, Point location)
         {
             _contextMenu ??= new ContextMenuPopup(this);
+            // Themed before it opens, as it measures its items with the theme's font.
+            if (_themeProvider is not null)
+                _contextMenu.ApplyTheme(_themeProvider);
             _contextMenu.Open(items, location);
             ChangeOverlayElement(_contextMenu);
         }
@@ -400,8 +403,11 @@ namespace ConcreteUI.Window
 
         private IEnumerable<UIElement> AllElements()
         {
-            for (int i = _overlayElements.Count - 1; i >= 0; i--)
-                yield return _overlayElements[i];
+            // An overlay's children (a pop-up panel's list) take input as the page's do.
+            var overlays = new List<UIElement>();
+            ConcreteUI.Layout.LayoutEngine.Collect(_overlayElements.ToArray(), overlays);
+            for (int i = overlays.Count - 1; i >= 0; i--)
+                yield return overlays[i];
             var elements = new List<UIElement>();
             ConcreteUI.Layout.LayoutEngine.Collect(GetRenderingElements(), elements);
             for (int i = elements.Count - 1; i >= 0; i--)
