@@ -1,18 +1,22 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using LorriVo.Core;
+using LorriVo.Core.Software;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.Scheduling;
 using LorriVo.Windows.Scheduling.Executors;
+using LorriVo.Windows.Scheduling.Tasks;
 using LorriVo.Windows.GUI.Utils.GameSpy4;
 using LorriVo.Windows.Language;
 using LorriVo.Windows.NativeHelpers;
@@ -69,14 +73,94 @@ namespace LorriVo.Tests
             string source = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location)!;
             while (!File.Exists(Path.Combine(source, "src", "LorriVo.Windows.csproj")))
                 source = Path.GetDirectoryName(source)!;
-            string[] builtFiles = Directory.GetFiles(Path.Combine(source, "src"), "*.cs", SearchOption.AllDirectories)
-                .Where(file => !file.Contains("/obj/") && !Regex.IsMatch(file, @"\.2\.cs$|LogView2|LogView\.3|Stylers|FontIconStorer|ThemedNormalWindow|ControlHelper|ButtonBase")).ToArray();
+            source = Path.Combine(source, "src");
+            // The built files: src/ less the project's own Compile Remove list.
+            var removed = new HashSet<string>(Regex.Matches(File.ReadAllText(Path.Combine(source, "LorriVo.Windows.csproj")), @"<Compile Remove=""([^""]+)""")
+                .Cast<Match>().Select(match => Path.GetFullPath(Path.Combine(source, match.Groups[1].Value))));
+            string[] texts = Directory.GetFiles(source, "*.cs", SearchOption.AllDirectories)
+                .Where(file => !file.Contains("/obj/") && !file.Contains("/bin/") && !removed.Contains(Path.GetFullPath(file))).Select(File.ReadAllText).ToArray();
+            Assert.Contains(texts, text => text.Contains("partial class MainWindow") && text.Contains("message.should_remove_server"));
 
-            var missing = builtFiles.SelectMany(file => Regex.Matches(File.ReadAllText(file), @"(?:[Pp]rovider|localization\w*|lp)\[""([a-z][a-z0-9_.]*)""\s*[\],]")
-                .Cast<Match>().Select(match => match.Groups[1].Value))
-                .Where(key => !provider.TryGetValue(key, out _)).Distinct().ToArray();
+            // The parts a key starts with: those of the keys a provider is asked for by a literal.
+            const string Reader = @"(?:[Pp]rovider\d*(?:\(\))?|[Ll]ocalization\w*|lp|tmp)(?:\[|\.TryGetValue\()\s*";
+            var namespaces = new HashSet<string>(texts.SelectMany(text => Regex.Matches(text, Reader + @"""([a-z][a-z0-9_]*)[.""]")
+                .Cast<Match>().Select(match => match.Groups[1].Value)));
+            var keys = new HashSet<string>();
+            foreach (string text in texts)
+            {
+                // Keys read by their literal, and arrays of whole keys read item by item.
+                keys.UnionWith(Regex.Matches(text, Reader + @"""([a-z][a-z0-9_.]*[a-z0-9_])""\s*[\],)]").Cast<Match>().Select(match => match.Groups[1].Value));
+                // (an array of a partial class may stand in another of its files).
+                string partialClass = Regex.Match(text, @"partial class \w+\b").Value;
+                foreach (Match match in Regex.Matches(text, Reader + @"(\w+)\[\w+\]\s*\]"))
+                {
+                    keys.UnionWith(new[] { ArrayItems(text, match.Groups[1].Value, match.Index) }
+                        .Concat(texts.Where(other => partialClass.Length > 0 && other.Contains(partialClass)).Select(other => ArrayItems(other, match.Groups[1].Value, 0)))
+                        .First(items => items.Any()));
+                }
+                // Keys made of a literal and the lower-case names of an enumeration's members.
+                foreach (Match match in Regex.Matches(text, @"GetEnumStrings\(typeof\((\w+)\),\s*""([a-z_.]+)""\)"))
+                {
+                    Type enumType = typeof(ScheduledTask).Assembly.GetTypes().Concat(new[] { typeof(DayOfWeek) }).Single(type => type.IsEnum && type.Name == match.Groups[1].Value);
+                    keys.UnionWith(Enum.GetNames(enumType).Select(name => match.Groups[2].Value + name.ToLowerInvariant()));
+                }
+                // Keys written whole, wherever they stand (a message key is often chosen first and read later).
+                foreach (Match match in Regex.Matches(text, @"""(([a-z][a-z0-9_]*)(?:\.[a-zA-Z0-9_]+)+)"""))
+                {
+                    if (namespaces.Contains(match.Groups[2].Value))
+                        keys.Add(match.Groups[1].Value);
+                }
+                // Keys built from a literal and a name: each literal the name is set to, an array's
+                // items or strings, with the literal suffix that follows, or that is added to the
+                // variable the key is kept in.
+                foreach (Match match in Regex.Matches(text, @"(?:(\w+)\s*=\s*)?""([a-z][a-z0-9_.]*\.)""\s*\+\s*(\w+)(\[\w+\])?(?:\s*\+\s*""([a-z0-9_.]+)"")?"))
+                {
+                    string name = match.Groups[3].Value;
+                    IEnumerable<string> parts = match.Groups[4].Success ? ArrayItems(text, name, match.Index)
+                        : Regex.Matches(text, $@"\b{name}\s*=[^;]*").Cast<Match>().SelectMany(set => Regex.Matches(set.Value, @"""([a-z0-9_.]+)""").Cast<Match>()).Select(part => part.Groups[1].Value);
+                    var suffixes = new List<string> { match.Groups[5].Value };
+                    if (match.Groups[1].Success)
+                        suffixes.AddRange(Regex.Matches(text, $@"\b{match.Groups[1].Value}\s*\+\s*""([a-z0-9_.]+)""").Cast<Match>().Select(suffix => suffix.Groups[1].Value));
+                    foreach (string part in parts)
+                        keys.UnionWith(suffixes.Select(suffix => match.Groups[2].Value + part + suffix));
+                }
+                foreach (Match match in Regex.Matches(text, @"(\w+)\s*\+=\s*""(\.[a-z0-9_.]+)"""))
+                {
+                    foreach (Match set in Regex.Matches(text, $@"\b{match.Groups[1].Value}\s*=[^;]*"))
+                        keys.UnionWith(Regex.Matches(set.Value, @"""([a-z][a-z0-9_.]+)""").Cast<Match>().Select(key => key.Groups[1].Value + match.Groups[2].Value));
+                }
+            }
+            // Keys built from the ids the program registers.
+            foreach (Type type in typeof(ScheduledTask).Assembly.GetTypes().Where(type => !type.IsAbstract && !type.ContainsGenericParameters))
+            {
+                if (type.IsSubclassOf(typeof(ScheduledTask)))
+                    ScheduledTaskTypeRegister.RegisterScheduledTaskType(type);
+                else if (type.IsSubclassOf(typeof(TaskExecutor)))
+                    TaskExecutorTypeRegister.RegisterTaskExecutorType(type);
+            }
+            keys.UnionWith(ScheduledTaskTypeRegister.RegisteredScheduledTaskTypeIds.Select(id => "scheduled_task.type." + id));
+            keys.UnionWith(TaskExecutorTypeRegister.RegisteredTaskExecutorTypeIds.Select(id => "scheduled_task.executor." + id));
+            foreach (Type type in typeof(Server).Assembly.GetTypes().Concat(typeof(ScheduledTask).Assembly.GetTypes()))
+            {
+                if (type.GetProperty("Software", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) is ISoftwareContext software)
+                    keys.UnionWith(new[] { "server_software." + software.GetSoftwareId(), "server_software." + software.GetSoftwareId() + ".short" });
+            }
 
-            Assert.Empty(missing);
+            Assert.Empty(keys.Where(key => !provider.TryGetValue(key, out _)).OrderBy(key => key));
+        }
+
+        /// <summary>The items of the array <paramref name="name"/> is set to last before
+        /// <paramref name="position"/> (or first after it), through the names it is set to.</summary>
+        private static IEnumerable<string> ArrayItems(string text, string name, int position, bool onlyBefore = false)
+        {
+            Match? set = Regex.Matches(text, $@"\b{name}\s*=\s*(?:new\s*(?:[Ss]tring\s*)?\[\s*\]\s*)?(?:\{{([^{{}}]*)\}}|(?:\w+\.)?(\w+)\s*[;,])").Cast<Match>()
+                .Where(match => !onlyBefore || match.Index < position)
+                .OrderBy(match => match.Index < position ? position - match.Index : int.MaxValue - match.Index).FirstOrDefault();
+            if (set is null)
+                return Array.Empty<string>();
+            if (set.Groups[2].Success)
+                return ArrayItems(text, set.Groups[2].Value, set.Index, set.Groups[2].Value == name);
+            return Regex.Matches(set.Groups[1].Value, @"""([^""]*)""").Cast<Match>().Select(item => item.Groups[1].Value);
         }
 
         [Fact]

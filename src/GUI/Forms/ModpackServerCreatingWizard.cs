@@ -431,7 +431,7 @@ namespace LorriVo.Windows.GUI.Forms
             {
                 // A null file info means the custom-modpack path was taken, so one "custom" line
                 // takes the place of the name and version lines.
-                informationBuilder.AppendFormat(baseFormatter, string.Empty, localizedStrings[7]);
+                informationBuilder.Append(localizedStrings[7]);
             }
             else
             {
