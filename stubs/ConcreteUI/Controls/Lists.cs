@@ -416,6 +416,7 @@ namespace ConcreteUI.Controls
         private readonly Dictionary<UIElement, string> _tips = new Dictionary<UIElement, string>();
         private string? _current;
         private PointF _location;
+        private PointF? _hiddenAt;
         private DWriteTextFormat? _format;
         private D2D1Brush? _backBrush, _foreBrush, _borderBrush;
 
@@ -458,8 +459,19 @@ namespace ConcreteUI.Controls
             (_backBrush, _foreBrush, _borderBrush) = (back, fore, border);
         }
 
+        /// <summary>Hides the tip until the pointer moves away from <paramref name="location"/>.</summary>
+        internal void Hide(PointF location)
+        {
+            _hiddenAt = null;
+            OnMouseMove(location, null);
+            _hiddenAt = location;
+        }
+
         internal void OnMouseMove(PointF location, UIElement? element)
         {
+            if (_hiddenAt == location)
+                return;
+            _hiddenAt = null;
             string? text = element is not null && _tips.TryGetValue(element, out string? tip) ? tip : null;
             if (text == _current)
                 return;

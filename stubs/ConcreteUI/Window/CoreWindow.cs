@@ -425,11 +425,12 @@ namespace ConcreteUI.Window
             return null;
         }
 
-        // A click may change what the window draws itself (a page, a tab), so a frame follows it,
-        // as the library's render loop gives one.
+        // A click hides the tool tip (it may open a window over it) and may change what the window
+        // draws itself (a page, a tab), so a frame follows it, as the library's render loop gives one.
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
+            _toolTip?.Hide(e.Location);
             OnMouseDownForElements(new MouseInteractEventArgs(e.Location, e.Button));
             Invalidate();
         }
@@ -445,13 +446,6 @@ namespace ConcreteUI.Window
         protected override void OnMouseLeave(EventArgs e)
         {
             base.OnMouseLeave(e);
-            _toolTip?.OnMouseMove(PointF.Empty, null);
-        }
-
-        /// <summary>Another window took the input (a dialog the pointer opened): no tool tip stays.</summary>
-        protected override void OnDeactivate(EventArgs e)
-        {
-            base.OnDeactivate(e);
             _toolTip?.OnMouseMove(PointF.Empty, null);
         }
 
