@@ -1,10 +1,17 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using ConcreteUI.Controls;
+using ConcreteUI.Graphics.Native.DirectWrite;
 using ConcreteUI.Layout;
 using ConcreteUI.Window;
 using LorriVo.Common.Windows.Structures;
+using LorriVo.Core;
+using LorriVo.PrivateComLib.Localization;
+using LorriVo.Windows.GUI.Controls;
+using LorriVo.Windows.Language;
 using Xunit;
 using Button = ConcreteUI.Controls.Button;
 using Label = LorriVo.Windows.GUI.Controls.Label;
@@ -98,6 +105,52 @@ namespace LorriVo.Tests
 
             Assert.Equal(new[] { "first", "second" }, hosts.SelectedItems);
             Assert.Equal(new[] { "second" }, adapters.SelectedItems);
+        }
+
+        private static object? Field(object owner, string name)
+            => owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner);
+
+        [Fact]
+        public void ServerRowsShowANewNameAtOnce()
+        {
+            foreach (ResourcesData resource in Resources.GetLanguageResources())
+            {
+                var provider = new FileLocalizationProvider(resource.Culture);
+                if (LocalizationProviders.RegisterProvider(provider, false))
+                    provider.Initialize(resource.OpenResourceStream);
+            }
+            using var window = new ElementTestWindow();
+            _ = window.Handle;
+            var list = new ServerList(window);
+            Server server = Server.CreateServer<JavaDedicated>(CoreTests.NewDirectory());
+            list.Servers.Add(server);
+
+            server.ServerName = "Renamed";
+
+            object row = ((IDictionary)Field(list, "_renderItems")!)[server]!;
+            Assert.Equal("Renamed", ((DWriteTextLayout)Field(row, "_serverNameLayout")!).Text);
+        }
+
+        [Fact]
+        public void ClearingTheLogWhileItIsDrawnEndsTheDrawing()
+        {
+            using var window = new ElementTestWindow();
+            _ = window.Handle;
+            var log = new LogView(window, 100, false).SetLayoutVariable(LayoutProperty.Left, 0).SetLayoutVariable(LayoutProperty.Top, 0)
+                .SetLayoutVariable(LayoutProperty.Width, 400).SetLayoutVariable(LayoutProperty.Height, 300);
+            log.ApplyTheme(window.GetThemeResourceProvider()!);
+            window.Elements.Add(log);
+            window.LayOut(new Rect(0, 0, 400, 300));
+            for (int i = 0; i < 5; i++)
+                log.AddMessage(LogView.MessageType.Info, "line " + i);
+            object store = Field(log, "_store")!;
+            var lines = (IEnumerable)store.GetType().GetMethod("EnumerateItemsInViewport")!.Invoke(store, new object[] { 0, 300 })!;
+            IEnumerator drawing = lines.GetEnumerator();
+            Assert.True(drawing.MoveNext());
+
+            log.Clear();
+
+            Assert.False(drawing.MoveNext());
         }
 
         [Fact]

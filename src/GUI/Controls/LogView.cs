@@ -888,13 +888,17 @@ namespace LorriVo.Windows.GUI.Controls
                 IBigList<IRenderedItem> mappingValues = _sortedItemMapping_Values;
                 object syncLock = _syncLock;
                 // The lock is taken for each element, because the enumeration runs lazily while
-                // rendering and items may be pushed in between.
+                // rendering and items may be pushed or cleared in between; cleared items end it.
                 for (int i = startIndex; i <= endIndex; i++)
                 {
                     int key;
                     IRenderedItem value;
                     lock (syncLock)
                     {
+                        if (i >= mappingKeys.Count)
+                        {
+                            yield break;
+                        }
                         key = mappingKeys[i];
                         value = mappingValues[i];
                     }

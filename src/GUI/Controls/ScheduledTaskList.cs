@@ -298,6 +298,10 @@ namespace LorriVo.Windows.GUI.Controls
 
         public void Refresh()
         {
+            foreach (RenderItem item in _renderItems.Values)
+            {
+                item.ApplyFormatsAndReturnPreferredHeight(item);
+            }
             Update(UpdateState.Full);
         }
 

@@ -451,7 +451,7 @@ namespace LorriVo.Windows.GUI.Controls
             catch (Exception)
             {
             }
-            Update(UpdateState.Full);
+            Refresh();
         }
 
         private void InstallTask_InstallFailed(object sender, EventArgs e)
@@ -514,6 +514,10 @@ namespace LorriVo.Windows.GUI.Controls
 
         public void Refresh()
         {
+            foreach (RenderItem item in _renderItems.Values)
+            {
+                item.ApplyFormatsAndReturnPreferredHeight(item);
+            }
             Update(UpdateState.Full);
         }
 
