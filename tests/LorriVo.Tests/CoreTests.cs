@@ -71,6 +71,7 @@ namespace LorriVo.Tests
             var vanilla = Assert.IsType<JavaDedicated>(Import("server-version-type=vanilla", "server-version=1.20.4", "server-memory-min=1024", "server-memory-max=2048"));
             Assert.Equal("1.20.4", vanilla.ServerVersion);
             Assert.Equal("-Xms1024M -Xmx2048M", Assert.IsType<JavaRuntimeEnvironment>(vanilla.GetRuntimeEnvironment()).JavaPreArguments);
+            Assert.Equal("nogui", Assert.IsType<JavaRuntimeEnvironment>(vanilla.GetRuntimeEnvironment()).JavaPostArguments);
             Assert.IsType<BedrockDedicated>(Import("server-version-type=vanillabedrock", "server-version=1.21.50.07"));
             Assert.IsType<Spigot>(Import("server-version-type=spigot_git", "server-version=1.20.4", "spigot-build-version=4100"));
             Assert.Equal("1.20.4-496", Import("server-version-type=paper", "server-version=1.20.4", "paper-build-version=496").GetReadableVersion());

@@ -138,8 +138,8 @@ namespace LorriVo.Core
             {
                 server._runtimeEnvironment = new JavaRuntimeEnvironment(
                     (java["path"] as JsonValue)?.GetValue<string>() ?? RuntimeEnvironment.JavaDefault.JavaPath,
-                    (java["preArgs"] as JsonValue)?.GetValue<string>() ?? string.Empty,
-                    (java["postArgs"] as JsonValue)?.GetValue<string>() ?? string.Empty);
+                    (java["preArgs"] as JsonValue)?.GetValue<string>() ?? RuntimeEnvironment.JavaDefault.JavaPreArguments,
+                    (java["postArgs"] as JsonValue)?.GetValue<string>() ?? RuntimeEnvironment.JavaDefault.JavaPostArguments);
             }
             return server.LoadServerCore(info) ? server : null;
         }

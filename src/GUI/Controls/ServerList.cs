@@ -906,6 +906,7 @@ namespace LorriVo.Windows.GUI.Controls
                 if (selectedButtonIndex > -1)
                 {
                     _buttonIndex = -1;
+                    Renderer.GetToolTip()?.SetToolTip(this, null);
                     refreshState = UpdateState.OnlySelectedItemButtonBar;
                 }
             }

@@ -485,7 +485,14 @@ namespace ConcreteUI.Controls
             if (string.IsNullOrEmpty(_current) || _format is null)
                 return;
             SizeF size = GraphicsUtils.MeasureTextSizeF(_current!, _format);
-            var rect = RectF.FromXYWH(_location.X + 12, _location.Y + 16, size.Width + 10, size.Height + 6);
+            float width = size.Width + 10, height = size.Height + 6, x = _location.X + 12, y = _location.Y + 16;
+            // Kept inside the window: left of or above the pointer where it would run past an edge.
+            Size area = _window.ClientSize;
+            if (x + width > area.Width)
+                x = Math.Max(0, _location.X - width - 4);
+            if (y + height > area.Height)
+                y = Math.Max(0, _location.Y - height - 4);
+            var rect = RectF.FromXYWH(x, y, width, height);
             context.FillRectangle(rect, _backBrush);
             context.DrawRectangle(rect, _borderBrush, 1);
             context.DrawText(_current!, _format, new RectF(rect.Left + 5, rect.Top + 3, rect.Right, rect.Bottom), _foreBrush);
@@ -765,7 +772,16 @@ namespace ConcreteUI.Controls
                 foreach (ContextMenuItem item in _items)
                     width = Math.Max(width, GraphicsUtils.MeasureTextWidthAsInt(item.Text, _format) + 32);
             }
-            var bounds = Rect.FromXYWH(location.X, location.Y, width, _items.Length * ItemHeight + 4);
+            int height = _items.Length * ItemHeight + 4, x = location.X, y = location.Y;
+            // Kept inside the window: left of or above the pointer where it would run past an edge.
+            if (Renderer is CoreWindow window)
+            {
+                if (x + width > window.ClientSize.Width)
+                    x = Math.Max(0, x - width);
+                if (y + height > window.ClientSize.Height)
+                    y = Math.Max(0, y - height);
+            }
+            var bounds = Rect.FromXYWH(x, y, width, height);
             for (int i = 0; i < 6; i++)
                 SetLayoutVariableCore((LayoutProperty)i, null);
             SetLayoutVariableCore(LayoutProperty.Left, LayoutVariable.Fixed(bounds.Left));
