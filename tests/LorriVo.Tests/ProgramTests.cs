@@ -16,7 +16,9 @@ using LorriVo.Core.Software;
 using LorriVo.PrivateComLib.Localization;
 using LorriVo.Windows.Scheduling;
 using LorriVo.Windows.Scheduling.Executors;
+using LorriVo.Windows.Scheduling.Helpers;
 using LorriVo.Windows.Scheduling.Tasks;
+using LorriVo.Windows.GUI.Forms;
 using LorriVo.Windows.GUI.Utils.GameSpy4;
 using LorriVo.Windows.Language;
 using LorriVo.Windows.NativeHelpers;
@@ -62,6 +64,37 @@ namespace LorriVo.Tests
 
             Assert.True(ended.Wait(10000));
             Assert.Equal("say hi/save-all", Assert.Single(lines));
+        }
+
+        [Fact]
+        public void EditingAMessageTaskInItsWizardSavesTheNewFiltersOnTheSameTask()
+        {
+            ScheduledTaskTypeRegister.RegisterScheduledTaskType(typeof(MessageFilterScheduledTask));
+            TaskExecutorTypeRegister.RegisterTaskExecutorType(typeof(StopServerTaskExecutor));
+            ResourcesData english = Resources.GetLanguageResources().Single(resource => resource.Culture.Name == "en-US");
+            var provider = new FileLocalizationProvider(english.Culture);
+            provider.Initialize(english.OpenResourceStream);
+            var task = ScheduledTask.Create<MessageFilterScheduledTask>("edit" + Guid.NewGuid().ToString("N"), "", new StopServerTaskExecutor());
+            task.MainFilterPattern = "old";
+            task.ExtraFilterPatterns = "message:old";
+            Directory.CreateDirectory(Path.GetDirectoryName(task.Name.GetTaskFilePath())!);
+            task.Save(true);
+
+            using var wizard = new ScheduledTaskCreatingWizard(null!, provider, task, false);
+            _ = wizard.Handle;
+            FieldInfo Box(string name) => typeof(ScheduledTaskCreatingWizard).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+            ((ConcreteUI.Controls.TextBox)Box("taskMainFilterBox").GetValue(wizard)!).Text = @"\[Server\] (?<who>\w+) joined";
+            ((ConcreteUI.Controls.TextBox)Box("taskExtraFilterBox").GetValue(wizard)!).Text = "message:.*joined\nwho:St.*";
+            MethodInfo next = typeof(ScheduledTaskCreatingWizard).GetMethod("NextPageButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            for (int i = 0; i < 3; i++)
+                next.Invoke(wizard, new object?[] { null, default(ConcreteUI.Controls.MouseInteractEventArgs) });
+
+            Assert.Same(task, wizard.Result);
+            var saved = (MessageFilterScheduledTask)ScheduledTask.Load(task.Name.GetTaskFilePath());
+            var runtime = new ServerRuntimeObject(null!);
+            Assert.True(saved.DoMessageCheck(runtime, "[Server] Steve joined"));
+            Assert.False(saved.DoMessageCheck(runtime, "[Server] Alex joined"));
+            File.Delete(task.Name.GetTaskFilePath());
         }
 
         [Fact]

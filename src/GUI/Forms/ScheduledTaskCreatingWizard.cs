@@ -270,7 +270,7 @@ namespace LorriVo.Windows.GUI.Forms
                             string currentType = task.GetTypeId();
                             // With the same trigger type, the new values are copied into the
                             // existing object. References to previousTask elsewhere then see the
-                            // edit, and the temporary task is disposed.
+                            // edit, Result returns it, and the temporary task is disposed.
                             if (string.Equals(originalType, currentType))
                             {
                                 task.CopyTo(previousTask);
@@ -278,7 +278,7 @@ namespace LorriVo.Windows.GUI.Forms
                                 {
                                     disposable.Dispose();
                                 }
-                                task = previousTask;
+                                _task = task = previousTask;
                             }
                         }
                         else

@@ -126,6 +126,12 @@ namespace LorriVo.Windows.Scheduling.Tasks
                 dict["extra_filter_" + (i + 1)] = target + ":" + matcher.Pattern;
             }
         }
+        protected override void CopyToInternal(MessageFilterScheduledTask task)
+        {
+            base.CopyToInternal(task);
+            task._mainFilter = _mainFilter;
+            task._extraFilter = _extraFilter;
+        }
         /// <summary>
         /// Returns true only when the main filter and all extra filters match. On success, each
         /// captured value is stored as a runtime property named "capture_" plus its key.
