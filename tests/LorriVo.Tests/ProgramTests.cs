@@ -29,6 +29,15 @@ namespace LorriVo.Tests
 {
     public class ProgramTests
     {
+        /// <summary>The program's built-in English texts.</summary>
+        private static FileLocalizationProvider EnglishProvider()
+        {
+            ResourcesData english = Resources.GetLanguageResources().Single(resource => resource.Culture.Name == "en-US");
+            var provider = new FileLocalizationProvider(english.Culture);
+            provider.Initialize(english.OpenResourceStream);
+            return provider;
+        }
+
         [Fact]
         public void ServerProcessHandsOnInputAndRaisesOutputAndErrorLines()
         {
@@ -71,9 +80,7 @@ namespace LorriVo.Tests
         {
             ScheduledTaskTypeRegister.RegisterScheduledTaskType(typeof(MessageFilterScheduledTask));
             TaskExecutorTypeRegister.RegisterTaskExecutorType(typeof(StopServerTaskExecutor));
-            ResourcesData english = Resources.GetLanguageResources().Single(resource => resource.Culture.Name == "en-US");
-            var provider = new FileLocalizationProvider(english.Culture);
-            provider.Initialize(english.OpenResourceStream);
+            FileLocalizationProvider provider = EnglishProvider();
             var task = ScheduledTask.Create<MessageFilterScheduledTask>("edit" + Guid.NewGuid().ToString("N"), "", new StopServerTaskExecutor());
             task.MainFilterPattern = "old";
             task.ExtraFilterPatterns = "message:old";
@@ -100,9 +107,7 @@ namespace LorriVo.Tests
         [Fact]
         public void EnglishTextsCoverEveryKeyTheWindowsAskFor()
         {
-            ResourcesData english = Resources.GetLanguageResources().Single(resource => resource.Culture.Name == "en-US");
-            var provider = new FileLocalizationProvider(english.Culture);
-            provider.Initialize(english.OpenResourceStream);
+            FileLocalizationProvider provider = EnglishProvider();
             string source = Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location)!;
             while (!File.Exists(Path.Combine(source, "src", "LorriVo.Windows.csproj")))
                 source = Path.GetDirectoryName(source)!;
@@ -282,9 +287,7 @@ namespace LorriVo.Tests
         [Fact]
         public void BuiltInEnglishTextsFillTheirPlaceholders()
         {
-            ResourcesData english = Resources.GetLanguageResources().Single(resource => resource.Culture.Name == "en-US");
-            var provider = new FileLocalizationProvider(english.Culture);
-            provider.Initialize(english.OpenResourceStream);
+            FileLocalizationProvider provider = EnglishProvider();
 
             Assert.Equal("Status", provider["main_window.page.status"]);
             Assert.Equal("CPU usage: 12%", provider["main_window.system_box_inner.cpu_usage", 12]);
