@@ -107,6 +107,29 @@ namespace LorriVo.Tests
             Assert.Equal(new[] { "second" }, adapters.SelectedItems);
         }
 
+        [Fact]
+        public void OnlyARowTheUserClicksRaisesSelectedIndicesChanged()
+        {
+            using var window = new ElementTestWindow();
+            var list = new ListBox(window) { Mode = ListBoxMode.Some }.SetLayoutVariable(LayoutProperty.Left, 0).SetLayoutVariable(LayoutProperty.Top, 0)
+                .SetLayoutVariable(LayoutProperty.Width, 200).SetLayoutVariable(LayoutProperty.Height, 100);
+            int changes = 0;
+            list.SelectedIndicesChanged += (sender, e) => changes++;
+            window.Elements.Add(list);
+            window.LayOut(new Rect(0, 0, 200, 100));
+            list.Items.Add("first");
+            list.Items.Add("second");
+
+            list.SetChecked(1, true);
+            window.Click(new Point(20, 8));
+            Assert.Equal(1, changes);
+            Assert.Equal(new[] { "first", "second" }, list.SelectedItems);
+            list.Items.Clear();
+
+            Assert.Equal(1, changes);
+            Assert.Empty(list.SelectedIndices);
+        }
+
         private static object? Field(object owner, string name)
             => owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner);
 

@@ -105,6 +105,25 @@ namespace LorriVo.Tests
         }
 
         [Fact]
+        public void RunsListOfANewTaskShowsEveryTriggerAboveItsBox()
+        {
+            foreach (Type type in new[] { typeof(ServerStartedScheduledTask), typeof(ServerStoppedScheduledTask), typeof(AfterStartedScheduledTask), typeof(SystemTimeScheduledTask), typeof(MessageFilterScheduledTask) })
+                ScheduledTaskTypeRegister.RegisterScheduledTaskType(type);
+            FileLocalizationProvider provider = EnglishProvider();
+            LocalizationProviders.RegisterProvider(provider, false);
+            using var wizard = new ScheduledTaskCreatingWizard(null!, provider);
+            _ = wizard.Handle;
+            wizard.TriggerResize();
+            var box = (ConcreteUI.Controls.ComboBox)typeof(ScheduledTaskCreatingWizard).GetField("taskTriggerBox", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(wizard)!;
+
+            box.OnMouseUp(new ConcreteUI.Controls.MouseInteractEventArgs(new System.Drawing.PointF(box.Left + 5, box.Top + 5), System.Windows.Forms.MouseButtons.Left));
+
+            var list = wizard.GetOverlayElements().OfType<ConcreteUI.Controls.ComboBoxDropdownList>().Single();
+            Assert.Equal(box.Items.Count * box.Bounds.Height, list.Bounds.Height);
+            Assert.Equal(box.Bounds.Top, list.Bounds.Bottom);
+        }
+
+        [Fact]
         public void EnglishTextsCoverEveryKeyTheWindowsAskFor()
         {
             FileLocalizationProvider provider = EnglishProvider();

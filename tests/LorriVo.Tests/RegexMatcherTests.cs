@@ -31,6 +31,7 @@ namespace LorriVo.Tests
             var captures = NewCaptures();
             Assert.True(matcher.IsMatch(ref captures, "Done (3.2s)! For help, type \"help\""));
             Assert.False(matcher.IsMatch(ref captures, "[Server] Done (3.2s)!"));
+            Assert.False(RegexMatcherHelper.CreateMatcher("hi (unclosed").IsMatch(ref captures, "hi (unclosed"));
             Assert.IsType<NoCapturingRegexMatcher>(RegexMatcherHelper.CreateMatcher("(?<>x)(?:y)"));
             Assert.Null(RegexMatcherHelper.CreateMatcher(string.Empty));
         }

@@ -176,6 +176,7 @@ namespace LorriVo.Windows.GUI.Forms
         {
             noIPClient = null;
             noIPDomainListBox.Items.Clear();
+            DomainListBox_SelectedIndicesChanged(null, EventArgs.Empty);
             noIPLoginButton.Text = _localizationProvider["main_window.no_ip_login"];
             noIPUsernameBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
             noIPPasswordBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
@@ -231,6 +232,7 @@ namespace LorriVo.Windows.GUI.Forms
             cloudflareClient = null;
             cloudflareHostDict?.Clear();
             cloudFlareDomainListBox.Items.Clear();
+            DomainListBox_SelectedIndicesChanged(null, EventArgs.Empty);
             cloudFlareLoginButton.Text = _localizationProvider["main_window.cloudflare_login"];
             cloudFlareUsernameBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
             cloudFlareAPIKeyBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;

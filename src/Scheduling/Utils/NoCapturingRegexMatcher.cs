@@ -23,12 +23,11 @@ namespace LorriVo.Windows.Scheduling.Utils
 
         public bool IsMatch(ref LazyTinyRef<Dictionary<string, string>> captureDictLazy, string message)
         {
-            Microsoft.SRM.Regex regex = _regexLazy.Value;
             List<Microsoft.SRM.Match> matches;
             try
             {
                 // Only the first match is requested; regex errors count as no match.
-                matches = regex.Matches(message, 1, 0, -1);
+                matches = _regexLazy.Value.Matches(message, 1, 0, -1);
             }
             catch (Exception)
             {

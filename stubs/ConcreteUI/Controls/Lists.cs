@@ -140,7 +140,7 @@ namespace ConcreteUI.Controls
         }
     }
 
-    /// <summary>The open list of a combo box, shown over the page below it.</summary>
+    /// <summary>The open list of a combo box, shown over the page below it, or above it near the page's lower edge.</summary>
     public sealed class ComboBoxDropdownList : UIElement, IMouseEvents, IMouseScrollEvents, IOverlayElement
     {
         private readonly ComboBox _owner;
@@ -156,15 +156,41 @@ namespace ConcreteUI.Controls
             int itemHeight = Math.Max(owner.Height, 20);
             SetLayoutVariableCore(LayoutProperty.Left, owner.GetLayoutReference(LayoutProperty.Left));
             SetLayoutVariableCore(LayoutProperty.Right, owner.GetLayoutReference(LayoutProperty.Right));
-            SetLayoutVariableCore(LayoutProperty.Top, owner.GetLayoutReference(LayoutProperty.Bottom));
-            // Whole rows down to the page's lower edge at most; the wheel scrolls the rest.
-            SetLayoutVariableCore(LayoutProperty.Height, LayoutVariable.Min(visible * itemHeight,
-                (LayoutVariable.PageReference(LayoutProperty.Bottom) - owner.GetLayoutReference(LayoutProperty.Bottom)) / itemHeight * itemHeight));
+            SetLayoutVariableCore(LayoutProperty.Top, new PlacementVariable(owner, visible * itemHeight, itemHeight, true));
+            SetLayoutVariableCore(LayoutProperty.Height, new PlacementVariable(owner, visible * itemHeight, itemHeight, false));
             _bounds = new Rect(owner.Left, owner.Bottom, owner.Right, owner.Bottom + visible * itemHeight);
             _firstIndex = Math.Max(0, Math.Min(owner.SelectedIndex, owner.Items.Count - visible));
         }
 
         private int ItemHeight => Math.Max(_owner.Height, 20);
+
+        /// <summary>
+        /// The list's top or height: below its box, or above it where its rows don't fit below and
+        /// there is more room above; whole rows up to the page's edge at most, the wheel scrolls the rest.
+        /// </summary>
+        private sealed class PlacementVariable : LayoutVariable
+        {
+            private readonly ComboBox _owner;
+            private readonly int _height, _itemHeight;
+            private readonly bool _top;
+
+            public PlacementVariable(ComboBox owner, int height, int itemHeight, bool top)
+            {
+                _owner = owner;
+                _height = height;
+                _itemHeight = itemHeight;
+                _top = top;
+            }
+
+            internal override int Compute(LayoutEngine engine)
+            {
+                int ownerTop = engine.GetValue(_owner, LayoutProperty.Top), ownerBottom = engine.GetValue(_owner, LayoutProperty.Bottom);
+                int below = engine.PageRect.Bottom - ownerBottom, above = ownerTop - engine.PageRect.Top;
+                bool opensAbove = _height > below && above > below;
+                int height = Math.Min(_height, (opensAbove ? above : below) / _itemHeight * _itemHeight);
+                return !_top ? height : opensAbove ? ownerTop - height : ownerBottom;
+            }
+        }
 
         protected override void ApplyThemeCore(IThemeResourceProvider provider)
         {
@@ -264,13 +290,7 @@ namespace ConcreteUI.Controls
         public ListBox(IRenderer renderer) : base(renderer, "app.listbox")
         {
             // Clearing the items clears their checks too.
-            _items = new ItemList(this, () =>
-            {
-                if (_checked.Count == 0)
-                    return;
-                _checked.Clear();
-                SelectedIndicesChanged?.Invoke(this, EventArgs.Empty);
-            });
+            _items = new ItemList(this, _checked.Clear);
         }
 
         public IList<string> Items => _items;
@@ -279,6 +299,7 @@ namespace ConcreteUI.Controls
 
         public float FontSize { get; set; } = 14f;
 
+        /// <summary>Raised when the user checks or unchecks a row; a change made in code raises nothing.</summary>
         public event EventHandler? SelectedIndicesChanged;
 
         public int[] SelectedIndices => _checked.Where(i => i < _items.Count).ToArray();
@@ -306,10 +327,8 @@ namespace ConcreteUI.Controls
             {
                 changed = _checked.Remove(index);
             }
-            if (!changed)
-                return;
-            SelectedIndicesChanged?.Invoke(this, EventArgs.Empty);
-            Update();
+            if (changed)
+                Update();
         }
 
         /// <summary>Copies the checked items into <paramref name="buffer"/> from <paramref name="startIndex"/>.</summary>
@@ -340,8 +359,10 @@ namespace ConcreteUI.Controls
             if (Mode == ListBoxMode.None || !Enabled || !ContentBounds.Contains(args.Location))
                 return;
             int index = (int)((args.Y - ContentBounds.Top + ViewportPoint.Y) / ItemHeight);
-            if (index >= 0 && index < _items.Count)
-                SetChecked(index, !_checked.Contains(index));
+            if (index < 0 || index >= _items.Count)
+                return;
+            SetChecked(index, !_checked.Contains(index));
+            SelectedIndicesChanged?.Invoke(this, EventArgs.Empty);
         }
 
         protected override bool RenderContent(DirtyAreaCollector collector)
