@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization.Metadata;
 using LorriVo.Common.Helpers;
 
 namespace LorriVo.PrivateComLib
@@ -15,8 +14,6 @@ namespace LorriVo.PrivateComLib
     /// </summary>
     public sealed class AppSetting
     {
-        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
-
         private readonly object _syncLock = new object();
         private readonly FileStream _stream;
         private readonly JsonObject _root;
@@ -72,7 +69,7 @@ namespace LorriVo.PrivateComLib
         {
             lock (_syncLock)
             {
-                byte[] bytes = new UTF8Encoding(false).GetBytes(_root.ToJsonString(_writeOptions));
+                byte[] bytes = new UTF8Encoding(false).GetBytes(JsonTreeHelper.ToIndentedJsonString(_root));
                 _stream.Position = 0;
                 _stream.SetLength(0);
                 _stream.Write(bytes, 0, bytes.Length);

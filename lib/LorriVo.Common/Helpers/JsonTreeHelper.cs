@@ -1,10 +1,17 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization.Metadata;
 
 namespace LorriVo.Common.Helpers
 {
-    /// <summary>Reads and writes JSON trees by dotted keys ("userProfile.UILanguage").</summary>
+    /// <summary>Reads and writes JSON trees by dotted keys ("userProfile.UILanguage"), and writes them as text.</summary>
     public static class JsonTreeHelper
     {
+        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
+
+        /// <summary>The tree as indented JSON text, with the CLR values put in it written as they are.</summary>
+        public static string ToIndentedJsonString(JsonNode root) => root.ToJsonString(_writeOptions);
+
         /// <summary>The node at <paramref name="key"/>, or null.</summary>
         public static JsonNode? GetNode(JsonObject root, string key)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.Json.Serialization.Metadata;
 using LorriVo.Common.Helpers;
 
 namespace LorriVo.Core.Property
@@ -48,8 +47,6 @@ namespace LorriVo.Core.Property
     /// </summary>
     public sealed class JsonPropertyFile : TreePropertyFile
     {
-        private static readonly JsonSerializerOptions _writeOptions = new JsonSerializerOptions { WriteIndented = true, TypeInfoResolver = new DefaultJsonTypeInfoResolver() };
-
         public JsonPropertyFile(string path) : base(path)
         {
         }
@@ -70,6 +67,6 @@ namespace LorriVo.Core.Property
             Root = root ?? new JsonObject();
         }
 
-        protected override string Write() => Root.ToJsonString(_writeOptions);
+        protected override string Write() => JsonTreeHelper.ToIndentedJsonString(Root);
     }
 }
