@@ -130,7 +130,8 @@ namespace LorriVo.Tests
             Assert.Empty(list.SelectedIndices);
         }
 
-        private static object? Field(object owner, string name)
+        /// <summary>The value of <paramref name="owner"/>'s private field <paramref name="name"/>.</summary>
+        internal static object? Field(object owner, string name)
             => owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner);
 
         [Fact]

@@ -89,9 +89,8 @@ namespace LorriVo.Tests
 
             using var wizard = new ScheduledTaskCreatingWizard(null!, provider, task, false);
             _ = wizard.Handle;
-            FieldInfo Box(string name) => typeof(ScheduledTaskCreatingWizard).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
-            ((ConcreteUI.Controls.TextBox)Box("taskMainFilterBox").GetValue(wizard)!).Text = @"\[Server\] (?<who>\w+) joined";
-            ((ConcreteUI.Controls.TextBox)Box("taskExtraFilterBox").GetValue(wizard)!).Text = "message:.*joined\nwho:St.*";
+            ((ConcreteUI.Controls.TextBox)ElementTests.Field(wizard, "taskMainFilterBox")!).Text = @"\[Server\] (?<who>\w+) joined";
+            ((ConcreteUI.Controls.TextBox)ElementTests.Field(wizard, "taskExtraFilterBox")!).Text = "message:.*joined\nwho:St.*";
             MethodInfo next = typeof(ScheduledTaskCreatingWizard).GetMethod("NextPageButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)!;
             for (int i = 0; i < 3; i++)
                 next.Invoke(wizard, new object?[] { null, default(ConcreteUI.Controls.MouseInteractEventArgs) });
@@ -114,7 +113,7 @@ namespace LorriVo.Tests
             using var wizard = new ScheduledTaskCreatingWizard(null!, provider);
             _ = wizard.Handle;
             wizard.TriggerResize();
-            var box = (ConcreteUI.Controls.ComboBox)typeof(ScheduledTaskCreatingWizard).GetField("taskTriggerBox", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(wizard)!;
+            var box = (ConcreteUI.Controls.ComboBox)ElementTests.Field(wizard, "taskTriggerBox")!;
 
             box.OnMouseUp(new ConcreteUI.Controls.MouseInteractEventArgs(new System.Drawing.PointF(box.Left + 5, box.Top + 5), System.Windows.Forms.MouseButtons.Left));
 
