@@ -163,10 +163,9 @@ namespace LorriVo.Windows.GUI.Controls
             _title = String.Empty;
             _text = String.Empty;
 
-            // Both dirty bits start clear, and Title and Text already hold empty strings. Until a
-            // setter runs, GetLayouts therefore rebuilds nothing and returns the cached title
-            // layout as it is, which is still null here.
-            _updateFlags = 0L;
+            // The title bit starts set, so the first render builds the title layout even when no
+            // setter has run. The body bit starts clear because Text holds an empty string.
+            _updateFlags = 1L;
         }
 
         protected override void ApplyThemeCore(IThemeResourceProvider provider)
@@ -252,10 +251,8 @@ namespace LorriVo.Windows.GUI.Controls
             int left = bounds.X;
             int top = bounds.Y;
             float lineWidth = Renderer.GetBaseLineWidth();
-            // The whole target is cleared with the back colour only when there is body text to
-            // draw.
-            if (textLayout is not null)
-                dctx.Clear(in backColor);
+            // The whole target is cleared with the back colour on every render.
+            dctx.Clear(in backColor);
             // The frame starts at half the caption height, so the caption sits across the top
             // edge. The rectangle is pulled in by half the line width, so the stroke stays inside
             // the bounds.
