@@ -200,7 +200,7 @@ namespace LorriVo.Windows.GUI.Controls
             int currentItemY = store.GetViewportYFromItem(currentCenterItem) + currentCenterItem.MeasureLayoutHeight() - height;
             // While that item's bottom is still below the viewport, the first step only reveals it
             // fully. Otherwise the step moves to the next item.
-            if (currentCenterY < currentItemY)
+            if (currentCenterY - height < currentItemY)
             {
                 ScrollingTo(currentItemY);
                 return;
@@ -678,14 +678,14 @@ namespace LorriVo.Windows.GUI.Controls
                     IBigList<IRenderedItem> values = _sortedItemMapping_Values;
                     int lastIndex = keys.Count;
                     int itemWidth = _itemWidth;
-                    // The value is appended before its key. The keys are still in their previous
-                    // state when the height of the preceding items is measured.
-                    values.Add(item);
+                    // The value is appended only after the preceding items are measured, so keys
+                    // and values are still aligned during that measure.
                     // Before the first layout pass the width is unknown. The item gets a
                     // placeholder top of 0 and stays unmeasured until ResizeAllItem re-measures
                     // everything.
                     if (itemWidth <= 0)
                     {
+                        values.Add(item);
                         keys.Add(0);
                         return 0;
                     }
@@ -693,6 +693,7 @@ namespace LorriVo.Windows.GUI.Controls
                     // example, a previous top of 40 with height 17 gives 60. An empty list gives
                     // 0.
                     int height = lastIndex <= 0 ? 0 : (MeasureItemListHeightCore(0, lastIndex, itemWidth, false, in formatLazy, in timeFormatLazy) + 3);
+                    values.Add(item);
                     if (keys is LimitedBigList<int> limitedKeys)
                     {
                         // This is checked before Add, because Add at the limit drops the oldest
@@ -975,7 +976,7 @@ namespace LorriVo.Windows.GUI.Controls
                 layout.MaxWidth = currentWidth - 6 - timeLayout.MaxWidth;
                 layout.MaxHeight = (float)Math.Ceiling(layout.GetMetrics().Height);
                 int result = MeasureLayoutHeightCore(layout);
-                layout.Dispose(); // 获取完高度后销毁副本
+                DisposeHelper.SwapDisposeInterlocked(ref _layout, layout); // 用测量后的副本替换旧布局
                 timeLayout.Dispose();
                 return result;
             }
@@ -1227,7 +1228,7 @@ namespace LorriVo.Windows.GUI.Controls
                 layout.MaxWidth = currentWidth;
                 layout.MaxHeight = (float)Math.Ceiling(layout.GetMetrics().Height);
                 int result = MeasureLayoutHeightCore(layout);
-                layout.Dispose(); // 获取完高度后销毁副本
+                DisposeHelper.SwapDisposeInterlocked(ref _layout, layout); // 用测量后的副本替换旧布局
                 return result;
             }
 
