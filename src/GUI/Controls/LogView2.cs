@@ -181,7 +181,7 @@ namespace LorriVo.Windows.GUI.Controls
             // not already there, scroll to it first.
             int hoveredItemPosition = store.GetViewportYFromItem(hoveredItem) + hoveredItem.MeasureLayoutHeight() - contentHeight;
             int hoveredItemBounds;
-            if (currentY < hoveredItemPosition)
+            if (currentY - contentHeight < hoveredItemPosition)
             {
                 ScrollingTo(hoveredItemPosition);
                 return;
