@@ -269,15 +269,21 @@ namespace LorriVo.Windows.GUI.Controls
             CancellationTokenSource tokenSource = new CancellationTokenSource();
             StopLoading(tokenSource);
             cursor = null;
+            selectedIndex = -1;
             loading = true;
             // The surface is emptied and the loading text is shown before the background task
             // runs, so old items and page numbers are not hit-tested or drawn.
             SurfaceSize = Point.Empty;
             Update();
-            // The token cancels the task only if it has not started yet. Once it is running, a
-            // newer LoadPage does not stop it from writing _session and _modpacks.
+            CancellationToken token = tokenSource.Token;
+            // The token cancels the task if it has not started yet. Once it is running, the task
+            // checks the token and drops its results when a newer LoadPage has started.
             _ = Task.Factory.StartNew(() => {
                 IModpackProviderBrowsingSession session = LoadPage(provider, sessionFunc);
+                if (token.IsCancellationRequested)
+                {
+                    return;
+                }
                 _session = session;
                 int length;
                 if (session is not null)
@@ -402,6 +408,15 @@ namespace LorriVo.Windows.GUI.Controls
                         wrapper.LoadIconAsync(client, context);
                         wrappers[i] = wrapper;
                     }
+                    if (token.IsCancellationRequested)
+                    {
+                        for (i = 0; i < modpacksLength; i++)
+                        {
+                            wrappers[i].IconLoaded -= ModpackWrapper_IconLoaded;
+                            wrappers[i].Dispose();
+                        }
+                        return;
+                    }
                     _modpacks = wrappers;
                     length = wrappers.Length;
                 }
@@ -409,6 +424,10 @@ namespace LorriVo.Windows.GUI.Controls
                 {
                     _modpacks = Array.Empty<ProvidedModpackInfoWrapper>();
                     length = 0;
+                }
+                if (token.IsCancellationRequested)
+                {
+                    return;
                 }
                 // Layout top to bottom: one gap plus itemHeight per item, then two gaps, the
                 // navigation bar height and one more gap. OnMouseMove locates the bar from the
@@ -436,11 +455,17 @@ namespace LorriVo.Windows.GUI.Controls
         {
             using (var source = new CancellationTokenSource())
             {
-                var task = sessionFunc(provider);
-                if (task.Wait(15000, source.Token) && task.Result is IModpackProviderBrowsingSession session)
+                try
                 {
-                    source.Dispose();
-                    return session;
+                    var task = sessionFunc(provider);
+                    if (task.Wait(15000, source.Token) && task.Result is IModpackProviderBrowsingSession session)
+                    {
+                        source.Dispose();
+                        return session;
+                    }
+                }
+                catch (Exception)
+                {
                 }
                 source.Cancel(true);
                 return null;
@@ -820,7 +845,7 @@ namespace LorriVo.Windows.GUI.Controls
                     newSelectedPageIndex = k;
                     break;
                 }
-                tempX1 = tempRect1.Right + 4;
+                tempX1 = tempRect1.Right + PageNumberGap;
             }
 
             Next:
@@ -1038,14 +1063,12 @@ namespace LorriVo.Windows.GUI.Controls
                 }
                 catch (Exception)
                 {
-                    return null;
-                }
-                finally
-                {
                     stream.Close();
+                    return null;
                 }
                 if (image is null || token.IsCancellationRequested)
                 {
+                    stream.Close();
                     return null;
                 }
                 // A non-Bitmap Image, such as a metafile, is rasterised into a Bitmap first,
@@ -1061,6 +1084,7 @@ namespace LorriVo.Windows.GUI.Controls
                 if(context.IsDisposed || token.IsCancellationRequested)
                 {
                     bitmap.Dispose();
+                    stream.Close();
                     return null;
                 }
                 return context.LoadBitmap(bitmap);
