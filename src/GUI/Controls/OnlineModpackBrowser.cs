@@ -235,6 +235,7 @@ namespace LorriVo.Windows.GUI.Controls
             // so icon callbacks from the previous page stop raising redraws.
             StopLoading(newTokenSource);
             cursor = null;
+            selectedIndex = -1;
             loading = true;
             // Empty surface while loading keeps the scroll bar hidden and the loading text filling
             // the view.
@@ -243,6 +244,10 @@ namespace LorriVo.Windows.GUI.Controls
             Task.Factory.StartNew(() =>
             {
                 IModpackProviderBrowsingSession session = LoadPage(provider, sessionFunc);
+                if (_tokenSource != newTokenSource)
+                {
+                    return;
+                }
                 _session = session;
                 int length;
                 if (session != null)
@@ -387,6 +392,15 @@ namespace LorriVo.Windows.GUI.Controls
                     }
                     // Published only after every wrapper is built and subscribed, so the render
                     // and mouse code never sees a half-filled array.
+                    if (_tokenSource != newTokenSource)
+                    {
+                        for (int j = 0; j < newLength; j++)
+                        {
+                            wrappedList[j].IconLoaded -= ModpackWrapper_IconLoaded;
+                            wrappedList[j].Dispose();
+                        }
+                        return;
+                    }
                     _modpacks = wrappedList;
                     length = wrappedList.Length;
                 }
@@ -420,7 +434,16 @@ namespace LorriVo.Windows.GUI.Controls
             Task<IModpackProviderBrowsingSession> modpacklistTask = sessionFunc.Invoke(provider);
             // The token is created locally and never cancelled before the wait, so only the
             // 15-second limit ends the wait early.
-            if (modpacklistTask.Wait(15000, tokenSource.Token))
+            bool completed;
+            try
+            {
+                completed = modpacklistTask.Wait(15000, tokenSource.Token);
+            }
+            catch (Exception)
+            {
+                completed = false;
+            }
+            if (completed)
             {
                 IModpackProviderBrowsingSession result;
                 if ((result = modpacklistTask.Result) != null)
