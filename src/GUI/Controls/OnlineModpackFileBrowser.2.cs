@@ -443,9 +443,15 @@ namespace LorriVo.Windows.GUI.Controls
         private IModpackProviderBrowsingFilesSession LoadPage(IModpackProvider provider, Func<IModpackProvider, Task<IModpackProviderBrowsingFilesSession>> sessionFunc)
         {
             Task<IModpackProviderBrowsingFilesSession> task = sessionFunc.Invoke(provider);
-            if (task.Wait(15000, cancellationTokenSource.Token) && task.Result is IModpackProviderBrowsingFilesSession session)
+            try
             {
-                return session;
+                if (task.Wait(15000, cancellationTokenSource.Token) && task.Result is IModpackProviderBrowsingFilesSession session)
+                {
+                    return session;
+                }
+            }
+            catch (AggregateException)
+            {
             }
             return null;
         }
@@ -805,7 +811,7 @@ namespace LorriVo.Windows.GUI.Controls
                     {
                         lastSelectedIndex = -1;
                         int pageNumberWidth = this.pageNumberWidth;
-                        int pageNumberLeft = contentBounds.Width - pageNumberWidth - Gap;
+                        int pageNumberLeft = contentBounds.Width - pageNumberWidth - Gap - 3;
                         int pageNumberHeight = this.pageNumberHeight;
                         // The pager is located from the bottom of the scroll surface, in the same
                         // coordinates as localCoord.
@@ -878,7 +884,7 @@ namespace LorriVo.Windows.GUI.Controls
                                     }
                                     break;
                                 }
-                                startX = pageRect.Right + 4;
+                                startX = pageRect.Right + Gap;
                             }
                         }
                     }
