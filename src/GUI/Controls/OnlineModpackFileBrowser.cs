@@ -30,7 +30,7 @@ namespace LorriVo.Windows.GUI.Controls
         /// and the Get*Brush overrides read, so names must only be appended, never reordered.
         /// </summary>
         private static readonly string[] _brushNames = new string[] {
-            "back", "back.disabled", "fore", "fore.description", "border", "item.back", "item.back.hovered", "item.fore", "item.image.nothing", "navibar.fore", "navibar.fore.hovered", "navibar.fore.selected" };
+            "back", "back.disabled", "border", "fore", "fore.description", "item.back", "item.back.hovered", "item.fore", "item.image.nothing", "navibar.fore", "navibar.fore.hovered", "navibar.fore.selected" };
 
         private int[] pageNumberWidthPerNumber;
 
@@ -106,6 +106,7 @@ namespace LorriVo.Windows.GUI.Controls
                 cts.Dispose();
             }
             cancellationTokenSource = cts = new CancellationTokenSource();
+            CancellationToken token = cts.Token;
             // Set before Update so the next render shows the loading text and mouse handling
             // ignores the stale rows.
             loading = true;
@@ -117,7 +118,7 @@ namespace LorriVo.Windows.GUI.Controls
             {
                 if (obj is IModpackProvider provider)
                 {
-                    IModpackProviderBrowsingFilesSession session = LoadPage(provider, sessionFunc);
+                    IModpackProviderBrowsingFilesSession session = LoadPage(provider, sessionFunc, token);
                     this.session = session;
                     int itemCount;
                     if (session != null)
@@ -259,7 +260,7 @@ namespace LorriVo.Windows.GUI.Controls
                     }
                     // The scrollable height is rebuilt for the new page, and the view returns to
                     // the top so the first rows of the new page are visible.
-                    SurfaceSize = new Size(0, itemHeight + 9 + ((itemCount + 1) * (itemDescriptionHeight + 2)) + pageNumberHeight + 18);
+                    SurfaceSize = new Size(0, itemHeight + 9 + (((session?.Files?.Length ?? 0) + 1) * (itemDescriptionHeight + 2)) + pageNumberHeight + 18);
                     ScrollToStart();
                     loading = false;
                     Update();
@@ -268,15 +269,22 @@ namespace LorriVo.Windows.GUI.Controls
         }
 
         /// <summary>
-        /// Waits at most 15 seconds for the provider. A timeout returns null, which the caller
-        /// shows as an empty list; a cancelled token makes Wait throw instead of returning.
+        /// Waits at most 15 seconds for the provider. A timeout or a failed request returns null,
+        /// which the caller shows as an empty list; a cancelled token makes Wait throw instead of
+        /// returning.
         /// </summary>
-        private IModpackProviderBrowsingFilesSession LoadPage(IModpackProvider provider, Func<IModpackProvider, Task<IModpackProviderBrowsingFilesSession>> sessionFunc)
+        private IModpackProviderBrowsingFilesSession LoadPage(IModpackProvider provider, Func<IModpackProvider, Task<IModpackProviderBrowsingFilesSession>> sessionFunc, CancellationToken cancellationToken)
         {
             Task<IModpackProviderBrowsingFilesSession> task = sessionFunc.Invoke(provider);
-            if (task.Wait(15000, cancellationTokenSource.Token))
-                if (task.Result is IModpackProviderBrowsingFilesSession files)
-                    return files;
+            try
+            {
+                if (task.Wait(15000, cancellationToken))
+                    if (task.Result is IModpackProviderBrowsingFilesSession files)
+                        return files;
+            }
+            catch (AggregateException)
+            {
+            }
             return null;
         }
 
