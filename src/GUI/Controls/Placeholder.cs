@@ -67,7 +67,13 @@ namespace LorriVo.Windows.GUI.Controls
         public void AddChildren(IEnumerable<UIElement> elements) => this._children.AddRange(elements);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public void RemoveChild(UIElement element) => this._children.Remove(element);
+        public void RemoveChild(UIElement element)
+        {
+            this._children.Remove(element);
+            // An element enters the list only once, so after removal it no longer belongs here.
+            if (ReferenceEquals(element?.Parent, this))
+                element.Parent = null;
+        }
 
         private void Children_BeforeAdded(object sender, BeforeListAddOrRemoveEventArgs<UIElement> e)
         {
