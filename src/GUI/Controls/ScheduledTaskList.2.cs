@@ -558,7 +558,7 @@ namespace LorriVo.Windows.GUI.Controls
             Full
         }
         /// <summary>
-        /// Every mutating member except Clear raises TaskListChanged, which the owning list uses to
+        /// Every mutating member raises TaskListChanged, which the owning list uses to
         /// re-filter and resize.
         /// </summary>
         public class ScheduledTaskCollection : IList<ScheduledTask>
@@ -620,7 +620,11 @@ namespace LorriVo.Windows.GUI.Controls
             }
 
             public int IndexOf(ScheduledTask item) => this._list.IndexOf(item);
-            public void Clear() => this._list.Clear();
+            public void Clear()
+            {
+                this._list.Clear();
+                this.TaskListChanged?.Invoke(this, EventArgs.Empty);
+            }
             public bool Contains(ScheduledTask item) => this._list.Contains(item);
             public void CopyTo(ScheduledTask[] array, int arrayIndex) => this._list.CopyTo(array, arrayIndex);
             public IEnumerator<ScheduledTask> GetEnumerator() => this._list.GetEnumerator();
