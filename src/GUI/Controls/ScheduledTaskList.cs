@@ -317,6 +317,8 @@ namespace LorriVo.Windows.GUI.Controls
         public void EndSearch()
         {
             _searchString = null;
+            DoSearch();
+            RecalulateHeight(InterlockedHelper.Read(in _itemHeight));
             Refresh();
         }
 
