@@ -964,8 +964,7 @@ namespace LorriVo.Windows.GUI.Controls
                 get => _list[index];
                 set
                 {
-                    _list[index] = value;
-                    ServerListChanged?.Invoke(this, EventArgs.Empty);
+                    Replace(index, value);
                 }
             }
 
@@ -1074,7 +1073,14 @@ namespace LorriVo.Windows.GUI.Controls
 
             public void Clear()
             {
+                foreach (LorriVo.Core.Server item in _list)
+                {
+                    item.Tag = null;
+                    item.ServerNameChanged -= Server_ServerNameChanged;
+                    item.ServerVersionChanged -= Server_ServerVersionChanged;
+                }
                 _list.Clear();
+                ServerListChanged?.Invoke(this, EventArgs.Empty);
             }
 
             public bool Contains(LorriVo.Core.Server item)
