@@ -533,12 +533,13 @@ namespace LorriVo.Windows.GUI.Controls
         }
 
         /// <summary>
-        /// Only the search text is cleared. The stale result stays until the next DoSearch, which
-        /// the next list change triggers.
+        /// The search text is cleared and the result is recomputed, so the full list shows again.
         /// </summary>
         public void EndSearch()
         {
             _searchString = null;
+            DoSearch();
+            RecalulateHeight(InterlockedHelper.Read(in _itemHeight));
             Refresh();
         }
 
@@ -682,8 +683,8 @@ namespace LorriVo.Windows.GUI.Controls
                 RectangleF itemRect = new RectangleF(new Point(startX, startY + ((startItemIndex - startIndex) * realItemHeight)), size);
                 RectF removeButtonRect = RectF.FromXYWH(new PointF(itemRect.Right - 28, itemRect.Y), new SizeF(28, 28));
                 RectF controlBarRect = RectF.FromXYWH(new PointF(itemRect.Right - 136, itemRect.Bottom - 34), new SizeF(136, 34));
-                RectF itemRectF = itemRect;
-                context.FillRectangle(in itemRectF, itemBackBrush);
+                context.FillRectangle(in removeButtonRect, itemBackBrush);
+                context.FillRectangle(in controlBarRect, itemBackBrush);
                 context.PushAxisAlignedClip(in removeButtonRect, D2D1AntialiasMode.Aliased);
                 RenderServerRemoveButton(context, removeButtonRect.Location, removeButtonNormalBrush, removeButtonBrush);
                 context.PopAxisAlignedClip();
