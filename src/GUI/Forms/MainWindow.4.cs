@@ -130,6 +130,7 @@ namespace LorriVo.Windows.GUI.Forms
                             args![0] = Path.GetFullPath(args![0]);
                         }
                         catch (Exception) { }
+                        args![0] = "\"" + args![0] + "\"";
                         // The flag is added only when it is not already among the arguments (index
                         // 0 is the program), so repeated saves never duplicate it. For example,
                         // "app.exe --startup-running" stays as it is.
@@ -323,7 +324,8 @@ namespace LorriVo.Windows.GUI.Forms
                 {
                     ChangeFocusElement(cloudFlareUsernameBox);
                 }
-                else return;
+                else base.OnKeyDown(e);
+                return;
             }
             base.OnKeyDown(e);
         }
