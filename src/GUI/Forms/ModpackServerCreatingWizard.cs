@@ -593,18 +593,19 @@ namespace LorriVo.Windows.GUI.Forms
             // The taskbar progress shows as paused while the install waits for this answer.
             _taskbarManager.ProgressStates |= TaskBarProgressFlags.Paused;
             DialogCommandId command = User32.MessageBox(this.Handle, message, "LorriVo",
-                                                   MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.YesNo | MessageBoxFlags.IconHand
+                                                   MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.IconHand
                                                    | MessageBoxFlags.IconQuestion | MessageBoxFlags.DefaultButton3);
             _taskbarManager.ProgressStates &= ~TaskBarProgressFlags.Paused;
             switch (command)
             {
+                case DialogCommandId.Abort:
                 case DialogCommandId.Cancel:
                     callbackEventArgs.Cancel();
                     break;
                 case DialogCommandId.Retry:
                     callbackEventArgs.Retry();
                     break;
-                // Every answer other than cancel or retry, such as closing the box, counts as
+                // Every answer other than abort, cancel or retry, such as closing the box, counts as
                 // ignore.
                 default:
                     callbackEventArgs.Ignore();
@@ -874,8 +875,8 @@ namespace LorriVo.Windows.GUI.Forms
         {
             if (!(sender is ComboBox box)) return;
             string[] localizedStrings = this.localizedStrings;
-            // This cancels any earlier request. The token is not passed to the categories load
-            // below, so an older load can still finish and fill the list.
+            // This cancels any earlier request. The categories load below checks its token, so an
+            // older load does not fill the list.
             cancellationTokenSource?.Cancel(true);
             cancellationTokenSource?.Dispose();
             cancellationTokenSource = new CancellationTokenSource();
@@ -910,9 +911,26 @@ namespace LorriVo.Windows.GUI.Forms
                 modpackCategoryBox.Text = localizedStrings[1];
                 // The categories are loaded on a thread-pool thread, and the result changes the
                 // combo box directly from there.
+                CancellationToken token = cancellationTokenSource.Token;
                 _ = Task.Run(async () =>
                 {
-                    IModpackCategory[] categories = await provider.GetModpackCategoriesAsync();
+                    IModpackCategory[] categories;
+                    try
+                    {
+                        categories = await provider.GetModpackCategoriesAsync();
+                    }
+                    catch (Exception)
+                    {
+                        if (!token.IsCancellationRequested)
+                        {
+                            modpackCategoryBox.Text = localizedStrings[0];
+                        }
+                        return;
+                    }
+                    if (token.IsCancellationRequested)
+                    {
+                        return;
+                    }
                     IList<string> itemList = modpackCategoryBox.Items;
                     itemList.Clear();
                     itemList.Add(localizedStrings[2]);
