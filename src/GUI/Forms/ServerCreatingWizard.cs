@@ -1110,9 +1110,10 @@ namespace LorriVo.Windows.GUI.Forms {
                     base.Handle,
                     message,
                     "LorriVo",
-                    MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.YesNo | MessageBoxFlags.IconHand | MessageBoxFlags.IconQuestion | MessageBoxFlags.DefaultButton3);
+                    MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.IconHand | MessageBoxFlags.IconQuestion | MessageBoxFlags.DefaultButton3);
             taskbarManager.ProgressStates &= ~TaskBarProgressFlags.Paused;
             switch (result) {
+                case DialogCommandId.Abort:
                 case DialogCommandId.Cancel:
                     callbackEventArgs.Cancel();
                     break;
@@ -1121,8 +1122,8 @@ namespace LorriVo.Windows.GUI.Forms {
                     callbackEventArgs.Retry();
                     break;
 
-                // Any answer other than Cancel or Retry, including closing the box, ignores the
-                // mismatch.
+                // Any answer other than Abort, Cancel or Retry, including closing the box, ignores
+                // the mismatch.
                 default:
                     callbackEventArgs.Ignore();
                     break;
