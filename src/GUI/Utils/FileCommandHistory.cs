@@ -31,7 +31,7 @@ namespace LorriVo.Windows.GUI.Utils
             FileMode openMode = FileMode.CreateNew;
             if (File.Exists(path))
             {
-                using StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read));
+                using StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 string? previousCommand = NULL;
                 while (!reader.EndOfStream)
                 {
