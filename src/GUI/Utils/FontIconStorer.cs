@@ -203,7 +203,7 @@ namespace LorriVo.Windows.GUI.Utils
                     13.5F, TitleBarButtonSize.Width, TitleBarButtonSize.Height);
                 restoreButtonLayout = GenerateTextLayout(writeFactory, font, fontName, 13.5F, ref format, ref fallbackFormat, 0x1F5B3, 0xF0D2,
                     13.5F, TitleBarButtonSize.Width, TitleBarButtonSize.Height);
-                minButtonLayout = GenerateTextLayout(writeFactory, font, fontName, 13.5F, ref format, ref fallbackFormat, 0x1F5B1, 0xF050,
+                minButtonLayout = GenerateTextLayout(writeFactory, font, fontName, 13.5F, ref format, ref fallbackFormat, 0, 0xF050,
                     13.5F, TitleBarButtonSize.Width, TitleBarButtonSize.Height);
                 startServerButtonLayout = GenerateTextLayout(writeFactory, font, fontName, 15.5F, ref format, ref fallbackFormat, 0x23FB, 0xF0D4,
                     15.5F, TitleBarButtonSize.Width, TitleBarButtonSize.Height);
@@ -303,12 +303,17 @@ namespace LorriVo.Windows.GUI.Utils
         [MethodImpl(MethodImplOptions.NoInlining)]
         private unsafe static DWriteTextLayout CreateTextLayoutForUTF32(DWriteFactory factory, uint unicodeValue, DWriteTextFormat textFormat, float maxWidth, float maxHeight)
         {
+            if (unicodeValue < 0x10000U)
+            {
+                char single = (char)unicodeValue;
+                return factory.CreateTextLayout(&single, 1, textFormat, maxWidth, maxHeight);
+            }
             char* chars = stackalloc char[2];
             // Encodes a code point above the Basic Multilingual Plane as a UTF-16 surrogate pair.
             // Example: 0x1F5B1 - 0x10000 = 0xF5B1. High unit = (0xF5B1 >> 10) + 0xD800 = 0x3D +
             // 0xD800 = 0xD83D. Low unit = (0xF5B1 & 0x3FF) + 0xDC00 = 0x1B1 + 0xDC00 = 0xDDB1. The
-            // subtraction assumes the value is at least 0x10000. The calls inside
-            // GenerateTextLayout only route such values here.
+            // subtraction assumes the value is at least 0x10000. Smaller values are written
+            // above as a single UTF-16 unit instead.
             unicodeValue -= 0x10000U;
             *(ushort*)(chars + 0) = (ushort)((unicodeValue >> 10) + 0xD800);
             *(ushort*)(chars + 1) = (ushort)((unicodeValue & 0x3FFU) + 0xDC00);
