@@ -130,7 +130,7 @@ namespace LorriVo.Windows.GUI.Utils
             }
             // PhysicalTotal counts pages, so multiplying by the page size gives bytes, and
             // shifting by 20 gives MiB.
-            ulong physMemSizeMiB = ((nuint)performance.PhysicalTotal * (uint)Environment.SystemPageSize) >> 20;
+            ulong physMemSizeMiB = ((ulong)performance.PhysicalTotal * (uint)Environment.SystemPageSize) >> 20;
             ulong minMemory, maxMemory;
             // Below 1 GiB, both heap bounds equal all of physical memory. From 1 to 2 GiB, both
             // are 1024 MiB. Above that, the minimum is 1024 and the maximum is half of physical
