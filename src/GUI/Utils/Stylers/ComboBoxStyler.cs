@@ -82,9 +82,9 @@ namespace LorriVo.Windows.GUI.Utils.Stylers {
             element.ListPressBrush = ListPressedBrush;
             // The dropdown button defaults come from the server list styler, so that styler must
             // already hold the current theme's brushes when this runs.
-            element.DropdownButtonBrush = DropdownButtonBrush ?? serverListStyler.ButtonPressedBrush;
+            element.DropdownButtonBrush = DropdownButtonBrush ?? serverListStyler.ButtonBrush;
             element.DropdownButtonHoveredBrush = DropdownButtonHoveredBrush ?? serverListStyler.ButtonHoveredBrush;
-            element.DropdownButtonPressedBrush = DropdownButtonPressedBrush ?? serverListStyler.ButtonBrush;
+            element.DropdownButtonPressedBrush = DropdownButtonPressedBrush ?? serverListStyler.ButtonPressedBrush;
             element.TextBrush = TextBrush ?? controlStyler.ForeBrush;
         }
         /// <summary>
