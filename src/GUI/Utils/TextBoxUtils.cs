@@ -184,7 +184,8 @@ namespace LorriVo.Windows.GUI.Utils
 
                     if (length > 0)
                     {
-                        e.Text = builder.ToString(0, length);
+                        string filtered = builder.ToString();
+                        e.Text = filtered.Length > length ? filtered.Substring(0, length) : filtered;
                     }
                     else
                     {
