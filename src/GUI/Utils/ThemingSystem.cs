@@ -427,9 +427,16 @@ namespace LorriVo.Windows.GUI.Utils
             fontName = LocalizationProviders.GetCurrentProvider()["font"];
             // The family is disposed right after the name check, because it is needed only for the
             // comparison.
-            using (System.Drawing.FontFamily fontFamily = new System.Drawing.FontFamily(fontName))
+            try
             {
-                return SequenceHelper.Equals(fontName, fontFamily.Name);
+                using (System.Drawing.FontFamily fontFamily = new System.Drawing.FontFamily(fontName))
+                {
+                    return SequenceHelper.Equals(fontName, fontFamily.Name);
+                }
+            }
+            catch (ArgumentException)
+            {
+                return false;
             }
         }
     }
