@@ -51,13 +51,10 @@ namespace LorriVo.Windows.NativeHelpers
             // The stack buffer receives the PROPVARIANT and must stay alive until SetValue and
             // Commit have run.
             byte* value = stackalloc byte[128];
-            SysBool separate = (SysBool)true;
-            if (Propsys.InitPropVariantFromBooleanVector(&separate, 1, value) < 0)
-            {
-                link.Dispose();
-                propertyStore.Dispose();
-                return null;
-            }
+            new Span<byte>(value, 128).Clear();
+            // PROPVARIANT with vt = VT_BOOL (11) and boolVal = VARIANT_TRUE (-1).
+            *(ushort*)value = 11;
+            *(short*)(value + 8) = -1;
             propertyStore.SetValue(in PKEY_AppUserModel_IsDestListSeparator, value);
             propertyStore.Commit();
             propertyStore.Dispose();
@@ -89,8 +86,8 @@ namespace LorriVo.Windows.NativeHelpers
             if (swapzeroServerCount + modpackServerCount > maxSlot)
             {
                 uint average = MathHelper.CeilDiv(maxSlot, 2u);
-                uint tempSwapzeroCount = swapzeroServerCount - ((swapzeroServerCount - average) & (uint)((int)(swapzeroServerCount - average) >> 31));
-                uint tempModpackCount = modpackServerCount - ((modpackServerCount - average) & (uint)((int)(modpackServerCount - average) >> 31));
+                uint tempSwapzeroCount = average + ((swapzeroServerCount - average) & (uint)((int)(swapzeroServerCount - average) >> 31));
+                uint tempModpackCount = average + ((modpackServerCount - average) & (uint)((int)(modpackServerCount - average) >> 31));
                 uint* pBiggerOne;
                 if (tempSwapzeroCount > tempModpackCount)
                 {
