@@ -123,11 +123,15 @@ namespace LorriVo.Windows.NativeHelpers
         private void SetCurrentValueCore(ulong current, ulong maximum, TaskbarList3 taskbarList, IntPtr handle)
         {
             taskbarList.SetProgressValue(handle, current, maximum);
-            // Setting a value takes the taskbar out of the indeterminate state, so the cached
-            // flags drop Indeterminate to match.
+            // Setting a value takes the taskbar out of the indeterminate state into the normal
+            // state, so the cached flags drop Indeterminate and become Normal when nothing remains.
             if ((_flags & TaskBarProgressFlags.Indeterminate) == TaskBarProgressFlags.Indeterminate)
             {
                 _flags &= ~TaskBarProgressFlags.Indeterminate;
+                if (_flags == TaskBarProgressFlags.NoProgress)
+                {
+                    _flags = TaskBarProgressFlags.Normal;
+                }
             }
         }
 
