@@ -32,9 +32,10 @@ namespace LorriVo.Windows.Scheduling
         {
             _server = original._server;
             _dict = original._dict;
-            // The clone shares the original's dictionary; the first write copies it, so a clone
-            // never affects its source.
+            // The clone shares the original's dictionary; the first write by either copies it, so
+            // neither affects the other.
             _modified = false;
+            original._modified = false;
         }
 
         object ICloneable.Clone() => Clone();
