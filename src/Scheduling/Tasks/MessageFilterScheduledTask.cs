@@ -118,12 +118,17 @@ namespace LorriVo.Windows.Scheduling.Tasks
         /// </summary>
         protected override void SaveInternal(Dictionary<string, string> dict)
         {
-            dict["main_filter"] = _mainFilter.Pattern;
+            dict["main_filter"] = MainFilterPattern;
             RegexFilter[] extraFilterArray = _extraFilter;
+            int savedCount = 0;
             for (int i = 0, count = extraFilterArray.Length; i < count; i++)
             {
                 extraFilterArray[i].Unwrap(out string target, out IRegexMatcher matcher);
-                dict["extra_filter_" + (i + 1)] = target + ":" + matcher.Pattern;
+                if (matcher is null || string.IsNullOrEmpty(target))
+                {
+                    continue;
+                }
+                dict["extra_filter_" + (++savedCount)] = target + ":" + matcher.Pattern;
             }
         }
         protected override void CopyToInternal(MessageFilterScheduledTask task)
