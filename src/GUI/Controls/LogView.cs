@@ -190,7 +190,7 @@ namespace LorriVo.Windows.GUI.Controls
             // The Y that puts this item's bottom at the viewport bottom. If the bottom is not yet
             // reached, scroll there first, otherwise bottom-align the next item.
             int previousPoint = store.GetViewportYFromItem(item) + item.MeasureLayoutHeight() - height;
-            if (viewportBottomY < previousPoint)
+            if (viewportBottomY - height < previousPoint)
             {
                 ScrollingTo(previousPoint);
                 return;
@@ -740,22 +740,24 @@ namespace LorriVo.Windows.GUI.Controls
                     IBigList<IRenderedItem> sortedItemMappingValues = _sortedItemMapping_Values;
                     int itemCount = sortedItemMappingKeys.Count;
                     int itemWidth = _itemWidth;
-                    sortedItemMappingValues.Add(item);
                     // No width is known yet, so the item is stored with top 0 and no layout. The
                     // first ResizeAllItem call lays out and positions every item.
                     if (itemWidth <= 0)
                     {
+                        sortedItemMappingValues.Add(item);
                         sortedItemMappingKeys.Add(0);
                         return 0;
                     }
                     // The new item's top is the bottom of the current last item plus the 3 px gap.
                     // With an empty list it is 0.
                     int height = itemCount <= 0 ? 0 : (MeasureItemListHeightCore(0, itemCount, itemWidth, false, format, timeFormat) + 3);
+                    // The item is added only after the current last item was measured above, as a
+                    // full values list evicts its oldest entry on Add.
+                    sortedItemMappingValues.Add(item);
                     if (sortedItemMappingKeys is LimitedBigList<int> limitedBigList)
                     {
-                        // Read before Add: adding to a full limited list evicts the oldest entry.
-                        // The values list had the same limit and already evicted its matching item
-                        // at the earlier Add.
+                        // Read before Add: adding to a full limited list evicts the oldest entry,
+                        // as the values list, which has the same limit, did just above.
                         bool isHitLimit = limitedBigList.IsHitLimit();
                         limitedBigList.Add(height);
                         if (isHitLimit)
@@ -1039,8 +1041,8 @@ namespace LorriVo.Windows.GUI.Controls
 
             public int SetLayoutWidthAndMeasure(int currentWidth)
             {
-                // Measures on a clone, so the shared layout is not changed while another thread
-                // may be drawing it.
+                // Measures a clone and then swaps it in, so the shared layout is not changed while
+                // another thread may be drawing it.
                 DWriteTextLayout layout = InterlockedHelper.Read(in _layout)?.CloneOrNull();
                 DWriteTextLayout timeLayout = InterlockedHelper.Read(in _timeLayout)?.CloneOrNull();
                 if (layout is null)
@@ -1055,7 +1057,7 @@ namespace LorriVo.Windows.GUI.Controls
                 layout.MaxWidth = currentWidth - 6 - timeLayout.MaxWidth;
                 layout.MaxHeight = (float)Math.Ceiling(layout.GetMetrics().Height);
                 int result = MeasureLayoutHeightCore(layout);
-                layout.Dispose();
+                DisposeHelper.SwapDisposeInterlocked(ref _layout, layout);
                 timeLayout.Dispose();
                 return result;
             }
@@ -1337,7 +1339,7 @@ namespace LorriVo.Windows.GUI.Controls
                 layout.MaxWidth = currentWidth;
                 layout.MaxHeight = (float)Math.Ceiling(layout.GetMetrics().Height);
                 int result = MeasureLayoutHeightCore(layout);
-                layout.Dispose();
+                DisposeHelper.SwapDisposeInterlocked(ref _layout, layout);
                 return result;
             }
 

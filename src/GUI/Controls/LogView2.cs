@@ -681,13 +681,11 @@ namespace LorriVo.Windows.GUI.Controls
                     IBigList<IRenderedItem> values = _sortedItemMapping_Values;
                     int preCount = keys.Count;
                     int currentWidth = _itemWidth;
-                    // The item is appended even when there is no width yet, so keys and values
-                    // stay the same length.
-                    values.Add(item);
                     // Without a layout width nothing can be measured. The item gets offset 0 and
                     // is measured later by ResizeAllItem.
                     if (currentWidth <= 0)
                     {
+                        values.Add(item);
                         keys.Add(0);
                         return 0;
                     }
@@ -695,6 +693,9 @@ namespace LorriVo.Windows.GUI.Controls
                     // a 3px gap. For example, with a last item at 40 that is 18 tall, the new key
                     // is 40 + 18 + 3 = 61. With no previous item the offset is 0.
                     int result = preCount <= 0 ? 0 : (MeasureItemListHeightCore(0, preCount, currentWidth, false, formatLazy, timeFormatLazy) + 3);
+                    // The item is appended only after the previous last item is measured, as a
+                    // full values list evicts its head on Add.
+                    values.Add(item);
                     if (keys is LimitedBigList<int> limitedList)
                     {
                         // Sample whether the limit is hit before adding, because adding is what
@@ -975,7 +976,7 @@ namespace LorriVo.Windows.GUI.Controls
                 layout.MaxHeight = (float)Math.Ceiling(layout.GetMetrics().Height);
                 int result = MeasureLayoutHeightCore(layout);
 
-                layout.Dispose();
+                DisposeHelper.SwapDisposeInterlocked(ref _layout, layout);
                 timeLayout.Dispose();
 
                 return result;
@@ -1275,7 +1276,7 @@ namespace LorriVo.Windows.GUI.Controls
                 layout.MaxWidth = currentWidth;
                 layout.MaxHeight = (float)Math.Ceiling(layout.GetMetrics().Height);
                 int result = MeasureLayoutHeightCore(layout);
-                layout.Dispose();
+                DisposeHelper.SwapDisposeInterlocked(ref _layout, layout);
                 return result;
             }
             public int MeasureLayoutHeight()
