@@ -109,6 +109,7 @@ namespace LorriVo.Windows.GUI.Controls
             CancellationToken token = cts.Token;
             // Set before Update so the next render shows the loading text and mouse handling
             // ignores the stale rows.
+            selectedIndex = -1;
             loading = true;
             Update();
             // The provider field is passed as task state, so a later change of Provider does not
@@ -609,7 +610,7 @@ namespace LorriVo.Windows.GUI.Controls
                     if (selectedIndex >= fileCount)
                     {
                         selectedIndex = -1;
-                        int currentWidth = pageNumberWidth, currentX = bounds.Width - currentWidth - 6, currentHeight = pageNumberHeight;
+                        int currentWidth = pageNumberWidth, currentX = bounds.Width - currentWidth - 6 - 3, currentHeight = pageNumberHeight;
                         // The page bar is taken to sit 6 px above the bottom of the scroll
                         // surface.
                         int currentY = SurfaceSize.Height - 6 - currentHeight;
