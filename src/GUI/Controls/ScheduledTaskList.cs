@@ -914,13 +914,7 @@ namespace LorriVo.Windows.GUI.Controls
             public ScheduledTask this[int index]
             {
                 get => _list[index];
-                set
-                {
-                    _list[index] = value;
-                    // Replacing through the indexer raises only TaskListChanged. The render cache
-                    // is not updated for the new task, unlike Replace.
-                    TaskListChanged?.Invoke(this, EventArgs.Empty);
-                }
+                set => Replace(index, value);
             }
 
             public void Insert(int index, ScheduledTask item)

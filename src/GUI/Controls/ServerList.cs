@@ -1139,8 +1139,7 @@ namespace LorriVo.Windows.GUI.Controls
                 }
                 set
                 {
-                    _list[index] = value;
-                    ServerListChanged?.Invoke(this, EventArgs.Empty);
+                    Replace(index, value);
                 }
             }
 
@@ -1281,11 +1280,14 @@ namespace LorriVo.Windows.GUI.Controls
                 return _list.IndexOf(item);
             }
 
-            /// <summary>
-            /// Cleared servers keep their tags and hooks, unlike Remove.
-            /// </summary>
             public void Clear()
             {
+                foreach (Server item in _list)
+                {
+                    item.Tag = null;
+                    item.ServerNameChanged -= Server_ServerNameChanged;
+                    item.ServerVersionChanged -= Server_ServerVersionChanged;
+                }
                 _list.Clear();
                 ServerListCleared?.Invoke(this, EventArgs.Empty);
                 ServerListChanged?.Invoke(this, EventArgs.Empty);
