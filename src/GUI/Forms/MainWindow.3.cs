@@ -64,13 +64,14 @@ namespace LorriVo.Windows.GUI.Forms
             // The taskbar progress shows paused while the dialog waits, and the state is cleared
             // again once an answer is given.
             taskbarManager.ProgressStates |= TaskBarProgressFlags.Paused;
-            // The dialog offers abort, retry and ignore. Cancel cancels the update and Retry
-            // retries it; any other answer, including the default third button, ignores the failed
-            // check.
-            DialogResult returnValue = User32.MessageBox(this.Handle, message, "LorriVo", MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.YesNo | MessageBoxFlags.IconHand | MessageBoxFlags.IconQuestion | MessageBoxFlags.DefaultButton3);
+            // The dialog offers abort, retry and ignore. Abort (or Cancel) cancels the update and
+            // Retry retries it; any other answer, including the default third button, ignores the
+            // failed check.
+            DialogResult returnValue = User32.MessageBox(this.Handle, message, "LorriVo", MessageBoxFlags.AbortRetryIgnore | MessageBoxFlags.IconHand | MessageBoxFlags.IconQuestion | MessageBoxFlags.DefaultButton3);
             taskbarManager.ProgressStates &= ~TaskBarProgressFlags.Paused;
             switch (returnValue)
             {
+                case DialogCommandId.Abort:
                 case DialogCommandId.Cancel:
                     callbackEventArgs.Cancel();
                     break;
