@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using ConcreteUI.Controls;
@@ -175,6 +176,43 @@ namespace LorriVo.Tests
             log.Clear();
 
             Assert.False(drawing.MoveNext());
+        }
+
+        [Fact]
+        public void LogLinesStackAtTheLimitAndAfterAResizeAndOneStepDownRevealsTheCutLine()
+        {
+            using var window = new ElementTestWindow();
+            _ = window.Handle;
+            var log = new LogView(window, 3, false).SetLayoutVariable(LayoutProperty.Left, 0).SetLayoutVariable(LayoutProperty.Top, 0)
+                .SetLayoutVariable(LayoutProperty.Width, 400).SetLayoutVariable(LayoutProperty.Height, 100);
+            log.ApplyTheme(window.GetThemeResourceProvider()!);
+            window.Elements.Add(log);
+            window.LayOut(new Rect(0, 0, 400, 300));
+            foreach (string line in new[] { "a", "b", string.Join(" ", Enumerable.Repeat("wrapped", 40)), "c" })
+                log.AddMessage(LogView.MessageType.Info, line);
+            AssertLinesStack(log);
+
+            log.SetLayoutVariable(LayoutProperty.Width, 200);
+            window.LayOut(new Rect(0, 0, 400, 300));
+            var (top, height) = AssertLinesStack(log).Last();
+            int viewportHeight = log.ContentBounds.Height;
+            log.ScrollingTo(top + 5 - viewportHeight);
+            log.ScrollDownMessageListOnce();
+
+            Assert.Equal(top + height - viewportHeight, log.ViewportPoint.Y);
+        }
+
+        /// <summary>Each line of the log starts 3 px under the one above it, as that one measures.</summary>
+        private static List<(int Top, int Height)> AssertLinesStack(LogView log)
+        {
+            object store = Field(log, "_store")!;
+            var lines = ((IEnumerable)store.GetType().GetMethod("EnumerateItemsInViewport")!.Invoke(store, new object[] { 0, 100000 })!).Cast<object>()
+                .Select(pair => ((int)pair.GetType().GetProperty("Key")!.GetValue(pair)!, pair.GetType().GetProperty("Value")!.GetValue(pair)!))
+                .Select(line => (line.Item1, (int)line.Item2.GetType().GetMethod("MeasureLayoutHeight")!.Invoke(line.Item2, null)!)).ToList();
+            Assert.Equal(3, lines.Count);
+            for (int i = 1; i < lines.Count; i++)
+                Assert.Equal(lines[i - 1].Item1 + lines[i - 1].Item2 + 3, lines[i].Item1);
+            return lines;
         }
 
         [Fact]
