@@ -100,6 +100,10 @@ namespace LorriVo.Tests
             var runtime = new ServerRuntimeObject(null!);
             Assert.True(saved.DoMessageCheck(runtime, "[Server] Steve joined"));
             Assert.False(saved.DoMessageCheck(runtime, "[Server] Alex joined"));
+
+            saved.ExtraFilterPatterns = "who:St.*\n";
+            saved.Save(true);
+            Assert.Equal(2, ((MessageFilterScheduledTask)ScheduledTask.Load(task.Name.GetTaskFilePath())).FilterCount);
             File.Delete(task.Name.GetTaskFilePath());
         }
 
