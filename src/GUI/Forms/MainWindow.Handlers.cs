@@ -156,7 +156,7 @@ namespace LorriVo.Windows.GUI.Forms
                     return;
                 }
                 noIPLoginButton.Text = _localizationProvider["main_window.no_ip_logout"];
-                noIPLoginButton.Click += NoIPLoginButton_Click2;
+                noIPLoginButton.Click += NoIPLoginButton_ClickToSignOut;
                 // Cancelling TextChanging locks the credential boxes while logged in; logging out
                 // removes these handlers.
                 noIPUsernameBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
@@ -173,7 +173,7 @@ namespace LorriVo.Windows.GUI.Forms
             });
         }
 
-        private void NoIPLoginButton_Click2(UIElement sender, in MouseInteractEventArgs e)
+        private void NoIPLoginButton_ClickToSignOut(UIElement sender, in MouseInteractEventArgs e)
         {
             noIPClient = null;
             noIPDomainListBox.Items.Clear();
@@ -181,7 +181,7 @@ namespace LorriVo.Windows.GUI.Forms
             noIPLoginButton.Text = _localizationProvider["main_window.no_ip_login"];
             noIPUsernameBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
             noIPPasswordBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
-            noIPLoginButton.Click -= NoIPLoginButton_Click2;
+            noIPLoginButton.Click -= NoIPLoginButton_ClickToSignOut;
             noIPLoginButton.Click += NoIPLoginButton_Click;
         }
 
@@ -207,7 +207,7 @@ namespace LorriVo.Windows.GUI.Forms
                     return;
                 }
                 cloudFlareLoginButton.Text = _localizationProvider["main_window.cloudflare_logout"];
-                cloudFlareLoginButton.Click += CloudFlareLoginButton_Click2;
+                cloudFlareLoginButton.Click += CloudFlareLoginButton_ClickToSignOut;
                 cloudFlareUsernameBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
                 cloudFlareAPIKeyBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
                 void eventHandler(DomainRecord record)
@@ -225,7 +225,7 @@ namespace LorriVo.Windows.GUI.Forms
             });
         }
 
-        private void CloudFlareLoginButton_Click2(UIElement sender, in MouseInteractEventArgs e)
+        private void CloudFlareLoginButton_ClickToSignOut(UIElement sender, in MouseInteractEventArgs e)
         {
             // The Cloudflare client is disposed on logout, unlike the No-IP client, which is only
             // dropped.
@@ -237,7 +237,7 @@ namespace LorriVo.Windows.GUI.Forms
             cloudFlareLoginButton.Text = _localizationProvider["main_window.cloudflare_login"];
             cloudFlareUsernameBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
             cloudFlareAPIKeyBox.TextChanging -= GlobalEventHandlers.CancelableEventHandler_Cancel;
-            cloudFlareLoginButton.Click -= CloudFlareLoginButton_Click2;
+            cloudFlareLoginButton.Click -= CloudFlareLoginButton_ClickToSignOut;
             cloudFlareLoginButton.Click += CloudFlareLoginButton_Click;
         }
 

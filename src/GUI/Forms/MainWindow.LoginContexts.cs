@@ -95,7 +95,7 @@ namespace LorriVo.Windows.GUI.Forms
                         // Cancelling every text change locks the credentials while signed in.
                         _this.noIPUsernameBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
                         _this.noIPPasswordBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
-                        _this.noIPLoginButton.Click += _this.NoIPLoginButton_Click2;
+                        _this.noIPLoginButton.Click += _this.NoIPLoginButton_ClickToSignOut;
                     }
                     else
                     {
@@ -179,7 +179,7 @@ namespace LorriVo.Windows.GUI.Forms
                     _this.cloudFlareLoginButton.Text = _this._localizationProvider["main_window.cloudflare_logout"];
                     _this.cloudFlareUsernameBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
                     _this.cloudFlareAPIKeyBox.TextChanging += GlobalEventHandlers.CancelableEventHandler_Cancel;
-                    _this.cloudFlareLoginButton.Click += _this.CloudFlareLoginButton_Click2;
+                    _this.cloudFlareLoginButton.Click += _this.CloudFlareLoginButton_ClickToSignOut;
                 }
                 catch (Exception)
                 {
