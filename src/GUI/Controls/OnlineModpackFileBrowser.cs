@@ -255,10 +255,6 @@ namespace LorriVo.Windows.GUI.Controls
                         // column.
                         downloadCountWidth = Math.Max(GraphicsUtils.MeasureTextWidthAsInt(maxDownloadCount.ToString(), _modpackDescriptionFormat) + 10, downloadCountWidthTemplate);
                     }
-                    else
-                    {
-                        itemCount = 0;
-                    }
                     // The scrollable height is rebuilt for the new page, and the view returns to
                     // the top so the first rows of the new page are visible.
                     SurfaceSize = new Size(0, itemHeight + 9 + (((session?.Files?.Length ?? 0) + 1) * (itemDescriptionHeight + 2)) + pageNumberHeight + 18);
