@@ -184,8 +184,7 @@ namespace LorriVo.Windows.GUI.Utils
 
                     if (length > 0)
                     {
-                        string filtered = builder.ToString();
-                        e.Text = filtered.Length > length ? filtered.Substring(0, length) : filtered;
+                        e.Text = builder.ToString(0, Math.Min(length, builder.Length));
                     }
                     else
                     {
