@@ -96,7 +96,7 @@ namespace LorriVo.Windows.GUI.Forms
             Rect innerPageRect = this.innerPageRect;
             bool isSettingPageChanged = this.isSettingPageChanged;
             // The tab-change flag is consumed here, once per frame. The local copy decides further
-            // down whether the whole inner page is marked dirty.
+            // down whether every tab is redrawn and the whole inner page is marked dirty.
             this.isSettingPageChanged = false;
             deviceContext.PushAxisAlignedClip(in pageRect, D2D1AntialiasMode.Aliased);
             if (force)
@@ -107,7 +107,7 @@ namespace LorriVo.Windows.GUI.Forms
                 deviceContext.Clear(in _settingPageBackColor);
             }
             SettingPage currentSettingPage = CurrentSettingPage;
-            RenderSettingTabs(deviceContext, collector, force);
+            RenderSettingTabs(deviceContext, collector, force, isSettingPageChanged);
             // InterlockedSet returns the previous flag, so a setting tab's layout is recalculated
             // only on the first render after a reset. RecalculateLayout and the Setting case of
             // RecalculatePageLayout clear every flag, which makes each tab lay itself out again
@@ -344,7 +344,7 @@ namespace LorriVo.Windows.GUI.Forms
         /// Draws the setting tab strip and marks each redrawn tab as dirty.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private void RenderSettingTabs(D2D1DeviceContext deviceContext, DirtyAreaCollector collector, bool force)
+        private void RenderSettingTabs(D2D1DeviceContext deviceContext, DirtyAreaCollector collector, bool force, bool isSettingPageChanged)
         {
             // The change bits are read and cleared in one step, so each hover change is drawn
             // exactly once.
@@ -376,7 +376,7 @@ namespace LorriVo.Windows.GUI.Forms
                 deviceContext.ClearAndFill(menuBackBrush, _settingPageBackColor);
                 deviceContext.PopAxisAlignedClip();
             }
-            bool isSettingPageChanged = this.isSettingPageChanged || force;
+            isSettingPageChanged |= force;
             DWriteTextLayout[] settingLayouts = settingMenuButtonLayouts;
             // The selected tab is redrawn on every pass, whether or not its bit changed.
             int index = 0, length = buttonRects.Length, selectedTabIndex = (int)_settingPage;
