@@ -5,12 +5,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using LorriVo.Core;
 using LorriVo.Core.Runtime;
 using LorriVo.Core.Software;
 using LorriVo.PrivateComLib.Localization;
+using LorriVo.Windows.GUI.Forms;
 using LorriVo.Windows.GUI.Utils;
 using LorriVo.Windows.GUI.Utils.DDNS;
 using LorriVo.Windows.GUI.Utils.GameSpy4;
@@ -193,6 +195,9 @@ namespace LorriVo.Tests
                 Assert.True(await noIp.SyncAddressAsync("mc.ddns.net", IPAddress.Parse("203.0.113.5")));
                 Assert.False(await noIp.SyncAddressAsync("mc.ddns.net", null));
             }
+            // A sync that ends cancelled, as a timed-out request does, counts as a failed update.
+            MethodInfo catchResult = typeof(MainWindow).GetMethod("CatchExceptionAndReturnResult", BindingFlags.Static | BindingFlags.NonPublic)!.MakeGenericMethod(typeof(bool));
+            Assert.False(await (Task<bool>)catchResult.Invoke(null, new object[] { Task.FromCanceled<bool>(new CancellationToken(true)) })!);
 
             using (var cloudflare = new CloudflareClient("stand-in-token", "*"))
             {

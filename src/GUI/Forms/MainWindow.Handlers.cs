@@ -358,7 +358,11 @@ namespace LorriVo.Windows.GUI.Forms
                 for (int i = 0 ; i < count ; i++)
                 {
                     string host = buffer[i];
-                    (string id, string zoneId) = cloudflareHostDict[host];
+                    // A listed entry without ids (the "." entry) is not updated and counts as a
+                    // failure.
+                    if (!cloudflareHostDict.TryGetValue(host, out var ids))
+                        continue;
+                    (string id, string zoneId) = ids;
                     taskList.Add(CatchExceptionAndReturnResult(cloudflareClient!.UpdateRecordAsync(zoneId, id, host, externalIPAddress)));
                 }
                 int successCount = 0;
@@ -385,9 +389,9 @@ namespace LorriVo.Windows.GUI.Forms
             // here. The continuation therefore never rethrows.
             return task.ContinueWith(delegate (Task<T> finishedTask)
             {
-                // Result is read only when there is no exception, so it does not block or throw
-                // here.
-                if (finishedTask.Exception is null)
+                // Result is read only when the task ran to completion, so it does not block or
+                // throw here.
+                if (finishedTask.Status == TaskStatus.RanToCompletion)
                     return finishedTask.Result;
                 return default(T)!;
             });
