@@ -379,6 +379,7 @@ namespace LorriVo.Windows.GUI.Forms
 
         protected override void Dispose(bool disposing)
         {
+            ScheduledTaskHelper.TaskSnapshotRefreshed -= ScheduledTaskHelper_TaskSnapshotRefreshed;
             ime?.Dispose();
             DisposeElements(_pageElements);
             base.Dispose(disposing);
