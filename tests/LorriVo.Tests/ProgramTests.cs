@@ -108,10 +108,11 @@ namespace LorriVo.Tests
         }
 
         [Fact]
-        public void RunsListOfANewTaskShowsEveryTriggerAboveItsBox()
+        public void RunsListOfANewTaskShowsEveryTriggerAboveItsBoxAndADelayIsSavedWithAUnit()
         {
             foreach (Type type in new[] { typeof(ServerStartedScheduledTask), typeof(ServerStoppedScheduledTask), typeof(AfterStartedScheduledTask), typeof(SystemTimeScheduledTask), typeof(MessageFilterScheduledTask) })
                 ScheduledTaskTypeRegister.RegisterScheduledTaskType(type);
+            TaskExecutorTypeRegister.RegisterTaskExecutorType(typeof(StopServerTaskExecutor));
             FileLocalizationProvider provider = EnglishProvider();
             LocalizationProviders.RegisterProvider(provider, false);
             using var wizard = new ScheduledTaskCreatingWizard(null!, provider);
@@ -124,6 +125,19 @@ namespace LorriVo.Tests
             var list = wizard.GetOverlayElements().OfType<ConcreteUI.Controls.ComboBoxDropdownList>().Single();
             Assert.Equal(box.Items.Count * box.Bounds.Height, list.Bounds.Height);
             Assert.Equal(box.Bounds.Top, list.Bounds.Bottom);
+
+            // A delay typed without picking its unit is saved in the unit the box shows first.
+            ((ConcreteUI.Controls.TextBox)ElementTests.Field(wizard, "taskNameBox")!).Text = "after" + Guid.NewGuid().ToString("N");
+            box.SelectedIndex = Array.IndexOf(ScheduledTaskTypeRegister.RegisteredScheduledTaskTypeIds, ScheduledTaskTypeRegister.GetTypeIdFromType(typeof(AfterStartedScheduledTask)));
+            MethodInfo next = typeof(ScheduledTaskCreatingWizard).GetMethod("NextPageButton_Click", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            next.Invoke(wizard, new object?[] { null, default(ConcreteUI.Controls.MouseInteractEventArgs) });
+            ((ConcreteUI.Controls.TextBox)ElementTests.Field(wizard, "triggerDelayBox")!).Text = "5";
+            next.Invoke(wizard, new object?[] { null, default(ConcreteUI.Controls.MouseInteractEventArgs) });
+            ((ConcreteUI.Controls.ComboBox)ElementTests.Field(wizard, "taskExecutorBox")!).SelectedIndex = Array.IndexOf(TaskExecutorTypeRegister.RegisteredTaskExecutorTypeIds, "stop_server");
+            next.Invoke(wizard, new object?[] { null, default(ConcreteUI.Controls.MouseInteractEventArgs) });
+            string path = Assert.IsType<AfterStartedScheduledTask>(wizard.Result).Name.GetTaskFilePath();
+            Assert.Equal(ScheduledTaskTimeUnit.Second, ((AfterStartedScheduledTask)ScheduledTask.Load(path)).DelayTimeUnit);
+            File.Delete(path);
         }
 
         [Fact]

@@ -943,6 +943,9 @@ namespace LorriVo.Windows.GUI.Forms
 
             triggerDelayUnitBox.Items.AddRange(ScheduledTaskHelper.GetTimeUnitStrings());
             triggerIntervalUnitBox.Items.AddRange(ScheduledTaskHelper.GetTimeUnitStrings());
+            // Both units start on the first one, so a task saved without picking one gets a valid
+            // unit.
+            triggerDelayUnitBox.SelectedIndex = triggerIntervalUnitBox.SelectedIndex = 0;
 
             triggerDelayUnitBox.RequestDropdownListOpening += ComboBox_RequestDropdownListOpening;
             triggerIntervalUnitBox.RequestDropdownListOpening += ComboBox_RequestDropdownListOpening;
