@@ -86,6 +86,7 @@ namespace LorriVo.Tests
             }
             Assert.Equal("7", query.Data["maxplayers"]);
             Assert.Empty(query.Players);
+            Assert.Null(GameSpyClient.TryCreate("no-such-host.invalid", queryPort));
 
             server.StopServer(false);
             Assert.True(ended.Wait(20000));

@@ -1054,7 +1054,10 @@ namespace LorriVo.Windows.GUI.Forms
                     {
                         gameSpyClient = GameSpyClient.TryCreate(serverIp, queryPort);
                     }
-                    gameSpyClient.DataUpdated += GameSpyClient_DataUpdated;
+                    if (gameSpyClient is not null)
+                    {
+                        gameSpyClient.DataUpdated += GameSpyClient_DataUpdated;
+                    }
                     // The old client is swapped out and disposed atomically, because the timer
                     // callbacks read this field from thread-pool threads.
                     DisposeHelper.SwapDisposeInterlocked(ref this.gameSpyClient, gameSpyClient);

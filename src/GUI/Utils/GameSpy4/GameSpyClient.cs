@@ -51,7 +51,15 @@ namespace LorriVo.Windows.GUI.Utils.GameSpy4 {
 
         public static GameSpyClient TryCreate(string hostname, int port)
         {
-            var hostEntry = Dns.GetHostAddresses(hostname);
+            IPAddress[] hostEntry;
+            try
+            {
+                hostEntry = Dns.GetHostAddresses(hostname);
+            }
+            catch (SocketException)
+            {
+                return null;
+            }
             if (hostEntry == null || hostEntry.Length == 0)
                 return null;
             IPAddress ipAddress = null;
