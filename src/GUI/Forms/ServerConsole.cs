@@ -964,8 +964,8 @@ namespace LorriVo.Windows.GUI.Forms
                         nativeProcess = Win32NativeProcess.OpenExists(process.AsCLRProcess()?.Handle ?? IntPtr.Zero, true);
                     }
                     processId = nativeProcess?.Id ?? 0U;
-                    cpuUsage = ProcessUtils.GetPercentProcessTime(nativeProcess);
-                    totalMemoryUsage = nativeProcess.TryQueryMemoryCounterEx(out ProcessMemoryCounterEx counterEx) ? (nuint)counterEx.PrivateUsage : 0;
+                    cpuUsage = nativeProcess is null ? 0U : ProcessUtils.GetPercentProcessTime(nativeProcess);
+                    totalMemoryUsage = nativeProcess is not null && nativeProcess.TryQueryMemoryCounterEx(out ProcessMemoryCounterEx counterEx) ? (nuint)counterEx.PrivateUsage : 0;
                 }
                 processStatusBox.Text = string.Format(result[0], processId.ToString(), cpuUsage.ToString("0.#"), MemoryCalculationUtils.GetMemoryCount(totalMemoryUsage, 0));
                 Task.Run(() => gameSpyClient?.Refresh());
