@@ -1623,9 +1623,9 @@ namespace LorriVo.Windows.GUI.Forms
         }
 
         /// <summary>
-        /// Detaches this window from the process events, stops the timers and the query client,
-        /// force-stops the server, and releases this window's reference on the delayed GC caller.
-        /// That reference was taken in the constructor.
+        /// Detaches this window from the process, server and task list events, stops the timers
+        /// and the query client, force-stops the server, and releases this window's reference on
+        /// the delayed GC caller. That reference was taken in the constructor.
         /// </summary>
         private void CloseInternal()
         {
@@ -1633,6 +1633,13 @@ namespace LorriVo.Windows.GUI.Forms
             _process.ProcessStarted -= Process_ProcessStarted;
             _process.ProcessEnded -= Process_ProcessEnded;
             _process.MessageReceived -= Process_MessageReceived;
+            if (_process is LocalWin32ProcessWrapper localWin32Process)
+            {
+                localWin32Process.MessageReceived2 -= Process_MessageReceived2;
+            }
+            Server.BeforeRunServer -= Server_BeforeRunServer;
+            Server.ServerNameChanged -= Server_ServerNameChanged;
+            ScheduledTaskHelper.TaskSnapshotRefreshed -= ScheduledTaskHelper_TaskSnapshotRefreshed;
             serverInformationUpdater.Dispose();
             processInformationUpdater.Dispose();
             gameSpyClient?.Dispose();
