@@ -315,16 +315,15 @@ namespace LorriVo.Windows.GUI.Forms
         /// <summary>
         /// Hands out a ServerRuntimeObject for one task run. A cached instance is reused only while
         /// it reports no modification. Otherwise a new clone of the base object is made, so a
-        /// change made by one task never leaks into the next task's view. The cache field is
-        /// cleared before cloning so a modified instance is dropped rather than kept.
+        /// change made by one task never leaks into the next task's view. The cached instance is
+        /// taken out of the field, so no two runs hold it at once, and a modified one is dropped.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private ServerRuntimeObject RentTaskRuntimeObject()
         {
-            ServerRuntimeObject runtimeObject = _currentTaskRuntimeObject;
+            ServerRuntimeObject runtimeObject = Interlocked.Exchange(ref _currentTaskRuntimeObject, null);
             if (runtimeObject is null || runtimeObject.IsModified)
             {
-                _currentTaskRuntimeObject = null;
                 runtimeObject = _baseRuntimeObject.Clone();
             }
             return runtimeObject;
@@ -1544,9 +1543,9 @@ namespace LorriVo.Windows.GUI.Forms
 
         /// <summary>
         /// Queues the task's executor with <paramref name="runtimeObject"/> and hands the object
-        /// back. Built-in executors receive the object they act on: this console for console and
-        /// server-control executors, and the server process for console commands. Other
-        /// executors receive null.
+        /// back once the executor has run. Built-in executors receive the object they act on:
+        /// this console for console and server-control executors, and the server process for
+        /// console commands. Other executors receive null.
         /// </summary>
         private void StartTaskExecutor(ScheduledTask task, ServerRuntimeObject runtimeObject)
         {
@@ -1561,8 +1560,8 @@ namespace LorriVo.Windows.GUI.Forms
                 {
                     Program.LogUnhandledException(e, false);
                 }
+                ReturnTaskRuntimeObject(runtimeObject);
             }, CancellationToken.None, TaskCreationOptions.PreferFairness, TaskScheduler.Current);
-            ReturnTaskRuntimeObject(runtimeObject);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -2267,8 +2266,8 @@ namespace LorriVo.Windows.GUI.Forms
                 {
                     data.lastTriggerTime = now;
                 }
-                // The runtime object is rented once per firing and returned as soon as the task
-                // has been queued. ReturnTaskRuntimeObject keeps it for reuse only while
+                // The runtime object is rented once per firing and returned once the task has
+                // run. ReturnTaskRuntimeObject keeps it for reuse only while
                 // IsModified is false, so an executor that changes it causes a fresh clone on the
                 // next rent.
                 ServerRuntimeObject runtimeObject = RentTaskRuntimeObject();
