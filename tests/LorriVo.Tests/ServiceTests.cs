@@ -59,6 +59,7 @@ namespace LorriVo.Tests
 
             int queryPort = new Random().Next(30000, 40000);
             File.WriteAllText(Path.Combine(server.ServerDirectory, "server.properties"), $"enable-query=true\nquery.port={queryPort}\nmax-players=7\n");
+            Assert.Null(GameSpyClient.TryCreate("no-such-host.invalid", queryPort));
             WTServer.LocalProcessFactory = () => new LocalWin32ProcessWrapper();
             var lines = new BlockingCollection<string>();
             var ended = new ManualResetEventSlim();
@@ -86,7 +87,6 @@ namespace LorriVo.Tests
             }
             Assert.Equal("7", query.Data["maxplayers"]);
             Assert.Empty(query.Players);
-            Assert.Null(GameSpyClient.TryCreate("no-such-host.invalid", queryPort));
 
             server.StopServer(false);
             Assert.True(ended.Wait(20000));
